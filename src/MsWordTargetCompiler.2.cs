@@ -648,7 +648,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			XmlNode currentNode = mCurrentParagraph;
 			// In native tracked-change mode the field is placed inside the aml:content of the
 			// change annotation instead of directly in the paragraph.
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Native && changeNode != null)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
 			{
 				// Insert or Delete on the topic level
 				XmlNode childchange = mCurrentChapter.AppendAnnotationTag(changeNode, mCurrentParagraph,

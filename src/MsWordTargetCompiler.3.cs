@@ -100,7 +100,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				compiler.UpdateDocument(ConditionApplyer, true);
 
 				// Process body content
-				XmlNode bodyProxy = XmlNodeWrapper.LookupDecendant(td.DocumentElement, "MadCap:bodyProxy");
+				XmlNode bodyProxy = XmlNodeWrapper.LookupDecendant(td.DocumentElement, "TorbeTra:bodyProxy");
 				if (bodyProxy != null)
 				{
 					IBox bodyParentBox = compiler.BoxLayout.LookupBox(bodyProxy);
@@ -174,7 +174,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// Only generate block if there were any notes.
 			if (noteList.Count > 0)
 			{
-				CssInheritedStyle style = GetInheritedStyle(mCurrentRootBox, "MadCap:footnotesBlock", null, CssSkipLocalStyle.UserStyleAndAttributes);
+				CssInheritedStyle style = GetInheritedStyle(mCurrentRootBox, "TorbeTra:footnotesBlock", null, CssSkipLocalStyle.UserStyleAndAttributes);
 				mCurrentChapter.AppendParagraph(null, style);
 				CloseParagraph();
 				foreach (XmlNode node in noteList)
@@ -222,7 +222,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// Footnote identifier.
 			XmlNode prefixSource = mcBox.GenerateFootnotePrefixXmlFor(box.SourceElement, currentNote, true);
 
-			//MadCap:NumberSymbol is replaced by just word "span" as it produces these tags simply w/o any introduced attributes and in Word it will produce 
+			//TorbeTra:NumberSymbol is replaced by just word "span" as it produces these tags simply w/o any introduced attributes and in Word it will produce 
 			//just number symbol after "p" also is not valid in inline context
 			prefixSource = XmlNodeWrapper.ReplaceName(prefixSource, "span");
 
@@ -234,10 +234,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 			// pack generated start-of-context footnote together with stylesheets-defined bypass of notes and get a UI layout box from that 
 			string footnoteValue = box.CachedStyle.Style.LookupFullyInheritedString("mc-footnote-position");
-			var blockName = "MadCap:footnoteBlock";
+			var blockName = "TorbeTra:footnoteBlock";
 			if (footnoteValue == "endnote")
 			{
-				blockName = "MadCap:endnoteBlock";
+				blockName = "TorbeTra:endnoteBlock";
 			}
 			XmlNode blockNode = XmlDocumentWrapper.CreateElement(box.SourceElement.OwnerDocument, blockName);
 
@@ -246,10 +246,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				null, CssSkipLocalStyle.UserStyleAndAttributes);
 			XmlNode para = mCurrentChapter.AppendParagraph(null, blockStyle);
 
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Append && changeNode != null)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
 			{
-				string changeID = XmlNodeWrapper.GetAttributeString(changeNode, "MadCap:id", "");
-				XmlNodeWrapper.SetAttributeString(blockNode, "MadCap:changes", changeID, true, null);
+				string changeID = XmlNodeWrapper.GetAttributeString(changeNode, "TorbeTra:id", "");
+				XmlNodeWrapper.SetAttributeString(blockNode, "TorbeTra:changes", changeID, true, null);
 			}
 
 			// Create layout box vor end-of-note text marrkup and UI.
@@ -308,7 +308,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// Footnote character
 			prefixSource = mcBox.GenerateFootnotePrefixXmlFor(box.SourceElement, currentNote, false);
 
-			//MadCap:NumberSymbol is replaced by just word "span" as it produces these tags simply w/o any introduced attributes and in Word it will produce 
+			//TorbeTra:NumberSymbol is replaced by just word "span" as it produces these tags simply w/o any introduced attributes and in Word it will produce 
 			//just number symbol after "p" also is not valid in inline context
 			prefixSource = XmlNodeWrapper.ReplaceName(prefixSource, "span");
 
@@ -337,7 +337,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			bool isDelete = false;
 			XmlNode insertMarkupNode = RetrieveChangeNode(box.SourceElement);
 
-			mCurrentChapter.BoxDirection = BidiHelpers.HasRTL(box.SourceNode.InnerText) ? CssDirection.RightToLeft : CssDirection.LeftToRight;
+			mCurrentChapter.BoxDirection = BidiHelpers.HasRTL(box.SourceNode.InnerText) ? CssDirection.Rtl : CssDirection.Ltr;
 
 			mCurrentChapter.SetupFootnotes(box.CachedStyle);
 
@@ -360,7 +360,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			mBlockStack.Push(footnoteRun);
 			mCurrentParagraph = footnoteRun;
 
-			XmlNode blockNode = XmlDocumentWrapper.CreateElement(box.SourceElement.OwnerDocument, "MadCap:footnoteBlock");
+			XmlNode blockNode = XmlDocumentWrapper.CreateElement(box.SourceElement.OwnerDocument, "TorbeTra:footnoteBlock");
 			XmlNode noteContentSource = box.SourceElement.CloneNode(true);
 
 			ConditionApplyer.ApplyConditions(noteContentSource);
@@ -372,12 +372,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			BoxLayout blockLayout = null;
 			IBox endOfNoteBlock = ConvertXmlToIBox(blockNode.OuterXml, false, ref blockLayout);
 
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Append && insertMarkupNode != null)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && insertMarkupNode != null)
 			{
-				string changeID = XmlNodeWrapper.GetAttributeString(insertMarkupNode, "MadCap:id", "");
+				string changeID = XmlNodeWrapper.GetAttributeString(insertMarkupNode, "TorbeTra:id", "");
 				if (string.IsNullOrEmpty(changeID))
-					changeID = XmlNodeWrapper.GetAttributeString(insertMarkupNode, "MadCap:changes", "");
-				XmlNodeWrapper.SetAttributeString(endOfNoteBlock.SourceElement, "MadCap:changes", changeID, true, null);
+					changeID = XmlNodeWrapper.GetAttributeString(insertMarkupNode, "TorbeTra:changes", "");
+				XmlNodeWrapper.SetAttributeString(endOfNoteBlock.SourceElement, "TorbeTra:changes", changeID, true, null);
 			}
 
 			ProcessTopicLayoutChildren(endOfNoteBlock, null);
@@ -411,7 +411,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				return;
 			}
 
-			mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.RightToLeft : CssDirection.LeftToRight;
+			mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
 
 			// ok, which type of note do we have here?
 			string footnote_position = box.CachedStyle.Style.LookupFullyInheritedString("mc-footnote-position");
@@ -610,11 +610,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		private void InsertAnnotationMarkup(IBox box, XmlNode changeNode, XmlNode run)
 		{
 
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Append && changeNode != null)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
 			{
-				if (changeNode.Name == "MadCap:AttributesChange")
+				if (changeNode.Name == "TorbeTra:AttributesChange")
 				{
-					string attribute = XmlNodeWrapper.GetAttributeString(changeNode, "MadCap:attribute", string.Empty);
+					string attribute = XmlNodeWrapper.GetAttributeString(changeNode, "TorbeTra:attribute", string.Empty);
 					if (!string.IsNullOrEmpty(attribute))
 					{
 						string newValue = XmlNodeWrapper.GetAttributeString(box.SourceElement, attribute, string.Empty);
@@ -624,7 +624,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 							newValue = "New " + attribute + " value: " + newValue + ". ";
 						}
 
-						string oldValue = XmlNodeWrapper.GetAttributeString(changeNode, "MadCap:value", string.Empty);
+						string oldValue = XmlNodeWrapper.GetAttributeString(changeNode, "TorbeTra:value", string.Empty);
 
 						if (!string.IsNullOrEmpty(oldValue))
 						{
@@ -633,16 +633,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 						if (!string.IsNullOrEmpty(newValue))
 						{
-							XmlNodeWrapper.SetAttributeString(box.SourceElement, "MadCap:comment", newValue, true, null);
+							XmlNodeWrapper.SetAttributeString(box.SourceElement, "TorbeTra:comment", newValue, true, null);
 						}
 					}
 
 					AddCommentMarkup(box.SourceElement, mCurrentParagraph, run.InnerText, run);
 
 				}
-				else if (changeNode.Name == "MadCap:ReplaceChange")
+				else if (changeNode.Name == "TorbeTra:ReplaceChange")
 				{
-					XmlNodeWrapper.SetAttributeString(changeNode, "MadCap:comment", StringResources.Get(88, "Image modified"), true, null);
+					XmlNodeWrapper.SetAttributeString(changeNode, "TorbeTra:comment", StringResources.Get(88, "Image modified"), true, null);
 
 					AddCommentReference(changeNode, mCurrentParagraph);
 				}
@@ -655,7 +655,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 		private void InsertAnnotationTag(XmlNode changeNode, XmlNode section, XmlNode run)
 		{
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Append && changeNode != null)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
 			{
 				bool isDeleteChange = false;
 				XmlNode sectionInserted;
@@ -681,7 +681,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		{
 			string insertType = "Word.Insertion";
 
-			if (changeNode.Name == "MadCap:RemoveChange")
+			if (changeNode.Name == "TorbeTra:RemoveChange")
 			{
 				deleteChange = true;
 				insertType = "Word.Deletion";

@@ -351,21 +351,21 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             XmlNode changeNode = null;
             Dictionary<string, XmlNode> changeMap = new Dictionary<string, XmlNode>();
             bool inserted = false;
-            string changeId = XmlNodeWrapper.GetAttributeString(mGlossaryParagraph, "MadCap:changeId", "");
-            string changeTopicId = XmlNodeWrapper.GetAttributeString(mGlossaryParagraph, "MadCap:changeTopicId", "");
+            string changeId = XmlNodeWrapper.GetAttributeString(mGlossaryParagraph, "TorbeTra:changeId", "");
+            string changeTopicId = XmlNodeWrapper.GetAttributeString(mGlossaryParagraph, "TorbeTra:changeTopicId", "");
 
             XmlNode insertionTargetParagraph = mCurrentParagraph;
             // The tracked-change wrapper is applied only when the proxy paragraph carries change
             // ids that resolve to a change node in the project change data. When they don't,
             // changeNode stays null and every paragraph is written plainly.
-            if (this.Target.PreserveTrackedChanges == PreserveTrackedChangesType.WordFormat
+            if (this.Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
                 && this.ProjectChangeData != null
                 && this.ProjectChangeData.TryGetValue(changeTopicId, out changeMap) == true
                 && changeMap != null
                 && changeMap.TryGetValue(changeId, out changeNode) == true)
             {
                 // Append required annotation tag.  The XML emitted from compiling the box tree will be added to the inner content tag.
-                XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, out inserted));
+                XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
                 // Runs go into the annotation's content element rather than the paragraph, so the
                 // text appears as a tracked change.
                 insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
@@ -401,7 +401,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     // refreshed from the same change node every time.
                     if (changeNode != null)
                     {
-                        XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, out inserted));
+                        XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
                         insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
                     }
                 }
@@ -468,7 +468,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         insertionTargetParagraph = mCurrentParagraph;
                         if (changeNode != null)
                         {
-                            XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, out inserted));
+                            XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
                             insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
                         }
                     }
@@ -503,7 +503,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 insertionTargetParagraph = mCurrentParagraph;
                 if (changeNode != null)
                 {
-                    XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, out inserted));
+                    XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
                     insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
                 }
 
@@ -634,7 +634,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             XmlNode changeNode = RetrieveChangeNode(box.SourceElement);
 
             //New paragraph no matter what to keep formatting sane
-            mCurrentChapter.BoxDirection = box.CachedStyle.Direction == CssDirection.RightToLeft || box.NearestBlockBox.HasRTL ? CssDirection.RightToLeft : CssDirection.LeftToRight;
+            mCurrentChapter.BoxDirection = box.CachedStyle.Direction == CssDirection.Rtl || box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
             CloseParagraph();
 
             //Store and cache section values
@@ -665,13 +665,13 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             // The change ids are stored on the template paragraph so that ProcessFinalGlossary can
             // find the change node again after the topic has been processed.
-            if (this.Target.PreserveTrackedChanges == PreserveTrackedChangesType.WordFormat && changeNode != null)
+            if (this.Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
             {
                 // Insert the id and target, since tracked changes are now on the page, but were not likely
                 // present before the compiler was invoked.
-                string id = XmlNodeWrapper.GetAttributeString(changeNode, "MadCap:id", "");
-                XmlNodeWrapper.SetAttributeString(mGlossaryParagraph, "MadCap:changeId", id, true);
-                XmlNodeWrapper.SetAttributeString(mGlossaryParagraph, "MadCap:changeTopicId", CurrentTopicID.ToString(), true);
+                string id = XmlNodeWrapper.GetAttributeString(changeNode, "TorbeTra:id", "");
+                XmlNodeWrapper.SetAttributeString(mGlossaryParagraph, "TorbeTra:changeId", id, true);
+                XmlNodeWrapper.SetAttributeString(mGlossaryParagraph, "TorbeTra:changeTopicId", CurrentTopicID.ToString(), true);
             }
 
             // Continue on
@@ -685,7 +685,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         /// <param name="depth"></param>
         protected void AddTocEntry(XmlNode tocNode, int depth)
         {
-            string hrefStr = XmlNodeWrapper.GetAttributeString(tocNode, FrameLink.kAttrLink, null, true);
+            string hrefStr = XmlNodeWrapper.GetAttributeString(tocNode, FrameLink.kAttrTitle, null, true);
             if (string.IsNullOrEmpty(hrefStr))
             {
                 // Skip if it isn't a link
@@ -787,7 +787,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         protected void ProcessTocEntry(XmlNode node, int depth)
         {
-            string hrefStr = XmlNodeWrapper.GetAttributeString(node, FrameLink.kAttrLink, null, true);
+            string hrefStr = XmlNodeWrapper.GetAttributeString(node, FrameLink.kAttrTitle, null, true);
             if (!string.IsNullOrEmpty(hrefStr))
             {
                 IUrl topicUrl = Project.ResolveLocalLink(hrefStr);
@@ -860,7 +860,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 LogWarning(logEntry);
             }
 
-            mCurrentChapter.BoxDirection = box.CachedStyle.Direction == CssDirection.RightToLeft ? CssDirection.RightToLeft : CssDirection.LeftToRight;
+            mCurrentChapter.BoxDirection = box.CachedStyle.Direction == CssDirection.Rtl ? CssDirection.Rtl : CssDirection.Ltr;
             mTocChapter = mCurrentChapter;
             mTocChapter.LocalMachineCulture = LocalMachineCulture;
             mTocChapter.isRTL = IsRTL;
@@ -874,13 +874,13 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             // demand while the document is compiled
             SetupTocStyles(box, mTocChapter);
 
-            if (this.Target.PreserveTrackedChanges == PreserveTrackedChangesType.WordFormat && changeNode != null)
+            if (this.Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
             {
                 // Insert the id and target, since tracked changes are now on the page, but were not likely
                 // present before the compiler was invoked.
-                string id = XmlNodeWrapper.GetAttributeString(changeNode, "MadCap:id", "");
-                XmlNodeWrapper.SetAttributeString(mTocParagraph, "MadCap:changeId", id, true);
-                XmlNodeWrapper.SetAttributeString(mTocParagraph, "MadCap:changeTopicId", CurrentTopicID.ToString(), true);
+                string id = XmlNodeWrapper.GetAttributeString(changeNode, "TorbeTra:id", "");
+                XmlNodeWrapper.SetAttributeString(mTocParagraph, "TorbeTra:changeId", id, true);
+                XmlNodeWrapper.SetAttributeString(mTocParagraph, "TorbeTra:changeTopicId", CurrentTopicID.ToString(), true);
             }
 
             // Continue on

@@ -130,7 +130,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			var wxTableProperties = mCurrentChapter.AcquireChild(newTable, "w:tblPr");
 
 			//Add track changes of the entire table
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.AllComments)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes)
 			{
 				// A whole-table replace is marked with an empty comment range in the table
 				// properties. mFirstCell tells the cell code that the first cell has not been
@@ -477,7 +477,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// The table-level remove change is saved and restored around the rows, so nested
 			// tables do not leak their change node to the enclosing table.
 			var saveRemoveChangeNode = mTableRemoveChangeNode;
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.AllComments)
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes)
 			{
 				if (changeNode?.Name == "TorbeTra:RemoveChange")
 				{

@@ -42,10 +42,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			{
 				// Direction is reset for every column because cell processing below can run nested
 				// layout that changes BoxDirection on the chapter.
-				if (rowBox.Table.NearestBlockBox.HasRTL || rowBox.Table.CachedStyle.Direction == CssDirection.RTL)
-					mCurrentChapter.BoxDirection = CssDirection.RTL;
+				if (rowBox.Table.NearestBlockBox.HasRTL || rowBox.Table.CachedStyle.Direction == CssDirection.Rtl)
+					mCurrentChapter.BoxDirection = CssDirection.Rtl;
 				else
-					mCurrentChapter.BoxDirection = CssDirection.LTR;
+					mCurrentChapter.BoxDirection = CssDirection.Ltr;
 
 				XmlNode cellNode = null;
 				TableCellBlockBox cell = rowBox.Table.FindCellAt(rowBox.RowIndex, col);
@@ -161,7 +161,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 					// mFirstCell makes the "Table modified" comment appear only once, on the first
 					// cell that holds a paragraph.
-					if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.On
+					if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
 						&& changeNode != null && firstChildP != null && mFirstCell == true)
 					{
 						// add comment for table change node
@@ -349,7 +349,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// When tracked changes are kept and the TOC paragraph has a recorded change, the field
 			// is wrapped in the annotation and its content element, and a deletion is written with
 			// isDelete set.
-			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.On
+			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
 				&& ProjectChangeData != null
 				&& ProjectChangeData.TryGetValue(topicId, out changeDict)
 				&& changeDict != null
@@ -402,10 +402,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 						foreach (IBox b in c.BoxLayout.ProxyBoxes)
 						{
-							if(b.NearestBlockBox.HasRTL || b.CachedStyle.Direction == CssDirection.RTL)
-								this.mConceptProxyChapter.BoxDirection = CssDirection.RTL;
+							if(b.NearestBlockBox.HasRTL || b.CachedStyle.Direction == CssDirection.Rtl)
+								this.mConceptProxyChapter.BoxDirection = CssDirection.Rtl;
 							else
-								this.mConceptProxyChapter.BoxDirection = CssDirection.LTR;
+								this.mConceptProxyChapter.BoxDirection = CssDirection.Ltr;
 
 							if(b.GetStyle().LookupString("mc-proxy") == "concepts")
 							{
@@ -452,7 +452,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 					this.mCurrentParagraph = currentParaNode;
 
-					if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.On
+					if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
 						&& ProjectChangeData != null
 						&& ProjectChangeData.TryGetValue(topicId, out changeDict)
 						&& changeDict != null
@@ -488,7 +488,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 						this.mCurrentParagraph = currentParaNode2;
 
-						if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.On
+						if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
 							&& changeNode != null)
 						{
 							currentParaNode2 = this.mConceptProxyChapter.AppendAnnotationTag(changeNode, currentParaNode2, InsertDeleteCheck(changeNode, ref isDelete));

@@ -535,7 +535,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 mCurrentChapter.Language = GetComputedLanguage();
                 mCurrentParagraph = mCurrentChapter.AppendParagraph(null, style);
 
-                if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Annotations && changeNode != null)
+                if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
                 {
                     string id = XmlNodeWrapper.GetAttributeString(box.ParentBox.SourceElement, "id", "", true, null, true);
                     string data_change_type = XmlNodeWrapper.GetAttributeString(box.ParentBox.SourceElement, "class", "", true, null, true);

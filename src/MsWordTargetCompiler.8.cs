@@ -280,7 +280,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
                             mCurrentChapter.AddRun(mBlockStack.Peek(), text, box.CachedStyle, changeNode: null);
                         }
                         mPendingAutoNumFormat = null;
-                        this.mPendingAutoNumType = TELTATRO.CssKit.CssAutoNumberPosition.Unknown;
+                        this.mPendingAutoNumType = TELTATRO.CssKit.CssAutoNumberPosition.None;
                         mPendingAutoNumNode?.Attributes?.RemoveNamedItem("TorbeTra:autonum");
                         mPendingAutoNumNode = null;
                     }

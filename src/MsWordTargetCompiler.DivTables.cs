@@ -316,7 +316,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             if (box.CachedStyle.Style.PageBreakInside == CssPageBreak.Avoid)
                 mCurrentChapter.AddElement(trPr, "w:cantSplit");
 
-            if (Target.PreserveTrackedChanges == TELTATRO.CommonInterfacesKit.PreserveTrackedChangesType.InsDel && changeNode != null)
+            if (Target.PreserveTrackedChanges == TELTATRO.CommonInterfacesKit.PreserveTrackedChangesType.Yes && changeNode != null)
                 mCurrentChapter.AppendAnnotationTag(changeNode, trPr, null);
 
             // Pushed in table, row, cell order. The cleanup below pops back past the table.
@@ -332,7 +332,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             //the autonum has been handled; remove it from the source element
             if (((ITextApiBox)box).SourceElement.Attributes != null)
-                ((ITextApiBox)box).SourceElement.Attributes.RemoveNamedItem("MadCap:autonum");
+                ((ITextApiBox)box).SourceElement.Attributes.RemoveNamedItem("TorbeTra:autonum");
 
             // Children must be processed before the last-paragraph and empty-cell checks, which
             // look at what they left in the cell.

@@ -72,7 +72,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
               // Tracked-change markup is used only when all changes are kept and this holder's
               // topic and change ids are recorded. Once InsertDeleteCheck sets tracked to true, it
               // stays true for every later entry.
-              if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.AllChanges
+              if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
                 && ProjectChangeData != null
                 && ProjectChangeData.TryGetValue(changeTopicId, out visitedPreviously)
                 && visitedPreviously != null
@@ -275,7 +275,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         var para = mCurrentListProxyChapter.AddParagraphAfter(mListOfParaHolder, mCurrentListProxyStyle);
         mCurrentParagraph = para;
 
-        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.AllChanges
+        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
                 && ProjectChangeData != null
                 && ProjectChangeData.TryGetValue(changeTopicId, out visitedPreviously)
                 && visitedPreviously != null

@@ -364,7 +364,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     XmlNode headingPara = proxyChapter.AddParagraphAfter(currentNode, headingIS);
 
                     mCurrentParagraph = headingPara;
-                    if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.WriteA3017)
+                    if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes)
                     {
                         if (ProjectChangeData != null && ProjectChangeData.TryGetValue(changeTopicId, out pendingChanges)
                             && pendingChanges != null && pendingChanges.TryGetValue(changeId, out pendingChange))
@@ -401,7 +401,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
                         XmlNode liNode = proxyChapter.AddParagraphAfter(currentNode, itemIs);
                         mCurrentParagraph = liNode;
-                        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.WriteA3017)
+                        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes)
                         {
                             if (ProjectChangeData != null && ProjectChangeData.TryGetValue(changeTopicId, out pendingChanges)
                                 && pendingChanges != null && pendingChanges.TryGetValue(changeId, out pendingChange))

@@ -77,7 +77,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         // Change ids are copied only when tracked changes are kept by directive and the proxy sits
         // inside a change.
-        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.WithDirectiveOnly
+        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
@@ -109,7 +109,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         node1.SetAttributeString("listOfProxyHolder", uniqueID);
 
-        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.WithDirectiveOnly
+        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
@@ -138,7 +138,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         node1.SetAttributeString("conceptProxyHolder", uniqueID);
 
-        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.WithDirectiveOnly
+        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
@@ -169,7 +169,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         mMiniTocHolder.SetAttributeString("miniTocProxyHolder", uniqueID);
 
-        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.WithDirectiveOnly
+        if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
@@ -367,7 +367,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
       if (annotationDelete != null)
       {
-        var content = mCurrentChapter.AddElement(annotationDelete, "w:content");
+        var content = mCurrentChapter.AddElement(annotationDelete, "aml:content");
 
         var run = mCurrentChapter.AddElement(content, "w:r");
 
@@ -522,7 +522,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         // A missing position is treated as before the text.
         if (mPendingAutoNumType == CssAutoNumberPosition.None)
         {
-          mPendingAutoNumType = CssAutoNumberPosition.Before;
+          mPendingAutoNumType = CssAutoNumberPosition.InsideBefore;
         }
 
         mPendingAutoNumNode = autoNumBox.SourceElement;
