@@ -431,6 +431,31 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		}
 
 		///-------------------------------------------------------------------------
+		protected override void ProcessTocEntry(XmlNode node, CatapultTopicFile topic)
+		{
+			if(node == null)
+			{
+				CloseChapter();
+				return;
+			}
+			string breakType = XmlNodeWrapper.GetAttributeString(node, "BreakType", null, true, null, true);
+			if(breakType == "chapter")
+			{
+				if(mMultiDocOutput) CloseChapter(); else StartNewSection();
+				mLastTocTitle = XmlNodeWrapper.GetAttributeString(node, "Title", null, true, null, true);
+				mChapterName = XmlNodeWrapper.GetAttributeString(node, "ChapterName", null, true, null, true);
+				mChapterBreak = true;
+				ProcessChapterBreak(node);
+			}
+			else if(breakType == "pageLayout")
+			{
+				StartNewSection();
+				ProcessPageLayoutBreak(node);
+			}
+			if(topic != null) GenerateToc(topic, node);
+		}
+
+		///-------------------------------------------------------------------------
 		protected void ProcessChapterBreak(XmlNode node)
 		{
 			string tocStartPageNum = XmlNodeWrapper.GetAttributeString(node, "PageNumberReset",

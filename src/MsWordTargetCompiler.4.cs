@@ -679,6 +679,55 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         }
 
         /// <summary>
+        /// Reserves the paragraph that receives the INDEX field once all keywords are known.
+        /// </summary>
+        protected override int ProcessIndexProxy(IBox box)
+        {
+            CloseParagraph();
+            AssureChapter(box);
+
+            mIndexChapter = mCurrentChapter;
+            mIndexParagraph = mIndexChapter.AppendParagraph(null);
+            mIndexRefSeparator = ", ";
+
+            return (int)ProxyReturnType.EnableAll;
+        }
+
+        /// <summary>
+        /// Writes an XE field for each term of the index keywords of the box (the keyword itself, or
+        /// the keywords held in a variable).
+        /// </summary>
+        protected void ProcessKeyword(IBox box)
+        {
+            XmlNode source = box.SourceElement;
+            IEnumerable<XmlNode> keywords = source.Name == "TorbeTra:keyword"
+                ? new[] { source } : source.SelectNodes(".//*[name()='TorbeTra:keyword']").Cast<XmlNode>();
+
+            foreach (XmlNode keyword in keywords)
+            {
+                string terms = XmlNodeWrapper.GetAttributeString(keyword, "term", null);
+                if (string.IsNullOrEmpty(terms)) continue;
+
+                AssureChapter(box);
+                AssureParagraph(box, null);
+                foreach (string term in new StringList(terms, 'K', false))
+                    mCurrentChapter.AddSimpleField(mCurrentParagraph, string.Format(" XE \"{0}\" ", term.Trim().Replace("\"", "")), null);
+            }
+        }
+
+        /// <summary>
+        /// Writes the INDEX field into the paragraph of the index proxy.
+        /// </summary>
+        protected void ProcessFinalIndex()
+        {
+            if (mIndexParagraph == null) return;
+
+            mIndexChapter.AddBeginFieldChar(mIndexParagraph);
+            mIndexChapter.AddInstrText(mIndexParagraph, string.Format(" INDEX \\e \"{0}\" \\h \"A\" ", mIndexRefSeparator));
+            mIndexChapter.AddEndFieldChar(mIndexParagraph);
+        }
+
+        /// <summary>
         /// Create the TOC entry for an HTML or FrameLink node by adding a row to the table.
         /// </summary>
         /// <param name="tocNode"></param>

@@ -815,6 +815,56 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 			return this.OutputFile;
 		}
+
+		/// <summary>
+		/// Saves one chapter as Word XML beside outFile and, for a .doc, .docx, .pdf or .xps
+		/// outFile (or GeneratePDF/GenerateXPS for the whole output), has Word convert it.
+		/// </summary>
+		private IUrl SaveSingleChapterOutput(MsWordDocument chapter, Url outFile)
+		{
+			mWordWrapper ??= AppComponentLoader.TryLoadMsWordWrapper(LocalSettings.DontUseWord);
+			if (mRemoveTocImages && XmlNodeWrapper.LookupDescendantWithAttribute(chapter.AcquireBody(), "w:pStyle", "w:val", "TOC1") != null)
+				RemoveTocImages(chapter);
+
+			Url xmlFile = outFile.Clone();
+			xmlFile.Extension = "xml";
+			chapter.Save(xmlFile);
+
+			var formats = new Dictionary<string, MsWordFileFormat> { { "doc", MsWordFileFormat.Doc97 }, { "docx", MsWordFileFormat.Docx }, { "pdf", MsWordFileFormat.PDF }, { "xps", MsWordFileFormat.XPS } };
+			bool whole = outFile.Equals(mOutfile);
+			try
+			{
+				if (formats.ContainsKey(outFile.Extension))
+				{
+					mWordWrapper.OpenCurrentDocument(xmlFile);
+					mWordWrapper.SaveCurrentDocumentAs(outFile, formats[outFile.Extension]);
+				}
+				foreach (string ext in new[] { "pdf", "xps" })
+				{
+					if (whole && outFile.Extension != ext && (ext == "pdf" ? GeneratePdf : GenerateXps))
+					{
+						Url converted = outFile.Clone();
+						converted.Extension = ext;
+						mWordWrapper.OpenCurrentDocument(xmlFile);
+						mWordWrapper.SaveCurrentDocumentAs(converted, formats[ext]);
+					}
+				}
+			}
+			catch (Exception wEx)
+			{
+				mWordWrapper.Quit(false);
+				throw new MsWordCompilerException(new LogEntry
+					{
+						ErrorID		= 110008,
+						Subsystem	= mSubsystemUIString,
+						LongMessage	= string.Format(StringResources.Get(33, "Generation of output can not be completed.\n\n{0}"), wEx.Message)
+					});
+			}
+
+			if (outFile.Extension != "xml" && File.Exists(xmlFile.ToFileSystemPath()))
+				File.Delete(xmlFile.ToFileSystemPath());
+			return outFile;
+		}
 		#endregion
 	}
 }

@@ -339,7 +339,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         protected bool IsDivLikeBox(IBox box)
         {
-            return box.SourceNode.Name == "div" || box.UsedDisplayType == CssDisplayType.Block || box.UsedDisplayType == CssDisplayType.ListItem || box.UsedDisplayType == CssDisplayType.TableCell;
+            return box.SourceNode.Name == "div" && (box.UsedDisplayType == CssDisplayType.Block || box.UsedDisplayType == CssDisplayType.ListItem || box.UsedDisplayType == CssDisplayType.TableCell);
         }
 
         protected void AssureChapter(IBox box)

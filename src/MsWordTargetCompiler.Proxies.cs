@@ -422,6 +422,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       }
     }
 
+    protected void ProcessPopupBody(IBox box, XmlNode changeNode)
+    {
+      // Printed output has no popups, so the body is written inline.
+      ProcessTopicLayoutChildren(box, changeNode);
+    }
+
     private bool IsWithinFootnote()
     {
       if (mCurrentParagraph == null)
@@ -444,6 +450,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
     protected void ProcessEndnotesProxy(IBox box)
     {
       AssureParagraph(box, null);
+      SetupEndnoteStyles(box);
       var insertAfter = mCurrentParagraph;
 
       foreach (XmlNode note in mEndOfBookNotes)

@@ -110,10 +110,62 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         bool               mProcessingHeaderFooter;
         int                mInSpan;
         IUrl               mMasterStylesheet;
+        IUrl               mBrandingStylesheet;
+        IMsWordWrapper     mWordWrapper;
+        string             mPageNumberFormat;
+        int                mImageId;
+        int                mNextConceptId;
+        int                mNextMiniTocBookmark;
+        int                mListOfId;
+        int                mRelationshipsProxyCounter;
+        int                mListOfProxyCounter;
+        int                mConceptProxyCounter;
+        int                mMiniTocProxyCounter;
+        int                mNextEndOfBookNote = 1;
+        int                mNextEndOfTopicNote = 1;
+        int                mNextEndOfChapterNote = 1;
+        int                mNextEndOfSectionNote = 1;
+        List<XmlNode>      mEndOfBookNotes = new List<XmlNode>();
+        List<XmlNode>      mEndOfTopicNotes = new List<XmlNode>();
+        List<XmlNode>      mEndOfChapterNotes = new List<XmlNode>();
+        List<XmlNode>      mEndOfSectionNotes = new List<XmlNode>();
+        List<XmlNode>      mPendingLinks = new List<XmlNode>();
+        List<XmlNode>      mPendingPageRefs = new List<XmlNode>();
+        List<XmlNode>      mPendingCSPageRefs = new List<XmlNode>();
+        List<XmlNode>      mChapterParagraphs = new List<XmlNode>();
+        List<MsWordDocument>  mChapters = new List<MsWordDocument>();
+        List<IUrl>         mPendingTopicAnchors = new List<IUrl>();
+        List<string>       mVariablesAlerted = new List<string>();
+        List<string>       mTocLevels = new List<string>();
+        List<string>       mConceptTerms = new List<string>();
+        List<string>       mPageLayouts = new List<string>();
+        UrlList            mUnresolvedLinks = new UrlList();
+        Stack<XmlNode>     mBlockStack = new Stack<XmlNode>();
+        Stack<XmlNode>     mListDefinitionStack = new Stack<XmlNode>();
+        Stack<string>      mWordCharacterStyleStack = new Stack<string>();
+        Dictionary<int, int>  mListValues = new Dictionary<int, int>();
+        Dictionary<string, string>  mGeneratedGlossaryHeaders = new Dictionary<string, string>();
+        Dictionary<string, XmlNode>  mTopicHtml2WordMap = new Dictionary<string, XmlNode>();
+        Dictionary<string, List<XmlNode>>  mConcept2BookmarkMap = new Dictionary<string, List<XmlNode>>();
+        Dictionary<IUrl, IUrl>  mWordDocLinkMap = new Dictionary<IUrl, IUrl>();
+        Dictionary<IUrl, XmlNode>  mTopic2StartParagraphMap = new Dictionary<IUrl, XmlNode>();
+        Dictionary<IUrl, MsWordDocument>  mTopic2ChapterMap = new Dictionary<IUrl, MsWordDocument>();
+        Dictionary<IUrl, CatapultTocFile>  mTopic2TocMap = new Dictionary<IUrl, CatapultTocFile>();
+        Dictionary<IUrl, Dictionary<string, XmlNode>>  mHtml2WordMap = new Dictionary<IUrl, Dictionary<string, XmlNode>>();
  
         int mDivTable = 0;
 
         #endregion
+
+        public MsWordTargetCompiler(CatapultProject project, CatapultTarget target) : base(project, target)
+        {
+            mMultiDocOutput = Target.LookupAttribute("MultiDocOutput") == "true";
+            mRemoveTocImages = Target.LookupAttribute("RemoveTocImages") == "true";
+            mDisableMasterPages = Target.LookupAttribute("DisableMasterPages") == "true";
+            mMirrorMargins = Target.LookupAttribute("MirrorMargins") == "true";
+            string outputFile = String.IsNullOrEmpty(Target.OutputFile) ? (String.IsNullOrEmpty(Target.Name) ? "WordOutput" : Target.Name) + ".xml" : ProcessVariableText(Target.OutputFile, Target, null, null);
+            OutputFile = mOutfile = new Url(OutputFolder, outputFile);
+        }
 
         protected override McHighlightingProcessor.HighlightingType HighlightingType => HighlightingType.Math;
 
@@ -131,6 +183,19 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     return Environment.UserName;
             }
             return String.Empty;
+        }
+
+        private List<BuiltInDocumentProperty> GetDocumentProperties()
+        {
+            XmlNode properties = XmlNodeWrapper.LookupChild(Target.XmlRoot, "DocumentProperties");
+
+            List<BuiltInDocumentProperty> documentProperties = new List<BuiltInDocumentProperty>();
+            foreach (string name in new[] { "Title", "Subject", "Author", "Keywords", "Category", "Manager", "Company" })
+            {
+                string value = ProcessVariableText(properties?.Attributes[name]?.Value, Target, null, null);
+                documentProperties.Add(new BuiltInDocumentProperty(name, String.IsNullOrEmpty(value) ? GetDocumentPropertyDefaultValue(name) : value));
+            }
+            return documentProperties;
         }
 
         private List<CustomDocumentProperty> GetCustomDocumentProperties()

@@ -1,0 +1,12 @@
+namespace TELTATRO.AvalonEditKit.Highlighting
+{
+    /// <summary>Names the kind of syntax highlighting a compiler applies.</summary>
+    public partial class McHighlightingProcessor
+    {
+        public enum HighlightingType
+        {
+            None,
+            Math
+        }
+    }
+}

@@ -1,0 +1,97 @@
+// A stand-in for Microsoft Word: it implements IMsWordWrapper by handing documents to LibreOffice
+// (soffice --headless --convert-to doc|docx|pdf). Word counts as installed when soffice is on the PATH;
+// no XPS writer is there, so the XPS add-in is never installed.
+using System;
+using System.Diagnostics;
+using System.IO;
+using TELTATRO.CommonInterfacesKit;
+using TELTATRO.CoreKit;
+using TELTATRO.MsWordKit;
+
+namespace TELTATRO.MsWordWrapper
+{
+    public partial class WordStandIn : IMsWordWrapper
+    {
+        private string mCurrentFile;
+
+        private static string FindSoffice()
+        {
+            foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+            {
+                string path = Path.Combine(folder, "soffice");
+                if (folder.Length > 0 && File.Exists(path))
+                    return path;
+            }
+            return null;
+        }
+
+        public bool IsMinimumWordMLVersionInstalled(string minVersion)
+        {
+            return FindSoffice() != null;
+        }
+
+        public bool IsMinimumDocxVersionInstalled(string minVersion)
+        {
+            return FindSoffice() != null;
+        }
+
+        public bool IsPdfAddInInstalled()
+        {
+            return FindSoffice() != null;
+        }
+
+        public bool IsXpsAddInInstalled()
+        {
+            return false;
+        }
+
+        public void OpenCurrentDocument(IUrl file)
+        {
+            mCurrentFile = file.ToFileSystemPath();
+        }
+
+        /// <summary>Converts the opened document (Word XML is copied as .xml, so that LibreOffice picks its filter) into <paramref name="file"/>.</summary>
+        public void SaveCurrentDocumentAs(IUrl file, MsWordFileFormat format)
+        {
+            string soffice = FindSoffice();
+            if (soffice == null || format == MsWordFileFormat.XPS)
+                throw new InvalidOperationException("Microsoft Word (LibreOffice) cannot save this format.");
+            string extension = format == MsWordFileFormat.Doc97 ? "doc" : format == MsWordFileFormat.Docx ? "docx" : "pdf";
+            string work = Path.Combine(Path.GetTempPath(), "wordstandin-" + Guid.NewGuid().ToString("N"));
+            string outDir = Path.Combine(work, "out");
+            Directory.CreateDirectory(outDir);
+            try
+            {
+                string name = Path.GetFileNameWithoutExtension(mCurrentFile);
+                bool isXml = File.ReadAllText(mCurrentFile).TrimStart('\uFEFF', ' ', '\r', '\n').StartsWith("<");
+                string source = Path.Combine(work, name + (isXml ? ".xml" : Path.GetExtension(mCurrentFile)));
+                File.Copy(mCurrentFile, source);
+                ProcessStartInfo info = new ProcessStartInfo(soffice, string.Format(
+                    "-env:UserInstallation=file://{0}/profile --headless --convert-to {1} --outdir \"{2}\" \"{3}\"", work, extension, outDir, source));
+                info.UseShellExecute = false;
+                info.RedirectStandardOutput = true;
+                info.RedirectStandardError = true;
+                using (Process process = Process.Start(info))
+                {
+                    string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                    process.WaitForExit();
+                    string result = Path.Combine(outDir, name + "." + extension);
+                    if (!File.Exists(result))
+                        throw new IOException("LibreOffice did not convert the document: " + output.Trim());
+                    string target = file.ToFileSystemPath();
+                    if (File.Exists(target))
+                        File.Delete(target);
+                    File.Move(result, target);
+                }
+            }
+            finally
+            {
+                Directory.Delete(work, true);
+            }
+        }
+
+        public void Quit(bool saveChanges)
+        {
+        }
+    }
+}
