@@ -433,12 +433,17 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		///-------------------------------------------------------------------------
 		protected override void ProcessTocEntry(XmlNode node, CatapultTopicFile topic)
 		{
+			// The end of the TOC closes the last chapter; chapter and section notes end with theirs.
+			string breakType = node == null ? "chapter" : XmlNodeWrapper.GetAttributeString(node, "BreakType", null, true, null, true);
+			if(breakType == "chapter" || breakType == "pageLayout")
+				GenerateEndOfNotesBlock(mEndOfSectionNotes, ref mNextEndOfSectionNote);
+			if(breakType == "chapter")
+				GenerateEndOfNotesBlock(mEndOfChapterNotes, ref mNextEndOfChapterNote);
 			if(node == null)
 			{
 				CloseChapter();
 				return;
 			}
-			string breakType = XmlNodeWrapper.GetAttributeString(node, "BreakType", null, true, null, true);
 			if(breakType == "chapter")
 			{
 				if(mMultiDocOutput) CloseChapter(); else StartNewSection();

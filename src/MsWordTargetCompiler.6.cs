@@ -861,8 +861,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					});
 			}
 
-			if (outFile.Extension != "xml" && File.Exists(xmlFile.ToFileSystemPath()))
+			if (outFile.Extension != "xml")
 				File.Delete(xmlFile.ToFileSystemPath());
+			if (chapter.SourceUrl.ToFileSystemPath() != xmlFile.ToFileSystemPath())
+				File.Delete(chapter.SourceUrl.ToFileSystemPath());
 			return outFile;
 		}
 		#endregion

@@ -4,6 +4,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Xml;
 using TELTATRO.CommonInterfacesKit;
 using TELTATRO.CoreKit;
 using TELTATRO.MsWordKit;
@@ -65,7 +67,10 @@ namespace TELTATRO.MsWordWrapper
                 string name = Path.GetFileNameWithoutExtension(mCurrentFile);
                 bool isXml = File.ReadAllText(mCurrentFile).TrimStart('\uFEFF', ' ', '\r', '\n').StartsWith("<");
                 string source = Path.Combine(work, name + (isXml ? ".xml" : Path.GetExtension(mCurrentFile)));
-                File.Copy(mCurrentFile, source);
+                if (isXml)
+                    WriteForLibreOffice(mCurrentFile, source);
+                else
+                    File.Copy(mCurrentFile, source);
                 ProcessStartInfo info = new ProcessStartInfo(soffice, string.Format(
                     "-env:UserInstallation=file://{0}/profile --headless --convert-to {1} --outdir \"{2}\" \"{3}\"", work, extension, outDir, source));
                 info.UseShellExecute = false;
@@ -88,6 +93,35 @@ namespace TELTATRO.MsWordWrapper
             {
                 Directory.Delete(work, true);
             }
+        }
+
+        /// <summary>
+        /// Writes what Word reads and LibreOffice's WordprocessingML 2003 import does not, in the form LibreOffice reads:
+        /// horizontal merges (w:hmerge) as w:gridSpan, and the bookmark of a PAGEREF field before its switches.
+        /// </summary>
+        private static void WriteForLibreOffice(string from, string to)
+        {
+            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
+            doc.Load(from);
+            XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
+            ns.AddNamespace("w", WordConsts.kWordNs);
+            foreach (XmlElement start in doc.SelectNodes("//w:tc[w:tcPr/w:hmerge/@w:val='restart']", ns))
+            {
+                int span = 1;
+                for (XmlNode next = start.NextSibling; next != null && next.SelectSingleNode("w:tcPr/w:hmerge[not(@w:val='restart')]", ns) != null; next = start.NextSibling)
+                {
+                    start.ParentNode.RemoveChild(next);
+                    span++;
+                }
+                XmlNode hmerge = start.SelectSingleNode("w:tcPr/w:hmerge", ns);
+                XmlElement gridSpan = doc.CreateElement("w", "gridSpan", WordConsts.kWordNs);
+                gridSpan.SetAttribute("val", WordConsts.kWordNs, span.ToString());
+                hmerge.ParentNode.ReplaceChild(gridSpan, hmerge);
+            }
+            Regex pageRef = new Regex(@"^\s*PAGEREF\s+(\S+).*$", RegexOptions.Singleline);
+            foreach (XmlNode instr in doc.SelectNodes("//w:fldSimple/@w:instr | //w:instrText/text()", ns))
+                instr.Value = pageRef.Replace(instr.Value, " PAGEREF $1 \\* MERGEFORMAT ");
+            doc.Save(to);
         }
 
         public void Quit(bool saveChanges)

@@ -17,7 +17,7 @@ namespace TELTATRO.Tests
         public MsWordKitTests()
         {
             mDoc.Load(new Url("resources:MsWordCompiler/Chapter.xml"));
-            mNs = new XmlNamespaceManager(mDoc.Document.NameTable);
+            mNs = new XmlNamespaceManager(mDoc.AcquireBody().OwnerDocument.NameTable);
             mNs.AddNamespace("w", WordConsts.kWordNs);
             mNs.AddNamespace("aml", WordConsts.kAmlNs);
         }
@@ -75,7 +75,7 @@ namespace TELTATRO.Tests
             XmlNode run = mDoc.AddRun(p, "key");
             mDoc.SetRunStyleName(run, charStyle);
             Assert.Equal(charStyle, Val(run, "w:rPr/w:rStyle"));
-            XmlNode charNode = mDoc.Document.SelectSingleNode("//w:style[@w:styleId='" + charStyle + "']", mNs);
+            XmlNode charNode = mDoc.AcquireBody().OwnerDocument.SelectSingleNode("//w:style[@w:styleId='" + charStyle + "']", mNs);
             Assert.Null(charNode.SelectSingleNode("w:rPr/w:b", mNs));
             Assert.Equal("single", Val(charNode, "w:rPr/w:u"));
 
@@ -112,6 +112,7 @@ namespace TELTATRO.Tests
             Assert.Equal("continue", Val(below, "w:tcPr/w:vmerge"));
             Assert.Equal("w:tcPr", below.FirstChild.Name);
             Assert.NotNull(below.SelectSingleNode("w:p", mNs));
+            Assert.Null(start.SelectSingleNode("w:p", mNs));
             Assert.Same(table, mDoc.AcquireSection().SelectSingleNode("w:tbl", mNs));
             Assert.Equal("w:sectPr", mDoc.AcquireSection().LastChild.Name);
         }

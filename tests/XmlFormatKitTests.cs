@@ -86,10 +86,11 @@ public class XmlFormatKitTests
         XmlNode usage = target.SelectSingleNode("//h2[2]");
         string markup = formatter.FormatCrossReference("See {paranumonly} \"{paratext}\" {page} & more", usage);
 
-        // The processed copy of the topic gives the same pointer for the same paragraph, another one for its sibling.
+        // The processed copy of the topic gives the same pointer for the same paragraph; its sibling, or another topic's paragraph at the same place, another one.
         XmlDocument processed = Load(xml);
         string ptr = Formatter.GenerateParagraphPointerHashCode(processed.SelectSingleNode("//h2[2]"));
         Assert.NotEqual(ptr, Formatter.GenerateParagraphPointerHashCode(processed.SelectSingleNode("//h2[1]")));
+        Assert.NotEqual(ptr, Formatter.GenerateParagraphPointerHashCode(Load(xml.Replace("Usage", "Other")).SelectSingleNode("//h2[2]")));
         Assert.Equal(new[] { ptr }, formatter.ReferencedParaPointers.ToArray());
         Assert.Equal("See " + Formatter.FormatParaNumOnlyPointerString(ptr) + " \"Usage\" <span>$xrefpageref$</span> &amp; more", markup);
 

@@ -24,13 +24,13 @@ public class XmlTextKitTests
     [Fact]
     public void TopicElementsGetTheBoxesAndDisplayTypesSrcDispatchesOn()
     {
-        BoxLayout layout = Lay("<style>p.gone { display: none } p.note { display: list-item }</style>",
+        BoxLayout layout = Lay("<style>p.gone { display: none } span.blockish { display: block }</style>",
             "\n  <h1>Title</h1>\n  <p>Text <b>bold</b> <a href=\"t2.htm\">link</a><TorbeTra:footnote>Note</TorbeTra:footnote>" +
             "<TorbeTra:variable name=\"General.Company\"/><TorbeTra:keyword term=\"Box\"/><img src=\"x.png\" width=\"40\"/></p>\n" +
-            "  <ul><li>One</li></ul><TorbeTra:tocProxy/><p class=\"gone\">x</p><p class=\"note\">y</p>");
+            "  <ul><li>One</li></ul><TorbeTra:tocProxy/><p class=\"gone\">x</p><span class=\"blockish\" dir=\"rtl\">y</span>");
 
         IBox body = layout.RootBox.BodyBox;
-        Assert.Equal(new[] { "h1", "p", "ul", "TorbeTra:tocProxy", "p", "p" }, body.ChildBoxes.Select(b => b.SourceName).ToArray());
+        Assert.Equal(new[] { "h1", "p", "ul", "TorbeTra:tocProxy", "p", "span" }, body.ChildBoxes.Select(b => b.SourceName).ToArray());
         Assert.IsType<InvisibleBox>(Find(layout, "head"));
 
         IBox p = Find(layout, "p");
@@ -60,7 +60,8 @@ public class XmlTextKitTests
         Assert.Equal("toc", proxy.GetStyle().LookupString("mc-proxy"));
 
         Assert.IsType<InvisibleBox>(Find(layout, "p", 1));
-        Assert.Equal(CssDisplayType.ListItem, Find(layout, "p", 2).UsedDisplayType);
+        IBox blockish = Find(layout, "span");
+        Assert.True(blockish is BlockBox && blockish.UsedDisplayType == CssDisplayType.Block && blockish.HasRTL && !p.HasRTL);
 
         var prefix = ((Box)p).GenerateFootnotePrefixXmlFor(Find(layout, "TorbeTra:footnote").SourceElement, 4, true);
         Assert.Equal("4 ", prefix.InnerText);

@@ -47,13 +47,13 @@ namespace TELTATRO.CatapultCompilerKit
         /// <summary>The style an element of tagName and className would get inside box.</summary>
         protected CssInheritedStyle GetInheritedStyle(IBox box, string tagName, string className, CssSkipLocalStyle skip)
         {
-            XmlElement parent = (XmlElement)box.SourceElement;
-            XmlElement temp = parent.OwnerDocument.CreateElement(tagName, parent.NamespaceURI);
+            XmlNode parent = box.SourceElement as XmlElement ?? box.SourceElement.ParentNode;
+            XmlElement temp = XmlDocumentWrapper.CreateElement(parent.OwnerDocument, tagName);
             if (!String.IsNullOrEmpty(className)) temp.SetAttribute("class", className);
             parent.AppendChild(temp);
             try
             {
-                return new CssInheritedStyle(box.Layout.Stylesheet.GetUncachedStyle(temp, temp, skip));
+                return new CssInheritedStyle(box.Layout.Stylesheet.GetStyle(temp, box.Layout.Stylesheet.GetStyle(parent), skip));
             }
             finally
             {
@@ -64,7 +64,8 @@ namespace TELTATRO.CatapultCompilerKit
         protected IInheritedStyle AcquireInheritedStyle(IBox box, CssSkipLocalStyle skip)
         {
             XmlNode node = box.SourceElement;
-            return new CssInheritedStyle(box.Layout.Stylesheet.GetUncachedStyle(node, node, skip));
+            XmlElement parent = node.ParentNode as XmlElement;
+            return new CssInheritedStyle(box.Layout.Stylesheet.GetStyle(node, parent == null ? null : box.Layout.Stylesheet.GetStyle(parent), skip));
         }
 
         #endregion
@@ -210,7 +211,7 @@ namespace TELTATRO.CatapultCompilerKit
         {
             LogWarning(new LogEntry
             {
-                ErrorID = 10186,
+                ErrorID = 40020,
                 Subsystem = mSubsystemUIString,
                 Message = String.Format("{0} is not supported in printed output and is left out.", controlName),
                 File = CurrentSourceFile?.SourceUrl.ToFileSystemPath()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -12,7 +11,6 @@ using TELTATRO.CssKit;
 using TELTATRO.XmlConditionsKit;
 using TELTATRO.XmlFormatKit;
 using TELTATRO.XmlKit;
-using TELTATRO.XmlTextApi;
 using TELTATRO.XmlTextKit;
 
 namespace TELTATRO.CatapultCompilerKit
@@ -88,7 +86,10 @@ namespace TELTATRO.CatapultCompilerKit
                 StartupChecks();
                 mTocFile = Project.GetPrimaryToc(Target);
                 if (mTocFile != null)
+                {
+                    ConditionApplyer.ApplyConditions(mTocFile.Document);
                     CompileTocEntries(mTocFile.Document.DocumentElement);
+                }
                 ProcessTocEntry(null, null);
                 GenerateFinalOutputToc(mTocFile);
                 GenerateFinalOutputConcepts();
@@ -122,8 +123,8 @@ namespace TELTATRO.CatapultCompilerKit
         CatapultTopicFile LoadTocTopic(XmlNode entry)
         {
             string link = XmlNodeWrapper.GetAttributeString(entry, "Link", null);
-            if (String.IsNullOrEmpty(link)) return null;
-            IUrl url = Project.ResolveUrl(link).ToPathOnly();
+            IUrl url = String.IsNullOrEmpty(link) ? null : Project.ResolveUrl(link).ToPathOnly();
+            if (url == null || !url.HasExtensionIn(CatapultTopicFile.ExtensionList)) return null;
             if (!url.DoesFileExist())
             {
                 LogWarning(new LogEntry { ErrorID = 40017, Subsystem = mSubsystemUIString, File = url.ToFileSystemPath(),

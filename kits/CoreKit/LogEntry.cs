@@ -23,11 +23,6 @@ namespace TELTATRO.CoreKit
         public string LongMessage { get; set; }
 
         public string File { get; set; }
-
-        public override string ToString()
-        {
-            return string.IsNullOrEmpty(File) ? $"{ErrorID}: {Message}" : $"{ErrorID}: {Message} ({File})";
-        }
     }
 }
 

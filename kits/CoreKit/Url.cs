@@ -16,15 +16,12 @@ namespace TELTATRO.CoreKit
     /// <summary>A file path or URL: scheme, path and fragment. Equal by value.</summary>
     public partial interface IUrl
     {
-        string Scheme { get; }
         string PlainPath { get; }
         string Fragment { get; }
         string PlainFragment { get; }
         string Name { get; }
         string NameWithoutExtension { get; }
         string Extension { get; }
-        bool IsEmpty { get; }
-        bool IsHttp { get; }
         string GetFileName();
         string GetFileNameAndExtension();
         bool HasExtensionIn(string extensions);

@@ -16,7 +16,7 @@ namespace TELTATRO.CssKit
     /// <summary>An element's computed style: its cascaded values plus the inherited properties of its parent's style.</summary>
     public partial class CssComputedStyle : ICssStyle
     {
-        public const float kMediumFontSize = 12f;
+        const float kMediumFontSize = 12f;
         static readonly HashSet<string> kInherited = new HashSet<string>
         {
             "font-family", "font-size", "font-style", "font-weight", "font-variant", "color", "text-align", "text-indent",

@@ -58,10 +58,11 @@ namespace TELTATRO.CssKit
             return new CssInheritedStyle(GetStyle(node));
         }
 
-        /// <summary>The rules matching <paramref name="element"/> with the local style of <paramref name="styleElement"/>, inheriting nothing.</summary>
+        /// <summary>The style of the rules matching <paramref name="element"/> and the local style of <paramref name="styleElement"/>, computed now; it inherits from the parent element's (cached) style, if any.</summary>
         public ICssStyle GetUncachedStyle(XmlNode element, XmlNode styleElement, CssSkipLocalStyle skip)
         {
-            return new CssComputedStyle(this, element, null, Cascade(element, styleElement, skip));
+            XmlElement parent = element.ParentNode as XmlElement;
+            return new CssComputedStyle(this, element, parent == null ? null : GetStyle(parent), Cascade(element, styleElement, skip));
         }
 
         Dictionary<string, string> Cascade(XmlNode element, XmlNode styleElement, CssSkipLocalStyle skip)

@@ -13,7 +13,6 @@ namespace TELTATRO.CssKit
         float WidthPixels { get; }
         float FontSizePoints { get; }
         Margin Margin { get; }
-        Margin Padding { get; }
         Margin BorderWidths { get; }
         CssTextAlign TextAlign { get; }
         CssTextTransform TextTransform { get; }
@@ -55,9 +54,6 @@ namespace TELTATRO.CssKit
 
         /// <summary>Margins in points.</summary>
         public Margin Margin => Edges("margin-{0}");
-
-        /// <summary>Paddings in points.</summary>
-        public Margin Padding => Edges("padding-{0}");
 
         /// <summary>Border widths in points; 0 where the border style is none or unset.</summary>
         public Margin BorderWidths => Edges("border-{0}-width");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using TELTATRO.CoreKit;
-using TELTATRO.CssKit.CssDom;
 
 namespace TELTATRO.CssKit
 {
@@ -18,11 +17,6 @@ namespace TELTATRO.CssKit
         public XmlNode XmlNode { get; }
 
         public IUrl Url { get; }
-
-        public CssStylesheet Load()
-        {
-            return Url != null ? CssStylesheet.Load(Url) : new CssStylesheet(XmlNode.InnerText, null);
-        }
     }
 
     /// <summary>The style sheets that a topic's head names, in document order.</summary>

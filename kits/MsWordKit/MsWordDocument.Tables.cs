@@ -147,7 +147,7 @@ namespace TELTATRO.MsWordKit
         private void AddMerge(XmlNode cell, string name, string value)
         {
             SetVal(AcquireCellProperties(cell), name, value);
-            if (LookupChild(cell, "w:p") == null && LookupChild(cell, "w:tbl") == null)
+            if (value == "continue" && LookupChild(cell, "w:p") == null && LookupChild(cell, "w:tbl") == null)
                 AddElement(cell, "w:p");
         }
 

@@ -81,12 +81,6 @@ namespace TELTATRO.MsWordKit
         {
             XmlNode t = AddElement(run, name);
             t.InnerText = text;
-            if (text.Trim().Length != text.Length)
-            {
-                XmlAttribute space = mDoc.CreateAttribute("xml", "space", "http://www.w3.org/XML/1998/namespace");
-                space.Value = "preserve";
-                t.Attributes.Append(space);
-            }
             return t;
         }
 

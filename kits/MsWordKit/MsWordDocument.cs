@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using TELTATRO.CoreKit;
@@ -19,7 +20,6 @@ namespace TELTATRO.MsWordKit
         };
 
         private XmlDocument mDoc;
-        private bool mDontUseWord;
         private int mNextAnnotationId;
 
         public IUrl SourceUrl { get; set; }
@@ -33,11 +33,10 @@ namespace TELTATRO.MsWordKit
         public int ColumnCount { get; set; }
         public Dictionary<string, int> TocHeadings { get; } = new Dictionary<string, int>();
         public Dictionary<string, StringList> StyleCache { get; } = new Dictionary<string, StringList>();
-        public XmlDocument Document { get { return mDoc; } }
 
+        /// <summary>The document is written without Word either way; Word (or its stand-in) only converts saved files.</summary>
         public MsWordDocument(bool dontUseWord)
         {
-            mDontUseWord = dontUseWord;
             BoxDirection = CssDirection.Ltr;
         }
 
@@ -72,6 +71,8 @@ namespace TELTATRO.MsWordKit
 
         public void Save(IUrl url)
         {
+            MoveBlockHyperlinksIntoParagraphs();
+            mDoc.DocumentElement.SetAttribute("space", "http://www.w3.org/XML/1998/namespace", "preserve");
             string path = url.ToFileSystemPath();
             string folder = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(folder))
@@ -86,6 +87,24 @@ namespace TELTATRO.MsWordKit
             XmlWriterSettings settings = new XmlWriterSettings { Encoding = new UTF8Encoding(false) };
             using (XmlWriter writer = XmlWriter.Create(path, settings))
                 mDoc.Save(writer);
+        }
+
+        /// <summary>A w:hlink that holds paragraphs (a link added to a section) goes into each of them, around its runs.</summary>
+        private void MoveBlockHyperlinksIntoParagraphs()
+        {
+            foreach (XmlNode link in mDoc.SelectNodes("//w:hlink[w:p]", NamespaceManager()))
+            {
+                foreach (XmlNode p in link.SelectNodes("w:p", NamespaceManager()))
+                {
+                    XmlNode inner = link.CloneNode(false);
+                    foreach (XmlNode child in p.ChildNodes.Cast<XmlNode>().ToList())
+                        if (child.Name != "w:pPr")
+                            inner.AppendChild(child);
+                    p.AppendChild(inner);
+                    link.ParentNode.InsertBefore(p, link);
+                }
+                link.ParentNode.RemoveChild(link);
+            }
         }
 
         private XmlNamespaceManager NamespaceManager()

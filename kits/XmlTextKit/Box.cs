@@ -67,7 +67,7 @@ namespace TELTATRO.XmlTextKit
         public IBox NearestListItemIncludingSelf => Nearest(b => b.UsedDisplayType == CssDisplayType.ListItem);
         public IBox NearestCrossReferenceBoxIncludingSelf => Nearest(b => b.SourceElement is XmlElement e && e.LocalName == "xref" && e.NamespaceURI == kTorbeTraUri);
 
-        public bool IsConsideredList => SourceName == "ul" || SourceName == "ol" || mChildBoxes.Any(b => b.UsedDisplayType == CssDisplayType.ListItem);
+        public bool IsConsideredList => SourceName == "ul" || SourceName == "ol";
 
         public CssComputedStyle GetStyle()
         {

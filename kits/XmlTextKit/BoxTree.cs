@@ -180,7 +180,7 @@ namespace TELTATRO.XmlTextKit
                 span.GeneratedAfterContent = VariableValue(element);
             if (box is TableOuterBox outer)
             {
-                outer.InnerTable = new TableBox(this, element, style);
+                outer.InnerTable = new TableBox(this, element, style) { HasRTL = box.HasRTL };
                 Adopt(outer, outer.InnerTable);
                 BuildRows(element, outer.InnerTable, outer);
                 outer.InnerTable.PlaceCells();

@@ -27,7 +27,6 @@ namespace TELTATRO.CssKit.CssDom
 
         public CssSelector(string text)
         {
-            Text = text;
             bool child = false;
             foreach (Match m in kToken.Matches(text.Replace("\\:", "|")))
             {
@@ -70,8 +69,6 @@ namespace TELTATRO.CssKit.CssDom
             }
             mValid &= mParts.Count > 0;
         }
-
-        public string Text { get; }
 
         /// <summary>ids * 65536 + classes and attributes * 256 + element names.</summary>
         public int Specificity { get; }
