@@ -178,11 +178,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 			string hfType = ConvertPageTypeToFeaderType(page.PageType);
 			// NORMAL and any unrecognized page type give "both". One layout page then supplies
-			// both the even and the odd header or footer, and only the last one created is kept in
-			// mCurrentSection and given the paragraph.
+			// both the even and the odd header or footer; each gets the paragraph.
 			if(hfType == "both")
 			{
-				mCurrentSection = addNewHeaderFooter(mSectionProperties, "even");
+				mCurrentChapter.AddElement(addNewHeaderFooter(mSectionProperties, "even"), "w:p");
 				mCurrentSection = addNewHeaderFooter(mSectionProperties, "odd");
 			}
 			else
@@ -730,11 +729,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					resultEntry.Append(" STYLEREF ");
 					int indexOfVal = inner.IndexOf("[");
 					string TOCEntry = inner.Substring(indexOfVal + 1);
-					// This drops the last two characters of the text after the first "[", and
+					// This drops the last three characters of the text after the first "[", and
 					// those are expected to be the closing "]" and "$>". For example,
 					// "<$paratext[h1]$>" gives "h1". A value shorter than that would make
 					// Substring throw, so the StartsWith check above must stay in front of this.
-					TOCEntry = TOCEntry.Substring(0, (TOCEntry.Length - 2));
+					TOCEntry = TOCEntry.Substring(0, (TOCEntry.Length - 3));
 					resultEntry.Append(TOCEntry);
 					resultEntry.Append(" \\* MERGEFORMAT ");
 					mCurrentChapter.AddSimpleField(currentNode, resultEntry.ToString(), null);

@@ -765,7 +765,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			Url gen = new Url(box.Layout.BoxDocument.SourceUrl.ToFileSystemPath(), UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
 			gen.Fragment = "#" + bookmark;
 
-			string bookmarkID = gen.GetHashCode().ToString();
+			string bookmarkID = "_Ref" + gen.GetHashCode().ToString();
 			// Create the WPML bookmark for the current paragraph.
 			mCurrentChapter.AddBookmark(mCurrentParagraph, bookmarkID);
 

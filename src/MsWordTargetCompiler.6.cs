@@ -414,6 +414,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 								this.mConceptContextStyle = GetInheritedStyle(b, "p", "ConceptContext", CssSkipLocalStyle.Exclude);
 
 								string sourceElementId = b.SourceElement.GetAttributeString("conceptProxyHolder");
+								if (string.IsNullOrEmpty(sourceElementId))
+									continue;
 
 								// The placeholder paragraph is matched by the conceptProxyHolder
 								// id stored on the source element.
@@ -482,7 +484,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 					foreach (XmlNode n in bookmarks)
 					{
-						string context = GetAllTextFromNode(n.NextSibling);
+						string context = GetAllTextFromNode(n.ParentNode);
 						XmlNode currentParaNode2 = 
 							this.mConceptProxyChapter.AddParagraphAfter(t, this.mConceptContextStyle);
 

@@ -359,7 +359,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 // The default name numbers chapters from 1. The index is advanced even when a TOC
                 // title or chapter name overrides the name, and the chapter name wins over the TOC
                 // title.
-                string filename = string.Format("Chapter{0}.xml", mNextChapterIndex++ + 1);
+                string filename = string.Format("Chapter{0}", mNextChapterIndex++ + 1);
                 if (!string.IsNullOrEmpty(mLastTocTitle))
                 {
                     filename = mLastTocTitle;

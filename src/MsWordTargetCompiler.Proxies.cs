@@ -224,6 +224,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 this.mCurrentListProxyStyle = (CssInheritedStyle)this.GetInheritedStyle(box, "p", para, CssSkipLocalStyle.EqualPriorityPlusBaseStyle);
 
               var holderId = XmlNodeWrapper.GetAttributeString(((ITextApiBox)box).SourceElement, "listOfProxyHolder", null);
+              if (holderId == null)
+                continue;
               // The placeholder paragraph is matched to this proxy through the shared
               // listOfProxyHolder id taken from the source element.
               this.mListOfParaHolder = XmlNodeWrapper.LookupDescendantWithAttribute(body, "w:p", "listOfProxyHolder", holderId);
@@ -453,8 +455,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       SetupEndnoteStyles(box);
       var insertAfter = mCurrentParagraph;
 
-      foreach (XmlNode note in mEndOfBookNotes)
+      foreach (XmlNode bookNote in mEndOfBookNotes)
       {
+        // Book notes of an earlier chapter belong to that chapter's document.
+        var note = insertAfter.OwnerDocument.ImportNode(bookNote, true);
         if (box.CachedStyle.Direction == CssDirection.Rtl)
         {
           var pPr = mCurrentChapter.AcquireElement(note, "w:pPr");

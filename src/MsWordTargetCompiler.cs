@@ -546,7 +546,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
                     Url link = new Url(targetFile, UrlParseOptions.None, UriKind.RelativeOrAbsolute);
                     IUrl sourceLink = box.Layout.BoxDocument.SourceUrl.ToPathOnly();
-                    IUrl destinationLink = link.ToResolved(box.Layout.BaseUrl, sourceLink);
+                    IUrl destinationLink = link.ToResolved(box.Layout.BaseUrl, sourceLink).ToPathOnly();
 
                     if (mHtml2WordMap.ContainsKey(destinationLink))
                         anchorMap = mHtml2WordMap[destinationLink];
@@ -573,7 +573,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     }
                 }
             }
-            return bookmarkParent.ParentNode;
+            return bookmarkParent.FirstChild;
         }
 
         protected XmlNode ProcessPageNumberXrefFormat(StringSimpleBox box)
@@ -601,7 +601,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
                     Url link = new Url(targetFile, UrlParseOptions.None, UriKind.RelativeOrAbsolute);
                     IUrl sourceLink = box.Layout.BoxDocument.SourceUrl.ToPathOnly();
-                    IUrl destinationLink = link.ToResolved(box.Layout.BaseUrl, sourceLink);
+                    IUrl destinationLink = link.ToResolved(box.Layout.BaseUrl, sourceLink).ToPathOnly();
                     if (mHtml2WordMap.ContainsKey(destinationLink))
                         anchorMap = mHtml2WordMap[destinationLink];
 
@@ -624,7 +624,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     }
                 }
             }
-            return bookmarkParent.ParentNode;
+            return bookmarkParent.FirstChild;
         }
 
         protected void ProcessMiniTocProxies()

@@ -359,28 +359,30 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       return mCurrentChapter.AddSimpleField(mCurrentParagraph, text, run);
     }
     /// <summary>
-    /// Returns null, and adds no deleted text, when no annotation could be created for the change.
+    /// Returns the run of the deleted text; null, and no deleted text, when no annotation could be created for the change.
     /// </summary>
     private XmlNode AddDeleteChangeMarkup(XmlNode changeNode, XmlNode paragraph, string text)
     {
       var annotationDelete = mCurrentChapter.AppendAnnotationTag(changeNode, paragraph);
+      XmlNode run = null;
 
       if (annotationDelete != null)
       {
         var content = mCurrentChapter.AddElement(annotationDelete, "aml:content");
 
-        var run = mCurrentChapter.AddElement(content, "w:r");
+        run = mCurrentChapter.AddElement(content, "w:r");
 
         mCurrentChapter.AddElement(run, "w:delText").InnerText = text;
       }
 
-      return annotationDelete;
+      return run;
     }
     /// <summary>
-    /// The comment end tag and the reference are added even when the start tag was not created.
+    /// Returns the commented run. The comment end tag and the reference are added even when the start tag was not created.
     /// </summary>
     private XmlNode AddCommentMarkup(XmlNode changeNode, XmlNode paragraph, string innerText, XmlNode image = null)
     {
+      XmlNode run = image;
       if (mCurrentChapter.AppendAnnotationTag(changeNode, paragraph, "Word.Comment.Start") != null)
       {
         if (image != null)
@@ -389,7 +391,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         }
         else
         {
-          var run = mCurrentChapter.AddElement(paragraph, "w:r");
+          run = mCurrentChapter.AddElement(paragraph, "w:r");
           mCurrentChapter.AddElement(run, "w:t").InnerText = innerText;
         }
       }
@@ -398,7 +400,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
       AddCommentReference(changeNode, paragraph);
 
-      return paragraph;
+      return run;
     }
     private void AddCommentReference(XmlNode changeNode, XmlNode paragraph)
     {

@@ -60,8 +60,9 @@ namespace TELTATRO.MsWordWrapper
                 throw new InvalidOperationException("Microsoft Word (LibreOffice) cannot save this format.");
             string extension = format == MsWordFileFormat.Doc97 ? "doc" : format == MsWordFileFormat.Docx ? "docx" : "pdf";
             string work = Path.Combine(Path.GetTempPath(), "wordstandin-" + Guid.NewGuid().ToString("N"));
-            string outDir = Path.Combine(work, "out");
-            Directory.CreateDirectory(outDir);
+            string target = file.ToFileSystemPath();
+            string outDir = Path.GetDirectoryName(Path.GetFullPath(target));
+            Directory.CreateDirectory(work);
             try
             {
                 string name = Path.GetFileNameWithoutExtension(mCurrentFile);
@@ -76,17 +77,19 @@ namespace TELTATRO.MsWordWrapper
                 info.UseShellExecute = false;
                 info.RedirectStandardOutput = true;
                 info.RedirectStandardError = true;
+                string result = Path.Combine(outDir, name + "." + extension);
+                File.Delete(result);
                 using (Process process = Process.Start(info))
                 {
                     string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
                     process.WaitForExit();
-                    string result = Path.Combine(outDir, name + "." + extension);
                     if (!File.Exists(result))
                         throw new IOException("LibreOffice did not convert the document: " + output.Trim());
-                    string target = file.ToFileSystemPath();
-                    if (File.Exists(target))
+                    if (result != Path.GetFullPath(target))
+                    {
                         File.Delete(target);
-                    File.Move(result, target);
+                        File.Move(result, target);
+                    }
                 }
             }
             finally
@@ -97,7 +100,8 @@ namespace TELTATRO.MsWordWrapper
 
         /// <summary>
         /// Writes what Word reads and LibreOffice's WordprocessingML 2003 import does not, in the form LibreOffice reads:
-        /// horizontal merges (w:hmerge) as w:gridSpan, and the bookmark of a PAGEREF field before its switches.
+        /// horizontal merges (w:hmerge) as w:gridSpan, the bookmark of a PAGEREF field before its switches, and
+        /// tracked insertions and deletions as underlined and struck runs, as Word prints them with markup.
         /// </summary>
         private static void WriteForLibreOffice(string from, string to)
         {
@@ -117,6 +121,27 @@ namespace TELTATRO.MsWordWrapper
                 XmlElement gridSpan = doc.CreateElement("w", "gridSpan", WordConsts.kWordNs);
                 gridSpan.SetAttribute("val", WordConsts.kWordNs, span.ToString());
                 hmerge.ParentNode.ReplaceChild(gridSpan, hmerge);
+            }
+            ns.AddNamespace("aml", "http://schemas.microsoft.com/aml/2001/core");
+            foreach (XmlElement revision in doc.SelectNodes("//aml:annotation[@w:type='Word.Insertion' or @w:type='Word.Deletion']", ns))
+            {
+                bool deleted = revision.GetAttribute("type", WordConsts.kWordNs) == "Word.Deletion";
+                foreach (XmlElement run in revision.SelectNodes("aml:content/w:r", ns))
+                {
+                    XmlNode rPr = run.SelectSingleNode("w:rPr", ns) ?? run.PrependChild(doc.CreateElement("w", "rPr", WordConsts.kWordNs));
+                    XmlElement mark = doc.CreateElement("w", deleted ? "strike" : "u", WordConsts.kWordNs);
+                    mark.SetAttribute("val", WordConsts.kWordNs, deleted ? "on" : "single");
+                    rPr.AppendChild(mark);
+                    foreach (XmlElement delText in run.SelectNodes("w:delText", ns))
+                    {
+                        XmlElement t = doc.CreateElement("w", "t", WordConsts.kWordNs);
+                        t.InnerText = delText.InnerText;
+                        run.ReplaceChild(t, delText);
+                    }
+                }
+                foreach (XmlNode child in revision.SelectNodes("aml:content/node()", ns))
+                    revision.ParentNode.InsertBefore(child, revision);
+                revision.ParentNode.RemoveChild(revision);
             }
             Regex pageRef = new Regex(@"^\s*PAGEREF\s+(\S+).*$", RegexOptions.Singleline);
             foreach (XmlNode instr in doc.SelectNodes("//w:fldSimple/@w:instr | //w:instrText/text()", ns))

@@ -231,7 +231,7 @@ namespace TELTATRO.CatapultCompilerKit
                 Url link = new Url(xref.GetAttribute("href"));
                 IUrl topicUrl = link.ToResolved(comp.BoxLayout.BaseUrl, source).ToPathOnly();
                 XmlNode target = FindCrossReferenceTarget(topicUrl.Equals(source) ? doc : LoadConditioned(topicUrl), link.PlainFragment);
-                if (target != null) xref.SetAttribute("nodepath", new XmlNodePath(target).ToString());
+                xref.SetAttribute("nodepath", target != null ? new XmlNodePath(target).ToString() : "");
                 xref.InnerXml = DocumentFormatter.Formatter.FormatCrossReference(format, target);
                 count++;
             }

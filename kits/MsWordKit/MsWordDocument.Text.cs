@@ -213,6 +213,12 @@ namespace TELTATRO.MsWordKit
             XmlNode end = CreateElement("aml:annotation");
             SetAttribute(end, "aml:id", id);
             SetAttribute(end, "w:type", "Word.Bookmark.End");
+            if (paragraph.Name == "w:r")
+            {
+                paragraph.ParentNode.InsertBefore(start, paragraph);
+                paragraph.ParentNode.InsertAfter(end, start);
+                return start;
+            }
             XmlNode pPr = LookupChild(paragraph, "w:pPr");
             paragraph.InsertAfter(start, pPr);
             if (pPr == null)
@@ -254,7 +260,7 @@ namespace TELTATRO.MsWordKit
             SetAttribute(annotation, "w:type", annotationType);
             if (annotationType == "Word.Comment.Start" || annotationType == "Word.Comment.End")
                 return annotation;
-            string author = GetAttribute(changeNode, "userName") ?? GetAttribute(changeNode, "author") ?? Environment.UserName;
+            string author = GetAttribute(changeNode, "user") ?? Environment.UserName;
             string date = GetAttribute(changeNode, "timestamp") ?? GetAttribute(changeNode, "date");
             DateTime time;
             if (date == null || !DateTime.TryParse(date, out time))
@@ -267,7 +273,7 @@ namespace TELTATRO.MsWordKit
         /// <summary>Marks a run's formatting as changed (a Word.Formatting annotation in its w:rPr).</summary>
         public void AddRunPropertiesMarkup(XmlNode changeNode, XmlNode run)
         {
-            if (changeNode == null || run == null || run.Name != "w:r")
+            if (changeNode == null || run == null || run.Name != "w:r" || changeNode.LocalName == "RemoveChange")
                 return;
             XmlNode annotation = AppendAnnotationTag(changeNode, AcquireChild(run, "w:rPr"), "Word.Formatting");
             AddElement(AddElement(annotation, WordConsts.kAMLTag_Content), "w:rPr");
@@ -355,9 +361,32 @@ namespace TELTATRO.MsWordKit
         }
 
         /// <summary>Writes an equation's MathML source as its plain text in a run.</summary>
+        /// <summary>Writes a MathML equation as runs: identifiers in italics, the scripts of msup/msub raised or lowered.</summary>
         public XmlNode AddEquation(XmlNode paragraph, XmlNode sourceElement, int id)
         {
-            return AddRun(paragraph, sourceElement.InnerText.Trim());
+            XmlNode first = null;
+            AddMathRuns(paragraph, sourceElement, null, ref first);
+            return first;
+        }
+
+        private void AddMathRuns(XmlNode paragraph, XmlNode node, string vertAlign, ref XmlNode first)
+        {
+            if (node.NodeType == XmlNodeType.Text && node.Value.Trim().Length > 0)
+            {
+                XmlNode run = AddRun(paragraph, node.Value.Trim());
+                first = first ?? run;
+                XmlNode rPr = null;
+                if (node.ParentNode.LocalName == "mi")
+                    AddElement(rPr = AcquireChildBefore(run, "w:rPr", "w:t"), "w:i");
+                if (vertAlign != null)
+                    SetAttribute(AddElement(rPr ?? AcquireChildBefore(run, "w:rPr", "w:t"), "w:vertAlign"), "w:val", vertAlign);
+            }
+            int index = 0;
+            foreach (XmlNode child in node.ChildNodes)
+            {
+                bool script = child.NodeType == XmlNodeType.Element && index++ > 0 && (node.LocalName == "msup" || node.LocalName == "msub");
+                AddMathRuns(paragraph, child, script ? (node.LocalName == "msup" ? "superscript" : "subscript") : vertAlign, ref first);
+            }
         }
     }
 }

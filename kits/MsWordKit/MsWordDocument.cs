@@ -147,6 +147,7 @@ namespace TELTATRO.MsWordKit
             { "w:pPr", "pStyle keepNext keepLines pageBreakBefore framePr widowControl listPr supressLineNumbers pBdr shd tabs suppressAutoHyphens kinsoku wordWrap overflowPunct topLinePunct autoSpaceDE autoSpaceDN bidi adjustRightInd snapToGrid spacing ind contextualSpacing suppressOverlap jc textDirection textAlignment outlineLvl divId cnfStyle rPr sectPr pPrChange".Split(' ') },
             { "w:rPr", "rStyle rFonts b b-cs i i-cs caps smallCaps strike dstrike outline shadow emboss imprint noProof snapToGrid vanish webHidden color spacing w kern position sz sz-cs highlight u effect bdr shd fitText vertAlign rtl cs em hyphen lang asianLayout specVanish".Split(' ') },
             { "w:tblPr", "tblStyle tblpPr tblOverlap bidiVisual tblStyleRowBandSize tblStyleColBandSize tblW jc tblCellSpacing tblInd tblBorders shd tblLayout tblCellMar tblLook".Split(' ') },
+            { "w:tr", "tblPrEx trPr tc".Split(' ') },
             { "w:tcPr", "tcW gridSpan hmerge vmerge tcBorders shd noWrap tcMar textFlow tcFitText vAlign hideMark".Split(' ') },
             { "w:sectPr", "hdr ftr footnotePr endnotePr type pgSz pgMar paperSrc pgBorders lnNumType pgNumType cols formProt vAlign noEndnote titlePg textFlow bidi rtlGutter docGrid".Split(' ') },
             { "w:style", "name aliases sti basedOn next link hidden semiHidden locked personal personalCompose personalReply uiName rsid pPr rPr tblPr trPr tcPr tblStylePr".Split(' ') },
@@ -160,6 +161,8 @@ namespace TELTATRO.MsWordKit
         public XmlNode AddElement(XmlNode parent, string qualifiedName)
         {
             XmlNode node = CreateElement(qualifiedName);
+            if ((parent.Name == "w:r" && qualifiedName == "w:rPr") || (parent.Name == "w:p" && qualifiedName == "w:pPr"))
+                return parent.PrependChild(node);
             string[] order;
             if (kChildOrder.TryGetValue(parent.Name, out order) && node.NamespaceURI == WordConsts.kWordNs)
             {

@@ -248,14 +248,13 @@ namespace TELTATRO.XmlTextKit
     }
 
     /// <summary>A box that takes no place in the flow: display none, popup bodies, anchors of positioned boxes.</summary>
-    public partial class InvisibleBox : Box
+    public partial class InvisibleBox : SpanBox
     {
         public InvisibleBox(BoxLayout layout, XmlNode node, BoxStyle style, CssDisplayType displayType) : base(layout, node, style, displayType)
         {
         }
 
         public override bool IsVisible => false;
-        protected override bool IsInline => true;
     }
 
     /// <summary>Holds the place of an absolutely positioned box, which is APBox.</summary>

@@ -126,7 +126,7 @@ namespace TELTATRO.XmlTextKit
             if (box is SpanBox || whiteSpace == "pre" || whiteSpace == "pre-wrap")
                 return;
             List<IBox> children = box.mChildBoxes;
-            Func<int, bool> inline = i => i >= 0 && i < children.Count && (children[i] is SpanBox || children[i] is StringSimpleBox);
+            Func<int, bool> inline = i => i >= 0 && i < children.Count && (children[i] is SpanBox && !(children[i] is InvisibleBox) || children[i] is StringSimpleBox);
             var kept = children.Where((c, i) => !(c is StringSimpleBox && c.SourceNode.Value.Trim().Length == 0 && !(inline(i - 1) && inline(i + 1)))).ToList();
             children.Clear();
             children.AddRange(kept);

@@ -27,9 +27,9 @@ namespace TELTATRO.XmlTextKit
         {
             get
             {
-                if (CachedStyle.UserWidth != null && CachedStyle.UserWidth.Unit == Unit.Percent)
-                    return TableAutoFitMethod.AutoFitWindow;
-                return CachedStyle.Style.LookupString("table-layout") == "auto" ? TableAutoFitMethod.AutoFitContents : TableAutoFitMethod.None;
+                if (CachedStyle.Style.LookupString("table-layout") != "auto")
+                    return TableAutoFitMethod.None;
+                return CachedStyle.UserWidth != null && CachedStyle.UserWidth.Unit == Unit.Percent ? TableAutoFitMethod.AutoFitWindow : TableAutoFitMethod.AutoFitContents;
             }
         }
     }
