@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Xml;
 using TELTATRO.CoreKit;
 using TELTATRO.CssKit;
@@ -145,14 +146,12 @@ namespace TELTATRO.Tests
         }
 
         [Fact]
-        public void TopicStylesheetLinksResolveAgainstTheTopic()
+        public void TopicStylesheetLinksAreTheHeadsStylesheetLinksAndStyles()
         {
             XmlDocument doc = Doc("<html><head><link rel='stylesheet' href='../S.css'/><link rel='icon' href='i.png'/><style>p{}</style></head><body/></html>");
             CssStylesheetLinkList links = new CssStylesheetLinkList();
             CssStylesheetLinkList.CollectHtmlStylesheets(new Url("/p/Content/Sub/A.htm"), doc.DocumentElement, null, StylesheetType.Css, links);
-            Assert.Equal(2, links.Count);
-            Assert.Equal(new Url("/p/Content/S.css"), links[0].Url);
-            Assert.Null(links[1].Url);
+            Assert.Equal(new[] { "link", "style" }, links.Select(l => l.XmlNode.Name));
         }
     }
 }

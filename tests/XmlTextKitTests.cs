@@ -61,7 +61,7 @@ public class XmlTextKitTests
 
         Assert.IsType<InvisibleBox>(Find(layout, "p", 1));
         IBox blockish = Find(layout, "span");
-        Assert.True(blockish is BlockBox && blockish.UsedDisplayType == CssDisplayType.Block && blockish.HasRTL && !p.HasRTL);
+        Assert.True(blockish is BlockBox && blockish.UsedDisplayType == CssDisplayType.Block && ((Box)blockish).HasRTL && !((Box)p).HasRTL);
 
         var prefix = ((Box)p).GenerateFootnotePrefixXmlFor(Find(layout, "TorbeTra:footnote").SourceElement, 4, true);
         Assert.Equal("4 ", prefix.InnerText);

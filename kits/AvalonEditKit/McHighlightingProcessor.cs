@@ -5,7 +5,6 @@ namespace TELTATRO.AvalonEditKit.Highlighting
     {
         public enum HighlightingType
         {
-            None,
             Math
         }
     }

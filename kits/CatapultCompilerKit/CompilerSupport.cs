@@ -32,7 +32,6 @@ namespace TELTATRO.CatapultCompilerKit
     /// <summary>Gives the text of a language skin.</summary>
     public partial interface ILanguageSkinProvider
     {
-        string GetLanguageSkinProperty(string language, string propertyPath, string defaultValue);
     }
 
     /// <summary>A meta tag of the target.</summary>
@@ -45,7 +44,6 @@ namespace TELTATRO.CatapultCompilerKit
 
     public enum ProxyReturnType
     {
-        None = 0,
         EnableAll = 1
     }
 

@@ -31,8 +31,6 @@ namespace TELTATRO.CatapultCompilerKit
         /// <summary>The log lines of the build, warnings included.</summary>
         public List<string> Log { get; } = new List<string>();
 
-        public List<LogEntry> Warnings { get; } = new List<LogEntry>();
-
         public IUrl OutputFolder { get; }
 
         public IUrl OutputContentFolder => OutputFolder;
@@ -40,12 +38,6 @@ namespace TELTATRO.CatapultCompilerKit
         public IUrl TempFolder { get; }
 
         public IUrl OutputFile { get; protected set; }
-
-        public int Progress { get; private set; }
-
-        public int Progress2 { get; private set; }
-
-        public int Progress2Maximum { get; private set; }
 
         protected void LogLine(string text)
         {
@@ -59,25 +51,20 @@ namespace TELTATRO.CatapultCompilerKit
 
         protected void LogWarning(LogEntry entry)
         {
-            Warnings.Add(entry);
             Log.Add(String.Format("Warning {0}: {1}{2}", entry.ErrorID, entry.Message ?? entry.LongMessage,
                 String.IsNullOrEmpty(entry.File) ? "" : " (" + entry.File + ")"));
         }
 
         protected void IncProgress(int n)
         {
-            Progress += n;
         }
 
         protected void IncProgress2(int n)
         {
-            Progress2 += n;
         }
 
         protected void SetProgress2(int value, int max)
         {
-            Progress2 = value;
-            Progress2Maximum = max;
         }
 
         protected void ThrowOnAborted()

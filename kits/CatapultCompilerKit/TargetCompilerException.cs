@@ -14,11 +14,8 @@ namespace TELTATRO.CatapultCompilerKit
         public TargetCompilerException(LogEntry entry) : base(entry.LongMessage ?? entry.Message)
         {
             ErrorID = entry.ErrorID;
-            Entry = entry;
         }
 
         public int ErrorID { get; }
-
-        public LogEntry Entry { get; }
     }
 }

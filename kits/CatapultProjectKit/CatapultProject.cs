@@ -7,10 +7,9 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.CatapultProjectKit
 {
-    /// <summary>Gives the condition tags ("Set.Tag") a project defines.</summary>
+    /// <summary>The source of condition tags that a layout is handed (the project).</summary>
     public partial interface IConditionTagProvider
     {
-        List<string> ConditionTags { get; }
     }
 
     /// <summary>A documentation project: the project file and the files it names.</summary>
@@ -23,7 +22,6 @@ namespace TELTATRO.CatapultProjectKit
         public List<CatapultTarget> Targets { get; } = new List<CatapultTarget>();
         /// <summary>Variables by long name, "Set.Name".</summary>
         public Dictionary<string, VariableDefinition> Variables { get; } = new Dictionary<string, VariableDefinition>();
-        public List<string> ConditionTags { get; } = new List<string>();
         /// <summary>All glossary files of the project merged into one.</summary>
         public CatapultGlossaryFile Glossary { get; private set; }
         /// <summary>Rows of the relationship tables; each row lists topics (path only) related to each other.</summary>
@@ -58,9 +56,6 @@ namespace TELTATRO.CatapultProjectKit
                         break;
                     case "Glossary":
                         project.Glossary.Load(url);
-                        break;
-                    case "ConditionTagSet":
-                        project.LoadConditionTagSet(url);
                         break;
                     case "RelationshipTable":
                         project.LoadRelationshipTable(url);
@@ -141,15 +136,6 @@ namespace TELTATRO.CatapultProjectKit
             {
                 VariableDefinition v = new VariableDefinition(set, e.GetAttribute("Name"), e.GetAttribute("Value"));
                 Variables[v.LongName] = v;
-            }
-        }
-
-        private void LoadConditionTagSet(IUrl url)
-        {
-            string set = url.NameWithoutExtension;
-            foreach (XmlElement e in LoadRoot(url).GetElementsByTagName("ConditionTag"))
-            {
-                ConditionTags.Add(set + "." + e.GetAttribute("Name"));
             }
         }
 

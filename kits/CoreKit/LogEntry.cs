@@ -30,8 +30,5 @@ namespace TELTATRO.CoreKit.Logging
 {
     public enum LogSeverity
     {
-        Info,
-        Warning,
-        Error
     }
 }

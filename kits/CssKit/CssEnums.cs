@@ -4,7 +4,7 @@ namespace TELTATRO.CssKit
 
     public enum CssTextAlign { Left, Right, Center, Justify }
 
-    public enum CssTextTransform { None, Capitalize, Uppercase, Lowercase }
+    public enum CssTextTransform { None, Capitalize, Uppercase }
 
     public enum CssCaptionSide { None, Top, Bottom }
 

@@ -9,17 +9,12 @@ namespace TELTATRO.CssKit
         CssDirection Direction { get; }
         CssDisplayType DisplayType { get; }
         Value UserWidth { get; }
-        Value UserHeight { get; }
         float WidthPixels { get; }
         float FontSizePoints { get; }
         Margin Margin { get; }
         Margin BorderWidths { get; }
         CssTextAlign TextAlign { get; }
         CssTextTransform TextTransform { get; }
-        CssListStyleType ListStyleType { get; }
-        CssListStylePosition ListStylePosition { get; }
-        CssCaptionSide CaptionSide { get; }
-        string AutoNumberFormat { get; }
         string FontFamily { get; }
         bool IsBold { get; }
         bool IsItalic { get; }

@@ -105,11 +105,11 @@ namespace TELTATRO.XmlPageKit
             {
                 if (node is XmlElement e && e.LocalName == "Frame")
                 {
-                    FrameXmlPageObject frame = new FrameXmlPageObject(this, e);
+                    FrameXmlPageObject frame = new FrameXmlPageObject(e);
                     XmlPageFlow flow;
                     if (!Flows.TryGetValue(frame.FlowName, out flow))
                     {
-                        flow = new XmlPageFlow(this, frame.FlowName);
+                        flow = new XmlPageFlow(this);
                         Flows.Add(frame.FlowName, flow);
                     }
                     flow.Frames.Add(frame);
@@ -136,15 +136,13 @@ namespace TELTATRO.XmlPageKit
 
     public partial class FrameXmlPageObject : XmlPageObject
     {
-        public FrameXmlPageObject(PageXmlPageObject page, XmlElement element)
+        public FrameXmlPageObject(XmlElement element)
         {
-            Page = page;
             Element = element;
             FlowName = element.HasAttribute("Flow") ? element.GetAttribute("Flow").ToLowerInvariant() : "body";
             Name = element.HasAttribute("Name") ? element.GetAttribute("Name") : FlowName;
         }
 
-        public PageXmlPageObject Page { get; }
         public string FlowName { get; }
 
         /// <summary>The frame in px, relative to the page's top left corner.</summary>
@@ -156,14 +154,12 @@ namespace TELTATRO.XmlPageKit
 
     public partial class XmlPageFlow
     {
-        public XmlPageFlow(PageXmlPageObject page, string name)
+        public XmlPageFlow(PageXmlPageObject page)
         {
             Page = page;
-            Name = name;
         }
 
         public PageXmlPageObject Page { get; }
-        public string Name { get; }
         public List<FrameXmlPageObject> Frames { get; } = new List<FrameXmlPageObject>();
 
         /// <summary>An XHTML document (no default namespace, like topics) whose body holds the content of the flow's frames, in order.</summary>

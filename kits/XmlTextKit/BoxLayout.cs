@@ -23,7 +23,6 @@ namespace TELTATRO.XmlTextKit
     {
         public enum Mode
         {
-            Normal
         }
 
         public BoxDocument(XmlDocument document, IUrl sourceUrl)

@@ -20,9 +20,7 @@ namespace TELTATRO.XmlTextKit
         IBox NextBox { get; }
         Box NearestBlockBox { get; }
         IBox NearestListItemIncludingSelf { get; }
-        IBox NearestCrossReferenceBoxIncludingSelf { get; }
         IBox ListItemPrefixSubbox { get; }
-        bool HasRTL { get; }
         bool IsVisible { get; }
         bool IsFloatingBox { get; }
         bool IsAbsolutePositionBox { get; }
