@@ -6,15 +6,11 @@ using System.IO.Compression;
 using TELTATRO.CatapultCompilerKit;
 using Xunit;
 
+// The PATH changes of these tests must not meet other builds, so no tests run in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TELTATRO.Tests
 {
-    /// <summary>The PATH changes of these tests must not meet other builds, so the collection runs alone.</summary>
-    [CollectionDefinition("OutputJobs", DisableParallelization = true)]
-    public class OutputJobsCollection
-    {
-    }
-
-    [Collection("OutputJobs")]
     public class OutputJobTests
     {
         const string kChanges = "<TorbeTra:changeData>" +
