@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using TELTATRO.XmlKit;
 
 namespace TELTATRO.XmlFormatKit
 {
@@ -51,19 +52,8 @@ namespace TELTATRO.XmlFormatKit
         /// </summary>
         public static string GenerateParagraphPointerHashCode(XmlNode node)
         {
-            var sb = new StringBuilder();
-            for (XmlNode n = node; n != null && n.NodeType == XmlNodeType.Element; n = n.ParentNode)
-            {
-                int index = 1;
-                for (XmlNode s = n.PreviousSibling; s != null; s = s.PreviousSibling)
-                {
-                    if (s.Name == n.Name)
-                        index++;
-                }
-                sb.Insert(0, "/" + n.Name + "[" + index + "]");
-            }
-            sb.Append('|').Append(NormalizeSpace(node.InnerText));
-            return ((uint)sb.ToString().GetHashCode()).ToString("X8");
+            string path = new XmlNodePath(node) + "|" + NormalizeSpace(node.InnerText);
+            return ((uint)path.GetHashCode()).ToString("X8");
         }
 
         /// <summary>A format without a target, such as a skin text; its text is kept as given.</summary>
