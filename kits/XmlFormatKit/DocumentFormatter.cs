@@ -1,5 +1,6 @@
 using System.Xml;
 using TELTATRO.CssKit;
+using TELTATRO.XmlKit;
 
 namespace TELTATRO.XmlFormatKit
 {
@@ -26,12 +27,7 @@ namespace TELTATRO.XmlFormatKit
                 string counterClass = style.LookupString("mc-auto-number-class", e.Name + "." + e.GetAttribute("class"));
                 string number = Formatter.FormatAutoNumber(format, counterClass);
                 if (SetAttributes)
-                {
-                    string ns = e.GetNamespaceOfPrefix("TorbeTra");
-                    XmlAttribute attr = doc.CreateAttribute("TorbeTra", "autonum", ns.Length > 0 ? ns : Formatter.kTorbeTraNamespace);
-                    attr.Value = number;
-                    e.SetAttributeNode(attr);
-                }
+                    XmlNodeWrapper.SetAttribute(e, "TorbeTra:autonum", number);
             }
         }
     }

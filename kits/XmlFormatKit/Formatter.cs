@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using TELTATRO.CatapultProjectKit;
 using TELTATRO.XmlKit;
 
 namespace TELTATRO.XmlFormatKit
@@ -14,7 +15,6 @@ namespace TELTATRO.XmlFormatKit
     {
         private const string kParaNumTag = "[!ParaNum:";
         private const string kParaNumOnlyTag = "[!ParaNumOnly:";
-        internal const string kTorbeTraNamespace = "http://www.teltatro.com/TorbeTra";
 
         private readonly Dictionary<string, int> mCounters = new Dictionary<string, int>();
 
@@ -155,7 +155,7 @@ namespace TELTATRO.XmlFormatKit
                             ReferencedParaPointers.Add(ptr);
                         return token == "paranum" ? FormatParaNumPointerString(ptr) : FormatParaNumOnlyPointerString(ptr);
                     }
-                    string num = (target as XmlElement)?.GetAttribute("autonum", kTorbeTraNamespace) ?? "";
+                    string num = (target as XmlElement)?.GetAttribute("autonum", CatapultConsts.kTorbeTraNamespace) ?? "";
                     if (num.Length == 0)
                         num = (target as XmlElement)?.GetAttribute("TorbeTra:autonum") ?? "";
                     return Text(token == "paranum" ? num : ExtractNumber(num), true);
