@@ -195,10 +195,7 @@ namespace TELTATRO.CoreKit
         public Url ToAbsolute(IUrl baseFolder)
         {
             Url result = new Url(this);
-            if (!IsAbsolute && mPath.Length > 0 && baseFolder != null)
-            {
-                result.Resolve(baseFolder);
-            }
+            result.Resolve(baseFolder);
             return result;
         }
 
