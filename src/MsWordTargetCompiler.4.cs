@@ -711,7 +711,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 AssureChapter(box);
                 AssureParagraph(box, null);
                 foreach (string term in new StringList(terms, 'K', false))
-                    mCurrentChapter.AddSimpleField(mCurrentParagraph, string.Format(" XE \"{0}\" ", term.Trim().Replace("\"", "")), null);
+                    mCurrentChapter.AddSimpleField(mCurrentParagraph, string.Format(" XE \"{0}\" ", term.Replace("\"", "")), null);
             }
         }
 
