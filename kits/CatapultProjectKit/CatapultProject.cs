@@ -122,7 +122,7 @@ namespace TELTATRO.CatapultProjectKit
             return value == "true";
         }
 
-        private XmlElement LoadRoot(IUrl url)
+        internal static XmlElement LoadRoot(IUrl url)
         {
             XmlDocument doc = new XmlDocument();
             doc.Load(url.ToFileSystemPath());
@@ -176,9 +176,7 @@ namespace TELTATRO.CatapultProjectKit
         public void Load(IUrl url)
         {
             SourceUrl = url;
-            XmlDocument doc = new XmlDocument();
-            doc.Load(url.ToFileSystemPath());
-            XmlRoot = doc.DocumentElement;
+            XmlRoot = CatapultProject.LoadRoot(url);
         }
 
         /// <summary>The value of an option (an attribute of the target's root), or null.</summary>
