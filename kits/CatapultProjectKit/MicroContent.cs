@@ -10,7 +10,6 @@ namespace TELTATRO.CatapultProjectKit
     {
         public IUrl File { get; private set; }
         public string Phrase { get; private set; }
-        public IUrl ResponseUrl { get; private set; }
         public CatapultTopicFile Response { get; private set; }
         /// <summary>The linked topic, resolved; null when none.</summary>
         public IUrl Link { get; private set; }
@@ -26,10 +25,9 @@ namespace TELTATRO.CatapultProjectKit
                 MicroContentEntry entry = new MicroContentEntry();
                 entry.File = url;
                 entry.Phrase = e.GetAttribute("Phrase");
-                entry.ResponseUrl = project.ResolveLocalLink(e.GetAttribute("Response"));
                 entry.Link = e.HasAttribute("Link") ? project.ResolveLocalLink(e.GetAttribute("Link")) : null;
                 entry.MetaTags = MicroContentHelper.ParseMap(e.GetAttribute("MetaTags"));
-                entry.Response = new CatapultTopicFile(project, entry.ResponseUrl);
+                entry.Response = new CatapultTopicFile(project, project.ResolveLocalLink(e.GetAttribute("Response")));
                 list.Add(entry);
             }
         }
