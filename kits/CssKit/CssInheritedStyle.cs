@@ -43,7 +43,7 @@ namespace TELTATRO.CssKit
         public Value UserHeight => Style.GetValue("height");
 
         /// <summary>The width that percentages resolve against: the CSS width when absolute, else 0; a box gives its laid-out width.</summary>
-        public virtual float WidthPixels => UserWidth == null || UserWidth.Unit == Unit.Percent ? 0f : UserWidth.GetPixelValue(FontSizePoints / 0.75f);
+        public virtual float WidthPixels => UserWidth is Value width && width.Unit != Unit.Percent ? width.GetPixelValue(FontSizePoints / 0.75f) : 0f;
 
         public float FontSizePoints => Style.FontSizePoints;
 
