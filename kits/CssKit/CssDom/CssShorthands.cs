@@ -12,29 +12,29 @@ namespace TELTATRO.CssKit.CssDom
 
         public static IEnumerable<KeyValuePair<string, string>> Expand(string property, string value)
         {
-            List<string> t = Tokens(value);
             switch (property)
             {
                 case "margin":
                 case "padding":
-                    return FourSides(property + "-{0}", t);
+                    return FourSides(property + "-{0}", Tokens(value));
                 case "border-width":
                 case "border-style":
                 case "border-color":
-                    return FourSides("border-{0}-" + property.Substring(7), t);
+                    return FourSides("border-{0}-" + property.Substring(7), Tokens(value));
                 case "border":
+                    List<string> t = Tokens(value);
                     return kSides.SelectMany(side => Border("border-" + side, t));
                 case "border-top":
                 case "border-right":
                 case "border-bottom":
                 case "border-left":
-                    return Border(property, t);
+                    return Border(property, Tokens(value));
                 case "list-style":
-                    return t.Select(v => Pair(v == "inside" || v == "outside" ? "list-style-position" : v.StartsWith("url(") ? "list-style-image" : "list-style-type", v));
+                    return Tokens(value).Select(v => Pair(v == "inside" || v == "outside" ? "list-style-position" : v.StartsWith("url(") ? "list-style-image" : "list-style-type", v));
                 case "background":
-                    return t.Where(v => v == "transparent" || CssColor.ToHex(v) != null).Take(1).Select(v => Pair("background-color", v));
+                    return Tokens(value).Where(v => v == "transparent" || CssColor.ToHex(v) != null).Take(1).Select(v => Pair("background-color", v));
                 case "font":
-                    return Font(t);
+                    return Font(Tokens(value));
             }
             return new[] { Pair(property, value) };
         }
