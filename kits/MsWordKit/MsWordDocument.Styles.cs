@@ -189,13 +189,7 @@ namespace TELTATRO.MsWordKit
             if (css.LookupString("page-break-after") == "avoid" && Has(which, "page-break-after"))
                 AcquireChild(pPr, "w:keepNext");
             if (HasAny(which, "border"))
-            {
-                XmlNode pBdr = AcquireChild(pPr, "w:pBdr");
-                foreach (string side in new[] { "top", "left", "bottom", "right" })
-                    SetBorder(pBdr, side, values);
-                if (!pBdr.HasChildNodes)
-                    pPr.RemoveChild(pBdr);
-            }
+                SetBorders(pPr, "w:pBdr", values);
             if (Has(which, "background-color"))
                 SetShading(pPr, values);
             if (values.Direction == CssDirection.Rtl && Has(which, "direction"))
