@@ -10,11 +10,7 @@ namespace TELTATRO.MsWordKit
 
         public XmlNode AddTable(XmlNode parent, IInheritedStyle style, bool isDivTable, bool noSideCellPadding)
         {
-            XmlNode table = CreateElement("w:tbl");
-            if (parent.Name == "wx:sect")
-                InsertInSection(parent, table);
-            else
-                parent.AppendChild(table);
+            XmlNode table = InsertInSection(parent, CreateElement("w:tbl"));
             XmlNode tblPr = AddElement(table, "w:tblPr");
             if (BoxDirection == CssDirection.Rtl)
                 AddElement(tblPr, "w:bidiVisual");

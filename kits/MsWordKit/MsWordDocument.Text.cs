@@ -15,12 +15,7 @@ namespace TELTATRO.MsWordKit
 
         public XmlNode AddParagraph(XmlNode parent, string text = null, IInheritedStyle style = null, bool isHeaderFooter = false)
         {
-            XmlNode p = CreateElement("w:p");
-            if (parent.Name == "wx:sect")
-                InsertInSection(parent, p);
-            else
-                parent.AppendChild(p);
-            return FillParagraph(p, text, style);
+            return FillParagraph(InsertInSection(parent, CreateElement("w:p")), text, style);
         }
 
         public XmlNode AppendParagraph(string text = null, IInheritedStyle style = null)
@@ -236,7 +231,7 @@ namespace TELTATRO.MsWordKit
             SetAttribute(link, "w:dest", string.IsNullOrEmpty(destUrl) ? null : destUrl);
             SetAttribute(link, "w:bookmark", string.IsNullOrEmpty(bookmark) ? null : bookmark);
             SetAttribute(link, "w:screenTip", string.IsNullOrEmpty(title) ? null : title);
-            return parent.Name == "wx:sect" ? InsertInSection(parent, link) : parent.AppendChild(link);
+            return InsertInSection(parent, link);
         }
 
         /// <summary>

@@ -344,11 +344,11 @@ namespace TELTATRO.MsWordKit
             section.AppendChild(sectPr);
         }
 
-        /// <summary>Adds a block before the section's own trailing w:sectPr, if it has one.</summary>
+        /// <summary>Appends a block to its parent; in a section, before the section's own trailing w:sectPr, if it has one.</summary>
         private XmlNode InsertInSection(XmlNode section, XmlNode block)
         {
             XmlNode last = section.LastChild;
-            if (last != null && last.Name == "w:sectPr")
+            if (section.Name == "wx:sect" && last != null && last.Name == "w:sectPr")
                 return section.InsertBefore(block, last);
             return section.AppendChild(block);
         }
