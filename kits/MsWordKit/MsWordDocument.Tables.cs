@@ -180,7 +180,7 @@ namespace TELTATRO.MsWordKit
         public XmlNode AcquireListDefinition()
         {
             XmlNode lists = AcquireLists();
-            int id = lists.SelectNodes("w:listDef", NamespaceManager()).Count;
+            int id = lists.SelectNodes("w:listDef", mNamespaces).Count;
             XmlNode definition = CreateElement("w:listDef");
             SetAttribute(definition, "w:listDefId", id);
             XmlNode firstList = LookupChild(lists, "w:list");
@@ -198,7 +198,7 @@ namespace TELTATRO.MsWordKit
         {
             XmlNode lists = AcquireLists();
             XmlNode list = AddElement(lists, "w:list");
-            SetAttribute(list, "w:ilfo", lists.SelectNodes("w:list", NamespaceManager()).Count);
+            SetAttribute(list, "w:ilfo", lists.SelectNodes("w:list", mNamespaces).Count);
             SetVal(list, "w:ilst", GetAttribute(definition, "w:listDefId"));
             return list;
         }

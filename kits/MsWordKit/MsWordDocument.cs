@@ -20,6 +20,7 @@ namespace TELTATRO.MsWordKit
         };
 
         private XmlDocument mDoc;
+        private XmlNamespaceManager mNamespaces;
         private int mNextAnnotationId;
 
         public IUrl SourceUrl { get; set; }
@@ -45,12 +46,15 @@ namespace TELTATRO.MsWordKit
             mDoc = new XmlDocument();
             mDoc.PreserveWhitespace = false;
             mDoc.Load(url.ToFileSystemPath());
+            mNamespaces = new XmlNamespaceManager(mDoc.NameTable);
+            foreach (var kv in kNamespaces)
+                mNamespaces.AddNamespace(kv.Key, kv.Value);
             SourceUrl = url;
             TocHeadings.Clear();
             StyleCache.Clear();
             mStyleIds.Clear();
             mNextAnnotationId = 0;
-            foreach (XmlAttribute a in mDoc.SelectNodes("//@aml:id", NamespaceManager()))
+            foreach (XmlAttribute a in mDoc.SelectNodes("//@aml:id", mNamespaces))
             {
                 int id;
                 if (int.TryParse(a.Value, out id) && id >= mNextAnnotationId)
@@ -92,9 +96,9 @@ namespace TELTATRO.MsWordKit
         /// <summary>A w:hlink that holds paragraphs (a link added to a section) goes into each of them, around its runs.</summary>
         private void MoveBlockHyperlinksIntoParagraphs()
         {
-            foreach (XmlNode link in mDoc.SelectNodes("//w:hlink[w:p]", NamespaceManager()))
+            foreach (XmlNode link in mDoc.SelectNodes("//w:hlink[w:p]", mNamespaces))
             {
-                foreach (XmlNode p in link.SelectNodes("w:p", NamespaceManager()))
+                foreach (XmlNode p in link.SelectNodes("w:p", mNamespaces))
                 {
                     XmlNode inner = link.CloneNode(false);
                     foreach (XmlNode child in p.ChildNodes.Cast<XmlNode>().ToList())
@@ -107,17 +111,9 @@ namespace TELTATRO.MsWordKit
             }
         }
 
-        private XmlNamespaceManager NamespaceManager()
-        {
-            XmlNamespaceManager m = new XmlNamespaceManager(mDoc.NameTable);
-            foreach (var kv in kNamespaces)
-                m.AddNamespace(kv.Key, kv.Value);
-            return m;
-        }
-
         private XmlNode Find(XmlNode node, string path)
         {
-            return node.SelectSingleNode(path, NamespaceManager());
+            return node.SelectSingleNode(path, mNamespaces);
         }
 
         private string NamespaceOf(string qualifiedName, XmlNode context)
