@@ -122,7 +122,7 @@ namespace TELTATRO.MsWordWrapper
                 gridSpan.SetAttribute("val", WordConsts.kWordNs, span.ToString());
                 hmerge.ParentNode.ReplaceChild(gridSpan, hmerge);
             }
-            ns.AddNamespace("aml", "http://schemas.microsoft.com/aml/2001/core");
+            ns.AddNamespace("aml", WordConsts.kAmlNs);
             foreach (XmlElement revision in doc.SelectNodes("//aml:annotation[@w:type='Word.Insertion' or @w:type='Word.Deletion']", ns))
             {
                 bool deleted = revision.GetAttribute("type", WordConsts.kWordNs) == "Word.Deletion";
