@@ -118,9 +118,11 @@ namespace TELTATRO.MsWordKit
             return node;
         }
 
-        /// <summary>The character style of the style's CSS class, made once; returns its id.</summary>
+        /// <summary>The character style of the style's CSS class, made once; returns its id (null for no style).</summary>
         public string AcquireCharacterStyle(IInheritedStyle style)
         {
+            if (style == null)
+                return null;
             string key = StyleKey(style);
             string id = key + (BoxDirection == CssDirection.Rtl ? "_rtlChar" : "Char");
             if (LookupStyle(id) == null)

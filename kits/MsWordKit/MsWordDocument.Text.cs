@@ -60,8 +60,7 @@ namespace TELTATRO.MsWordKit
                 target = AddElement(AppendAnnotationTag(changeNode, parent, null), WordConsts.kAMLTag_Content);
             }
             XmlNode run = AddElement(target, "w:r");
-            if (style != null)
-                SetRunStyleName(run, AcquireCharacterStyle(style));
+            SetRunStyleName(run, AcquireCharacterStyle(style));
             if (text != null)
                 AddText(run, deleted ? "w:delText" : "w:t", text);
             return run;
@@ -170,17 +169,17 @@ namespace TELTATRO.MsWordKit
 
         public XmlNode AddPageCountFieldCode(XmlNode parent, string format, bool isTracked, IInheritedStyle style)
         {
-            return AddFieldCode(parent, string.Format(" NUMPAGES \\* {0} ", format), "1", isTracked, style == null ? null : AcquireCharacterStyle(style));
+            return AddFieldCode(parent, string.Format(" NUMPAGES \\* {0} ", format), "1", isTracked, AcquireCharacterStyle(style));
         }
 
         public XmlNode AddDateFieldCode(XmlNode parent, string format, bool isTracked, IInheritedStyle style)
         {
-            return AddFieldCode(parent, string.Format(" DATE \\@ \"{0}\" ", format), DateTime.Now.ToString(format), isTracked, style == null ? null : AcquireCharacterStyle(style));
+            return AddFieldCode(parent, string.Format(" DATE \\@ \"{0}\" ", format), DateTime.Now.ToString(format), isTracked, AcquireCharacterStyle(style));
         }
 
         public XmlNode AddTimeFieldCode(XmlNode parent, string format, bool isTracked, IInheritedStyle style)
         {
-            return AddFieldCode(parent, string.Format(" TIME \\@ \"{0}\" ", format), DateTime.Now.ToString(format.Replace("am/pm", "tt")), isTracked, style == null ? null : AcquireCharacterStyle(style));
+            return AddFieldCode(parent, string.Format(" TIME \\@ \"{0}\" ", format), DateTime.Now.ToString(format.Replace("am/pm", "tt")), isTracked, AcquireCharacterStyle(style));
         }
 
         public void AddPageRefFieldCode(XmlNode parent, string bookmarkName)
@@ -286,8 +285,8 @@ namespace TELTATRO.MsWordKit
             XmlNode endnotePr = AcquireChild(AcquireDocPr(), "w:endnotePr");
             SetVal(endnotePr, "w:pos", "doc-end");
             SetVal(endnotePr, "w:numFmt", "decimal");
-            mEndnoteReferenceStyle = footnoteStyle == null ? null : AcquireCharacterStyle(footnoteStyle);
-            mEndnoteTextStyle = commentStyle == null ? null : AcquireCharacterStyle(commentStyle);
+            mEndnoteReferenceStyle = AcquireCharacterStyle(footnoteStyle);
+            mEndnoteTextStyle = AcquireCharacterStyle(commentStyle);
             mUseEndnotes = true;
         }
 
