@@ -354,7 +354,6 @@ namespace TELTATRO.MsWordKit
             return run;
         }
 
-        /// <summary>Writes an equation's MathML source as its plain text in a run.</summary>
         /// <summary>Writes a MathML equation as runs: identifiers in italics, the scripts of msup/msub raised or lowered.</summary>
         public XmlNode AddEquation(XmlNode paragraph, XmlNode sourceElement, int id)
         {
@@ -369,11 +368,10 @@ namespace TELTATRO.MsWordKit
             {
                 XmlNode run = AddRun(paragraph, node.Value.Trim());
                 first = first ?? run;
-                XmlNode rPr = null;
                 if (node.ParentNode.LocalName == "mi")
-                    AddElement(rPr = AcquireChildBefore(run, "w:rPr", "w:t"), "w:i");
+                    AddElement(AcquireChildBefore(run, "w:rPr", "w:t"), "w:i");
                 if (vertAlign != null)
-                    SetAttribute(AddElement(rPr ?? AcquireChildBefore(run, "w:rPr", "w:t"), "w:vertAlign"), "w:val", vertAlign);
+                    SetAttribute(AddElement(AcquireChildBefore(run, "w:rPr", "w:t"), "w:vertAlign"), "w:val", vertAlign);
             }
             int index = 0;
             foreach (XmlNode child in node.ChildNodes)
