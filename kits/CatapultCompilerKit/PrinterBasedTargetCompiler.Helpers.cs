@@ -223,6 +223,7 @@ namespace TELTATRO.CatapultCompilerKit
         {
             XmlDocument doc = comp.BoxLayout.BoxDocument.XmlDocument;
             IUrl source = comp.BoxLayout.BoxDocument.SourceUrl.ToPathOnly();
+            Dictionary<IUrl, XmlDocument> targetDocs = new Dictionary<IUrl, XmlDocument> { { source, doc } };
             int count = 0;
             foreach (XmlElement xref in doc.GetElementsByTagName("TorbeTra:xref").Cast<XmlElement>().ToList())
             {
@@ -230,7 +231,10 @@ namespace TELTATRO.CatapultCompilerKit
                 if (String.IsNullOrEmpty(format) || xref.GetAttribute("href").Length == 0) continue;
                 Url link = new Url(xref.GetAttribute("href"));
                 IUrl topicUrl = link.ToResolved(comp.BoxLayout.BaseUrl, source).ToPathOnly();
-                XmlNode target = FindCrossReferenceTarget(topicUrl.Equals(source) ? doc : LoadConditioned(topicUrl), link.PlainFragment);
+                XmlDocument targetDoc;
+                if (!targetDocs.TryGetValue(topicUrl, out targetDoc))
+                    targetDocs[topicUrl] = targetDoc = LoadConditioned(topicUrl);
+                XmlNode target = FindCrossReferenceTarget(targetDoc, link.PlainFragment);
                 xref.SetAttribute("nodepath", target != null ? new XmlNodePath(target).ToString() : "");
                 xref.InnerXml = DocumentFormatter.Formatter.FormatCrossReference(format, target);
                 count++;
