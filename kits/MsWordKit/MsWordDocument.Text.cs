@@ -213,10 +213,7 @@ namespace TELTATRO.MsWordKit
                 paragraph.ParentNode.InsertAfter(end, start);
                 return start;
             }
-            XmlNode pPr = LookupChild(paragraph, "w:pPr");
-            paragraph.InsertAfter(start, pPr);
-            if (pPr == null)
-                paragraph.PrependChild(start);
+            paragraph.InsertAfter(start, LookupChild(paragraph, "w:pPr"));
             paragraph.InsertAfter(end, start);
             return start;
         }
