@@ -245,11 +245,12 @@ namespace TELTATRO.MsWordKit
                 id = mNextAnnotationId++;
             else
                 id = mCommentId;
-            mCommentId = annotationType == "Word.Comment.Start" || annotationType == "Word.Comment.End" ? id : -1;
+            bool comment = annotationType == "Word.Comment.Start" || annotationType == "Word.Comment.End";
+            mCommentId = comment ? id : -1;
             XmlNode annotation = AddElement(parent, "aml:annotation");
             SetAttribute(annotation, "aml:id", id);
             SetAttribute(annotation, "w:type", annotationType);
-            if (annotationType == "Word.Comment.Start" || annotationType == "Word.Comment.End")
+            if (comment)
                 return annotation;
             string author = GetAttribute(changeNode, "user") ?? Environment.UserName;
             string date = GetAttribute(changeNode, "timestamp") ?? GetAttribute(changeNode, "date");
