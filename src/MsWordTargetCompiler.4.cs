@@ -734,7 +734,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         /// <param name="depth"></param>
         protected void AddTocEntry(XmlNode tocNode, int depth)
         {
-            string hrefStr = XmlNodeWrapper.GetAttributeString(tocNode, FrameLink.kAttrTitle, null, true);
+            string hrefStr = XmlNodeWrapper.GetAttributeString(tocNode, FrameLink.kAttrLink, null, true);
             if (string.IsNullOrEmpty(hrefStr))
             {
                 // Skip if it isn't a link
@@ -836,7 +836,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         protected void ProcessTocEntry(XmlNode node, int depth)
         {
-            string hrefStr = XmlNodeWrapper.GetAttributeString(node, FrameLink.kAttrTitle, null, true);
+            string hrefStr = XmlNodeWrapper.GetAttributeString(node, FrameLink.kAttrLink, null, true);
             if (!string.IsNullOrEmpty(hrefStr))
             {
                 IUrl topicUrl = Project.ResolveLocalLink(hrefStr);

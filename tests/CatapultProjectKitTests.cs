@@ -48,7 +48,7 @@ namespace TELTATRO.Tests
             Assert.Null(target.LookupAttribute("MasterPageLayout"));
             Assert.Equal(root + "Content/S.css", project.GetMasterStylesheetUrl(target).ToString());
 
-            string link = project.GetPrimaryToc(target).XmlRoot.FirstChild.Attributes[FrameLink.kAttrTitle].Value;
+            string link = project.GetPrimaryToc(target).XmlRoot.FirstChild.Attributes[FrameLink.kAttrLink].Value;
             IUrl topicUrl = project.ResolveLocalLink(link);
             Assert.Equal(root + "Content/Sub/A.htm#start", topicUrl.ToString());
             Assert.Equal(new Url(project.BaseUrl.ToString(), link), topicUrl);

@@ -210,7 +210,7 @@ namespace TELTATRO.CatapultProjectKit
     /// <summary>Attribute names of a TOC entry.</summary>
     public static partial class FrameLink
     {
-        public const string kAttrTitle = "Link";
+        public const string kAttrLink = "Link";
         public const string mAttrTitle = "Title";
     }
 
