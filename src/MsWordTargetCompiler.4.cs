@@ -999,6 +999,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             }
 
             int listCount = mListDefinitionStack.Count;
+            CssListStyleType listStyle = mListStyle;
 
             ProcessTopicLayoutChildren(box, changeNode);
 
@@ -1009,6 +1010,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             {
                 mListDefinitionStack.Pop();
             }
+            mListStyle = listStyle;
             // Drop the counter for this nesting level so that the next list at the same depth
             // starts counting afresh.
             mListValues.Remove(nestLevel);

@@ -63,11 +63,14 @@ namespace TELTATRO.Tests
         [Fact]
         public void NestedListsGetTwoLevelsAndTheNextListRestarts()
         {
-            var p = Build("<ul><li>Ant</li><li>Bee<ol><li>Cat</li><li>Dog</li></ol></li></ul><ol><li>Eel</li></ol>");
+            var p = Build("<ul><li>Ant</li><li>Bee<ol><li>Cat</li><li>Dog</li></ol></li><li>Fox</li></ul><ol><li>Eel</li><li>Gnu<ul><li>Hen</li></ul></li><li>Ibis</li></ol>");
             string Level(string t) => Attr(Para(p, t), "w:pPr/w:listPr/w:ilvl/@w:val", p);
             string List(string t) => Attr(Para(p, t), "w:pPr/w:listPr/w:ilfo/@w:val", p);
             Assert.Equal(new[] { "0", "0", "1", "1", "0" }, new[] { "Ant", "Bee", "Cat", "Dog", "Eel" }.Select(Level));
             Assert.Equal(List("Cat"), List("Dog"));
+            // An item after a nested list stays in its own list.
+            Assert.Equal(List("Ant"), List("Fox"));
+            Assert.Equal(List("Eel"), List("Ibis"));
             Assert.Equal(3, new[] { "Ant", "Cat", "Eel" }.Select(List).Distinct().Count());
             string Def(string t) => Attr(p.Doc.DocumentElement, "//w:list[@w:ilfo='" + List(t) + "']/w:ilst/@w:val", p);
             Assert.Equal("%2.", Attr(p.Doc.DocumentElement, "//w:listDef[@w:listDefId='" + Def("Cat") + "']/w:lvl[@w:ilvl='1']/w:lvlText/@w:val", p));
