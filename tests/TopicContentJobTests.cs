@@ -205,10 +205,13 @@ namespace TELTATRO.Tests
         [Fact]
         public void RightToLeftParagraphsAreBidi()
         {
-            var p = Build("<p dir=\"rtl\" lang=\"ar\">\u0647\u0630\u0647</p><p>left</p>");
+            var p = Build("<p dir=\"rtl\" lang=\"ar\">\u0647\u0630\u0647</p><p>left</p><p>\u05E9\u05DC\u05D5\u05DD</p>");
             Assert.NotNull(Para(p, "\u0647").SelectSingleNode("w:pPr/w:bidi", p.Ns));
             Assert.NotNull(Para(p, "\u0647").SelectSingleNode("w:r/w:rPr/w:rtl", p.Ns));
             Assert.Null(Para(p, "left").SelectSingleNode("w:pPr/w:bidi", p.Ns));
+            // Hebrew text with no dir and no CSS direction is right-to-left too.
+            Assert.NotNull(Para(p, "\u05E9").SelectSingleNode("w:pPr/w:bidi", p.Ns));
+            Assert.NotNull(Para(p, "\u05E9").SelectSingleNode("w:r/w:rPr/w:rtl", p.Ns));
             Exception e = Record.Exception(() => RtlHelper.IsRTLLanguageInstalled());
             Assert.Null(e);
         }

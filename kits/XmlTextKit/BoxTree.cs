@@ -164,7 +164,7 @@ namespace TELTATRO.XmlTextKit
                 box = new SpanBox(this, element, style, display);
             box.mFloating = isFloating;
             box.mAbsolute = absolute;
-            box.HasRTL = style.Direction == CssDirection.Rtl || DirOf(element) == "rtl";
+            box.HasRTL = style.Direction == CssDirection.Rtl || DirOf(element) == "rtl" || BidiHelpers.HasRTL(element.InnerText);
             Register(box);
             if (absolute)
             {
@@ -219,7 +219,7 @@ namespace TELTATRO.XmlTextKit
                         if (DisplayOf(cellElement, cellStyle) != CssDisplayType.TableCell)
                             continue;
                         var cell = new TableCellBlockBox(this, cellElement, cellStyle, table);
-                        cell.HasRTL = cellStyle.Direction == CssDirection.Rtl || DirOf(cellElement) == "rtl";
+                        cell.HasRTL = cellStyle.Direction == CssDirection.Rtl || DirOf(cellElement) == "rtl" || BidiHelpers.HasRTL(cellElement.InnerText);
                         Register(cell);
                         row.Cells.Add(cell);
                         Adopt(row, cell);
