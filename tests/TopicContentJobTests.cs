@@ -83,9 +83,10 @@ namespace TELTATRO.Tests
         public void TablesGetMergesCaptionPercentWidthAndDivTables()
         {
             var p = Build("<table style=\"width: 50%\"><caption>Cap</caption><tr><td colspan=\"2\">wide</td><td>c</td></tr>"
-                + "<tr><td rowspan=\"2\">tall</td><td>d</td><td><p>inner</p></td></tr><tr><td>e</td><td>f</td></tr></table><div><p>boxed</p></div>");
+                + "<tr><td rowspan=\"2\">tall</td><td>d</td><td><p>inner</p></td></tr><tr><td>e</td><td>f</td></tr></table><div><p>boxed</p></div>"
+                + "<table style=\"width: 50%\"><tr><td style=\"width: 25%\">a</td><td style=\"width: 75%\">b</td></tr></table><table><tr><td>x</td><td>y</td></tr></table>");
             XmlNode[] tables = p.Nodes("//w:tbl").ToArray();
-            Assert.Equal(2, tables.Length);
+            Assert.Equal(4, tables.Length);
             XmlNode t = tables[0];
             Assert.Equal("Cap", Text(t.PreviousSibling, p));
             Assert.Equal(new[] { "2500", "pct" }, new[] { "@w:w", "@w:type" }.Select(a => Attr(t, "w:tblPr/w:tblW/" + a, p)));
@@ -100,6 +101,12 @@ namespace TELTATRO.Tests
             XmlNode div = tables[1];
             Assert.Single(div.SelectNodes("w:tr/w:tc", p.Ns).Cast<XmlNode>());
             Assert.Same(div, Para(p, "boxed").ParentNode.ParentNode.ParentNode);
+            string[] Widths(XmlNode table, string xpath) => table.SelectNodes(xpath, p.Ns).Cast<XmlNode>().Select(n => n.Value).ToArray();
+            // Percent columns are shares of the 50% table on the 8640 twip text width.
+            Assert.Equal(new[] { "1080", "3240" }, Widths(tables[2], "w:tblGrid/w:gridCol/@w:w"));
+            // Scaled to the text width, the cells of a table with no width keep to its grid.
+            Assert.Equal(new[] { "8640", "dxa" }, new[] { "@w:w", "@w:type" }.Select(a => Attr(tables[3], "w:tblPr/w:tblW/" + a, p)));
+            Assert.Equal(Widths(tables[3], "w:tblGrid/w:gridCol/@w:w"), Widths(tables[3], "w:tr/w:tc/w:tcPr/w:tcW/@w:w"));
         }
 
         [Fact]

@@ -6,7 +6,8 @@ namespace TELTATRO.MsWordKit
 {
     public partial class MsWordDocument
     {
-        private const float kPercentBaseTwips = 9360f;
+        /// <summary>The text width of the default page (8.5in less 1.25in margins), as src lays tables out.</summary>
+        private const float kTextWidthTwips = 8640f;
 
         public XmlNode AddTable(XmlNode parent, IInheritedStyle style, bool isDivTable, bool noSideCellPadding)
         {
@@ -14,9 +15,7 @@ namespace TELTATRO.MsWordKit
             XmlNode tblPr = AddElement(table, "w:tblPr");
             if (BoxDirection == CssDirection.Rtl)
                 AddElement(tblPr, "w:bidiVisual");
-            XmlNode width = AddElement(tblPr, "w:tblW");
-            SetAttribute(width, "w:w", 0);
-            SetAttribute(width, "w:type", "auto");
+            SetWidth(AddElement(tblPr, "w:tblW"), style == null || isDivTable ? null : style.UserWidth);
             if (style != null)
             {
                 XmlNode ind = AcquireChild(tblPr, "w:tblInd");
@@ -73,8 +72,17 @@ namespace TELTATRO.MsWordKit
 
         public void AddGridCol(XmlNode grid, Value width)
         {
-            float twips = width.Unit == Unit.Percent ? (float)width.NumberValue * kPercentBaseTwips / 100f : width.GetPointValue() * 20f;
+            float twips = width.Unit == Unit.Percent ? (float)width.NumberValue * TableWidthTwips(grid.ParentNode) / 100f : width.GetPointValue() * 20f;
             AddElement(grid, "w:gridCol", "w:w", ((int)twips).ToString());
+        }
+
+        /// <summary>The width that a percent column is a share of: the table's w:tblW, a share of the text width when pct, the text width when auto.</summary>
+        private float TableWidthTwips(XmlNode table)
+        {
+            XmlNode width = LookupChild(LookupChild(table, "w:tblPr"), "w:tblW");
+            float w = XmlConvert.ToSingle(GetAttribute(width, "w:w", "0"));
+            string type = GetAttribute(width, "w:type");
+            return type == "dxa" ? w : type == "pct" ? kTextWidthTwips * w / 5000f : kTextWidthTwips;
         }
 
         /// <summary>Sets a w:tblW or w:tcW: a percentage in fiftieths of a percent (pct), else twips (dxa); null gives auto.</summary>
@@ -116,7 +124,14 @@ namespace TELTATRO.MsWordKit
             XmlNode width = AddElement(tcPr, "w:tcW");
             XmlNode grid = row.ParentNode == null ? null : LookupChild(row.ParentNode, "w:tblGrid");
             XmlNode col = grid == null || CurrentColumnIndex >= grid.ChildNodes.Count ? null : grid.ChildNodes[CurrentColumnIndex];
-            if (col != null)
+            // A table cell is written at its laid-out width, unscaled: src scales the cells' twip
+            // widths to the grid once the rows are written.
+            if (!isDivCell && style != null && style.WidthPixels > 0)
+            {
+                SetAttribute(width, "w:w", (int)(style.WidthPixels * 15f));
+                SetAttribute(width, "w:type", "dxa");
+            }
+            else if (col != null)
             {
                 SetAttribute(width, "w:w", GetAttribute(col, "w:w"));
                 SetAttribute(width, "w:type", "dxa");

@@ -8,5 +8,11 @@ namespace TELTATRO.XmlTextKit
         public BoxStyle(ICssStyle style) : base(style)
         {
         }
+
+        /// <summary>The table cell whose style this is.</summary>
+        internal TableCellBlockBox Cell;
+
+        /// <summary>A table cell gives its laid-out width, the sum of its columns.</summary>
+        public override float WidthPixels => Cell != null ? Cell.Width : base.WidthPixels;
     }
 }

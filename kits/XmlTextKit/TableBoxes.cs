@@ -161,6 +161,7 @@ namespace TELTATRO.XmlTextKit
         public TableCellBlockBox(BoxLayout layout, XmlNode node, BoxStyle style, TableBox table) : base(layout, node, style, CssDisplayType.TableCell)
         {
             Table = table;
+            style.Cell = this;
             ColSpan = Math.Max(1, XmlConvertInt(node, "colspan"));
             RowSpan = Math.Max(1, XmlConvertInt(node, "rowspan"));
         }
