@@ -164,7 +164,7 @@ namespace TELTATRO.XmlTextKit
                 box = new SpanBox(this, element, style, display);
             box.mFloating = isFloating;
             box.mAbsolute = absolute;
-            box.HasRTL = style.Direction == CssDirection.Rtl || DirOf(element) == "rtl" || BidiHelpers.HasRTL(element.InnerText);
+            box.HasRTL = HasRTL(element, style);
             Register(box);
             if (absolute)
             {
@@ -219,7 +219,7 @@ namespace TELTATRO.XmlTextKit
                         if (DisplayOf(cellElement, cellStyle) != CssDisplayType.TableCell)
                             continue;
                         var cell = new TableCellBlockBox(this, cellElement, cellStyle, table);
-                        cell.HasRTL = cellStyle.Direction == CssDirection.Rtl || DirOf(cellElement) == "rtl" || BidiHelpers.HasRTL(cellElement.InnerText);
+                        cell.HasRTL = HasRTL(cellElement, cellStyle);
                         Register(cell);
                         row.Cells.Add(cell);
                         Adopt(row, cell);
@@ -264,6 +264,12 @@ namespace TELTATRO.XmlTextKit
             if (element.LocalName == "img" && display != CssDisplayType.None)
                 display = CssDisplayType.InlineImage;
             return display;
+        }
+
+        /// <summary>True when the element runs right to left (CSS direction or dir) or its text holds right-to-left letters.</summary>
+        static bool HasRTL(XmlElement element, BoxStyle style)
+        {
+            return style.Direction == CssDirection.Rtl || DirOf(element) == "rtl" || BidiHelpers.HasRTL(element.InnerText);
         }
 
         static string DirOf(XmlElement element)
