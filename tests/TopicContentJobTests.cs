@@ -102,9 +102,10 @@ namespace TELTATRO.Tests
             Assert.Single(div.SelectNodes("w:tr/w:tc", p.Ns).Cast<XmlNode>());
             Assert.Same(div, Para(p, "boxed").ParentNode.ParentNode.ParentNode);
             string[] Widths(XmlNode table, string xpath) => table.SelectNodes(xpath, p.Ns).Cast<XmlNode>().Select(n => n.Value).ToArray();
-            // Percent columns are shares of the 50% table on the 8640 twip text width.
+            // Percent columns and cells are shares of the 50% table on the default page's 8640 twip text width.
             Assert.Equal(new[] { "1080", "3240" }, Widths(tables[2], "w:tblGrid/w:gridCol/@w:w"));
-            // Scaled to the text width, the cells of a table with no width keep to its grid.
+            Assert.Equal(new[] { "1080", "3240" }, Widths(tables[2], "w:tr/w:tc/w:tcPr/w:tcW/@w:w"));
+            // A table with no width takes the text width, and its cells keep to its grid.
             Assert.Equal(new[] { "8640", "dxa" }, new[] { "@w:w", "@w:type" }.Select(a => Attr(tables[3], "w:tblPr/w:tblW/" + a, p)));
             Assert.Equal(Widths(tables[3], "w:tblGrid/w:gridCol/@w:w"), Widths(tables[3], "w:tr/w:tc/w:tcPr/w:tcW/@w:w"));
         }

@@ -6,9 +6,6 @@ namespace TELTATRO.MsWordKit
 {
     public partial class MsWordDocument
     {
-        /// <summary>The text width of the default page (8.5in less 1.25in margins), as src lays tables out.</summary>
-        private const float kTextWidthTwips = 8640f;
-
         public XmlNode AddTable(XmlNode parent, IInheritedStyle style, bool isDivTable, bool noSideCellPadding)
         {
             XmlNode table = InsertInSection(parent, CreateElement("w:tbl"));
@@ -82,7 +79,15 @@ namespace TELTATRO.MsWordKit
             XmlNode width = LookupChild(LookupChild(table, "w:tblPr"), "w:tblW");
             float w = XmlConvert.ToSingle(GetAttribute(width, "w:w", "0"));
             string type = GetAttribute(width, "w:type");
-            return type == "dxa" ? w : type == "pct" ? kTextWidthTwips * w / 5000f : kTextWidthTwips;
+            return type == "dxa" ? w : type == "pct" ? TextWidthTwips() * w / 5000f : TextWidthTwips();
+        }
+
+        /// <summary>The current section's page width less its side margins; a missing value is the 8.5in page or a 1.25in margin, as src assumes.</summary>
+        private float TextWidthTwips()
+        {
+            XmlNode sectPr = mSectionProperties ?? LookupChild(AcquireSection(), "w:sectPr");
+            XmlNode pgSz = LookupChild(sectPr, "w:pgSz"), pgMar = LookupChild(sectPr, "w:pgMar");
+            return XmlConvert.ToSingle(GetAttribute(pgSz, "w:w", "12240")) - XmlConvert.ToSingle(GetAttribute(pgMar, "w:left", "1800")) - XmlConvert.ToSingle(GetAttribute(pgMar, "w:right", "1800"));
         }
 
         /// <summary>Sets a w:tblW or w:tcW: a percentage in fiftieths of a percent (pct), else twips (dxa); null gives auto.</summary>
@@ -125,8 +130,14 @@ namespace TELTATRO.MsWordKit
             XmlNode grid = row.ParentNode == null ? null : LookupChild(row.ParentNode, "w:tblGrid");
             XmlNode col = grid == null || CurrentColumnIndex >= grid.ChildNodes.Count ? null : grid.ChildNodes[CurrentColumnIndex];
             // A table cell is written at its laid-out width, unscaled: src scales the cells' twip
-            // widths to the grid once the rows are written.
-            if (!isDivCell && style != null && style.WidthPixels > 0)
+            // widths to the grid once the rows are written. A percent cell of a table with a width,
+            // which src does not scale, is a share of that width, as its grid column is.
+            if (!isDivCell && style != null && style.UserWidth != null && style.UserWidth.Unit == Unit.Percent && GetAttribute(LookupChild(LookupChild(row.ParentNode, "w:tblPr"), "w:tblW"), "w:type", "auto") != "auto")
+            {
+                SetAttribute(width, "w:w", (int)((float)style.UserWidth.NumberValue * TableWidthTwips(row.ParentNode) / 100f));
+                SetAttribute(width, "w:type", "dxa");
+            }
+            else if (!isDivCell && style != null && style.WidthPixels > 0)
             {
                 SetAttribute(width, "w:w", (int)(style.WidthPixels * 15f));
                 SetAttribute(width, "w:type", "dxa");

@@ -22,6 +22,8 @@ namespace TELTATRO.MsWordKit
         private XmlDocument mDoc;
         private XmlNamespaceManager mNamespaces;
         private int mNextAnnotationId;
+        /// <summary>The section properties last created, else the loaded section's: their page width less side margins is the text width tables share.</summary>
+        private XmlNode mSectionProperties;
 
         public IUrl SourceUrl { get; set; }
         public CssDirection BoxDirection { get; set; }
@@ -54,6 +56,7 @@ namespace TELTATRO.MsWordKit
             StyleCache.Clear();
             mStyleIds.Clear();
             mNextAnnotationId = 0;
+            mSectionProperties = null;
             foreach (XmlAttribute a in mDoc.SelectNodes("//@aml:id", mNamespaces))
             {
                 int id;
@@ -301,14 +304,14 @@ namespace TELTATRO.MsWordKit
             SetAttribute(pgSz, "w:h", 15840);
             XmlNode pgMar = AddElement(sectPr, "w:pgMar");
             foreach (string side in new[] { "w:top", "w:right", "w:bottom", "w:left" })
-                SetAttribute(pgMar, side, 1440);
+                SetAttribute(pgMar, side, side == "w:top" || side == "w:bottom" ? 1440 : 1800);
             SetAttribute(pgMar, "w:header", 720);
             SetAttribute(pgMar, "w:footer", 720);
             SetAttribute(pgMar, "w:gutter", 0);
             SetAttribute(AddElement(sectPr, "w:cols"), "w:space", 720);
             if (BoxDirection == CssDirection.Rtl || IsRtlLanguage(language))
                 AddElement(sectPr, "w:bidi");
-            return sectPr;
+            return mSectionProperties = sectPr;
         }
 
         private static bool IsRtlLanguage(string language)

@@ -9,13 +9,14 @@ using TELTATRO.CssKit;
 
 namespace TELTATRO.XmlTextKit
 {
-    /// <summary>The settings of a layout. No text is measured: PageWidth (px) is the width of the root box.</summary>
+    /// <summary>The settings of a layout. No text is measured: PageWidth (px) is the width of the root box, by default
+    /// the 8.5in page less 1.25in side margins (8640 twips), the text width src assumes for a page with no layout.</summary>
     public partial class LayoutSettings
     {
         public bool DoQuickCompilerLayout { get; set; }
         public bool UseFixedDpiFonts { get; set; }
         public string Medium { get; set; } = "print";
-        public float PageWidth { get; set; } = 624f;
+        public float PageWidth { get; set; } = 576f;
     }
 
     /// <summary>The source of a layout: its XML document and URL.</summary>
