@@ -69,8 +69,14 @@ namespace TELTATRO.MsWordKit
 
         public void AddGridCol(XmlNode grid, Value width)
         {
-            float twips = width.Unit == Unit.Percent ? (float)width.NumberValue * TableWidthTwips(grid.ParentNode) / 100f : width.GetPointValue() * 20f;
+            float twips = width.Unit == Unit.Percent ? ShareOfTableTwips(grid.ParentNode, width) : width.GetPointValue() * 20f;
             AddElement(grid, "w:gridCol", "w:w", ((int)twips).ToString());
+        }
+
+        /// <summary>A percent width's share of its table's width, in twips: a grid column's or a cell's.</summary>
+        private float ShareOfTableTwips(XmlNode table, Value percent)
+        {
+            return (float)percent.NumberValue * TableWidthTwips(table) / 100f;
         }
 
         /// <summary>The width that a percent column is a share of: the table's w:tblW, a share of the text width when pct, the text width when auto.</summary>
@@ -134,7 +140,7 @@ namespace TELTATRO.MsWordKit
             // which src does not scale, is a share of that width, as its grid column is.
             if (!isDivCell && style != null && style.UserWidth != null && style.UserWidth.Unit == Unit.Percent && GetAttribute(LookupChild(LookupChild(row.ParentNode, "w:tblPr"), "w:tblW"), "w:type", "auto") != "auto")
             {
-                SetAttribute(width, "w:w", (int)((float)style.UserWidth.NumberValue * TableWidthTwips(row.ParentNode) / 100f));
+                SetAttribute(width, "w:w", (int)ShareOfTableTwips(row.ParentNode, style.UserWidth));
                 SetAttribute(width, "w:type", "dxa");
             }
             else if (!isDivCell && style != null && style.WidthPixels > 0)
