@@ -570,6 +570,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					if(masterPage == null)
 					{
 						ProcessMasterPage(null);
+						return;
 					}
 				}
 				IUrl masterPageUrl = Project.ResolveLocalLink(masterPage);

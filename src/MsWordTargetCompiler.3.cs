@@ -758,6 +758,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			{
 				ProcessHyperlink(box, href);
 			}
+			else
+			{
+				ProcessTopicLayoutChildren(box, null);
+			}
 		}
 
 		protected void ProcessBookmark(IBox box, string bookmark)

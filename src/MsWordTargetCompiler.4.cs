@@ -227,7 +227,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             // Inside a div table, the paragraph pushed here is popped and becomes current again.
             // Outside one, the push is left on the stack.
-            if (mDivTable > 0)
+            if (mDivTable > 0 && link2 != null)
             {
                 mCurrentParagraph = (XmlNode)mBlockStack.Peek();
                 mBlockStack.Pop();
@@ -845,6 +845,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 if (topicUrl.HasExtensionIn(CatapultTopicFile.ExtensionList) == false)
                 {
                     // Skip if it isn't a topic URL
+                    ProcessTocEntryChildren(node, depth + 1);
                     return;
                 }
                 if (IncludeInBuild(topicUrl) == false)

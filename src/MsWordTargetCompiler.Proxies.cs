@@ -87,8 +87,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
               else
               {
                 mMiniTocProxyChapter.AddRun(para2, title, null, null);
-                mMiniTocProxyChapter.AddTabChar(para2);
               }
+              mMiniTocProxyChapter.AddTabChar(para2);
 
               var numFormat = this.FindPageNumFormat(enumNode);
               // The counter is shared across all mini-TOCs built by this compiler, so bookmark
@@ -382,7 +382,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
               mCurrentChapter.SetAttribute(bidiStyle, "w:styleId", "DefaultBidi");
               var styleName = mCurrentChapter.AddElement(bidiStyle, "w:name");
               mCurrentChapter.SetAttribute(styleName, "w:val", "DefaultBidi");
-              styles.AppendChild(bidiStyle);
+              if (XmlNodeWrapper.LookupChildWithAttribute(styles, "w:style", "w:styleId", "DefaultBidi") == null)
+                styles.AppendChild(bidiStyle);
               mCurrentChapter.SetAttribute(pStyle, "w:val", "DefaultBidi");
             }
 

@@ -385,6 +385,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                                 continue;
                             string proxyHolderAttr = ((ITextApiBox)box).SourceElement.GetAttributeString("relationshipsProxyHolder", null);
                             XmlNode paraNode = proxyBody.LookupDescendantWithAttribute("w:p", "relationshipsProxyHolder", proxyHolderAttr);
+                            if (paraNode == null)
+                                continue;
                             GenerateRelationshipsMarkup(proxyChapter, box, paraNode, rellinks);
                         }
                     }
@@ -551,25 +553,22 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     if (mHtml2WordMap.ContainsKey(destinationLink))
                         anchorMap = mHtml2WordMap[destinationLink];
 
-                    if (targetNodePath != null)
+                    if (targetNodePath != null && anchorMap != null && anchorMap.ContainsKey(targetNodePath))
                     {
-                        if (anchorMap != null && anchorMap.ContainsKey(targetNodePath))
-                        {
-                            XmlNode paraNode = anchorMap[targetNodePath];
-                            string bookmarkName = targetFile + targetNodePath;
-                            // create a bookmark name from hashcode
-                            string brname = "_Ref" + bookmarkName.GetHashCode().ToString();
-                            mTopic2ChapterMap[destinationLink.ToPathOnly()].AddBookmark(paraNode, brname);
-                            // Add the PAGEREF field with the named bookmark name as is
-                            string bookmarkStr = " PAGEREF " + brname + " \\h  \\* MERGEFORMAT ";
-                            bookmarkParent = AddPageRefMarkup(bookmarkStr, true);
-                        }
-                        else
-                        {
-                            bookmarkParent = AddPageRefMarkup(destinationLink.ToString(), true);
-                            bookmarkParent.SetAttribute("tempnodepath", targetNodePath);
-                            mPendingCSPageRefs.Add(bookmarkParent);
-                        }
+                        XmlNode paraNode = anchorMap[targetNodePath];
+                        string bookmarkName = targetFile + targetNodePath;
+                        // create a bookmark name from hashcode
+                        string brname = "_Ref" + bookmarkName.GetHashCode().ToString();
+                        mTopic2ChapterMap[destinationLink.ToPathOnly()].AddBookmark(paraNode, brname);
+                        // Add the PAGEREF field with the named bookmark name as is
+                        string bookmarkStr = " PAGEREF " + brname + " \\h  \\* MERGEFORMAT ";
+                        bookmarkParent = AddPageRefMarkup(bookmarkStr, true);
+                    }
+                    else
+                    {
+                        bookmarkParent = AddPageRefMarkup(destinationLink.ToString(), true);
+                        bookmarkParent.SetAttribute("tempnodepath", targetNodePath);
+                        mPendingCSPageRefs.Add(bookmarkParent);
                     }
                 }
             }
@@ -689,8 +688,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                             if (styleElem == null)
                                 continue;
                             var styleName = mMiniTocProxyChapter.GetAttribute(styleElem, "val");
-                            if (mMiniTocProxyChapter.TocHeadings.TryGetValue(styleName, out mMiniTocStartDepth))
+                            int headingDepth;
+                            if (mMiniTocProxyChapter.TocHeadings.TryGetValue(styleName, out headingDepth))
+                            {
+                                mMiniTocStartDepth = headingDepth;
                                 break;
+                            }
                         }
                         GenerateMiniTocMarkup();
                     }

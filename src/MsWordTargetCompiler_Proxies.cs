@@ -64,6 +64,19 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       }
       else if (proxy == "relationships")
       {
+        // InsertProxyHolderNode needs a current chapter, so with none the proxy is skipped after a
+        // warning, as the other holder proxies are.
+        if (mCurrentChapter == null)
+        {
+          var log = new LogEntry();
+          log.ErrorID = 40016;
+          log.Subsystem = StringResources.Get(63, "Relationships Proxy Compiler");
+          log.Message = StringResources.Get(99, "Relationships proxy will not be converted properly when it is the first item of a chapter. This proxy will be skipped. Try inserting text in the topic before the proxy.");
+          log.File = CurrentTopicSourceFile.SourceUrl.ToFileSystemPath();
+          LogWarning(log);
+          return;
+        }
+
         // The same unique id goes on both the source element and the inserted Word paragraph so a
         // later pass can pair them. The counter is post-incremented, so the first one is
         // "$$_relationshipsProxy0_$$".

@@ -103,14 +103,18 @@ namespace TELTATRO.Tests
         [Fact]
         public void RelationshipsProxyListsRelatedTopicsWithPageNumbers()
         {
-            var p = Build("<p>See also:</p><TorbeTra:relationshipsProxy/>", kCss, "<RelationshipTable File=\"Related.xml\"/>",
-                "<TocEntry Title=\"B\" Link=\"Content/B.htm\"/>",
-                "Related.xml", "<CatapultRelationshipTable><Row><Topic Link=\"Content/A.htm\"/><Topic Link=\"Content/B.htm\"/><Topic Link=\"Content/C.htm\"/></Row></CatapultRelationshipTable>",
+            string[] files = { "Related.xml", "<CatapultRelationshipTable><Row><Topic Link=\"Content/A.htm\"/><Topic Link=\"Content/B.htm\"/><Topic Link=\"Content/C.htm\"/></Row></CatapultRelationshipTable>",
                 "Content/B.htm", JobProject.Topic("<h1>Bravo</h1>").Replace("<title>T</title>", "<title>Bravo</title>"),
-                "Content/C.htm", JobProject.Topic("<h1>Charlie</h1>"));
+                "Content/C.htm", JobProject.Topic("<h1>Charlie</h1>") };
+            var p = Build("<p>See also:</p><TorbeTra:relationshipsProxy/>", kCss, "<RelationshipTable File=\"Related.xml\"/>", "<TocEntry Title=\"B\" Link=\"Content/B.htm\"/>", files);
             Assert.Equal(new[] { "Related Topics", "Bravo" }, Texts(p, "//w:p[w:pPr/w:pStyle/@w:val='p_RelatedTopics']"));
             AssertPageRefsResolve(p, "//w:p[w:pPr/w:pStyle/@w:val='p_RelatedTopics']", 1);
             Assert.Single(p.Logged(40016));
+
+            // A proxy before any chapter is open is skipped with a warning.
+            p = Build("<TorbeTra:relationshipsProxy/><p>Text</p>", kCss, "<RelationshipTable File=\"Related.xml\"/>", "<TocEntry Title=\"B\" Link=\"Content/B.htm\"/>", files);
+            Assert.Contains(p.Logged(40016), l => l.Contains("first item of a chapter"));
+            Assert.Empty(p.Nodes("//w:p[w:pPr/w:pStyle/@w:val='p_RelatedTopics']"));
         }
 
         [Fact]

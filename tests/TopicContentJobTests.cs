@@ -131,7 +131,7 @@ namespace TELTATRO.Tests
         [Fact]
         public void LinksBecomeHyperlinksToBookmarks()
         {
-            var p = Build("<p>To <a href=\"B.htm\">B</a>, <a href=\"#here\">here</a>, <a href=\"http://example.com/\">web</a>, <a href=\"Gone.htm\">gone</a>.</p><p><a name=\"here\"></a>Here</p>",
+            var p = Build("<p>To <a href=\"B.htm\">B</a>, <a href=\"#here\">here</a>, <a href=\"http://example.com/\">web</a>, <a href=\"Gone.htm\">gone</a>.</p><p><a name=\"here\"></a>Here</p><p><a id=\"i\">Kept</a> text</p><div><p>In <a href=\"#\">top</a> box</p></div>",
                 toc: "<TocEntry Title=\"B\" Link=\"Content/B.htm\"/>", files: new[] { "Content/B.htm", JobProject.Topic("<h1>Bee</h1><p>text</p>") });
             XmlNode links = Para(p, "To ");
             string Bookmark(string text) => Attr(links, "w:hlink[. = '" + text + "']/@w:bookmark", p);
@@ -141,6 +141,9 @@ namespace TELTATRO.Tests
             Assert.All(new[] { "B", "here" }, t => Assert.Matches("^[A-Za-z_]", Bookmark(t)));
             Assert.Equal("http://example.com/", Attr(links, "w:hlink[. = 'web']/@w:dest", p));
             Assert.Contains("Gone.htm", Assert.Single(p.Logged(40017)));
+            // An anchor without href keeps its text; a link that makes no hyperlink in a div table keeps its paragraph.
+            Assert.Equal("Kept text", Text(Para(p, "Kept"), p));
+            Assert.Equal("w:tc", Para(p, "In top box").ParentNode.Name);
         }
 
         [Fact]
@@ -157,6 +160,12 @@ namespace TELTATRO.Tests
             Assert.Equal("2. Target", Text(target, p));
             Assert.Empty(see.SelectNodes("w:rPr", p.Ns).Cast<XmlNode>());
             Assert.StartsWith(" PAGEREF _Ref", Attr(Para(p, "Lost"), "w:fldSimple/@w:instr", p));
+
+            // A page reference with no node path refers to the start of its topic.
+            p = Build("<p>Whole <TorbeTra:xref href=\"B.htm\">$xrefpageref$</TorbeTra:xref> of <a href=\"B.htm\">B</a></p>", "",
+                "<TocEntry Title=\"B\" Link=\"Content/B.htm\"/>", "", "Content/B.htm", JobProject.Topic("<h2>First</h2>"));
+            XmlNode whole = Para(p, "Whole");
+            Assert.Equal(" PAGEREF " + Attr(whole, "w:hlink/@w:bookmark", p) + " \\h  \\* MERGEFORMAT ", Attr(whole, "w:fldSimple/@w:instr", p));
         }
 
         [Fact]
@@ -190,14 +199,15 @@ namespace TELTATRO.Tests
         [Fact]
         public void VariablesGiveTextAndFields()
         {
-            var p = Build("<p>V <TorbeTra:variable name=\"General.Product\"/> P <TorbeTra:variable name=\"System.PageNumber\"/> H <TorbeTra:variable name=\"Heading.Level1\"/> A <TorbeTra:variable name=\"Heading.AnyLevel\"/>.</p>",
+            var p = Build("<p>V <TorbeTra:variable name=\"General.Product\"/> P <TorbeTra:variable name=\"System.PageNumber\"/> H <TorbeTra:variable name=\"Heading.Level1\"/> A <TorbeTra:variable name=\"Heading.AnyLevel\"/>.</p><p>R <TorbeTra:variable name=\"General.Running H/F1\"/></p>",
                 files: new[] { "Project.xml", "<CatapultProject MasterStylesheet=\"Content/Styles.css\"><Target File=\"Targets/Word.xml\"/><VariableSet File=\"Variables/General.xml\"/></CatapultProject>",
-                    "Variables/General.xml", "<CatapultVariableSet><Variable Name=\"Product\" Value=\"Writer\"/></CatapultVariableSet>" });
+                    "Variables/General.xml", "<CatapultVariableSet><Variable Name=\"Product\" Value=\"Writer\"/><Variable Name=\"Running H/F1\" Value=\"&lt;$paratext[h2]$&gt;\"/></CatapultVariableSet>" });
             XmlNode v = Para(p, "V ");
             Assert.StartsWith("V Writer P ", Text(v, p));
             Assert.Equal("PAGE \\* Arabic", v.SelectSingleNode("w:r/w:instrText", p.Ns).InnerText.Trim());
             Assert.Equal("STYLEREF h1 \\* MERGEFORMAT", Attr(v, "w:fldSimple/@w:instr", p).Trim());
             Assert.NotEmpty(p.Logged(40010));
+            Assert.Equal("STYLEREF h2 \\* MERGEFORMAT", Attr(Para(p, "R "), "w:fldSimple/@w:instr", p).Trim());
         }
 
         [Fact]
