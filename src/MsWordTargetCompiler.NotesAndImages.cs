@@ -71,11 +71,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				return;
 			}
 
-			XmlDocument td = new XmlDocument();
-			td.Load(masterPage.ToFileSystemPath());
+			XmlDocument masterDocument = new XmlDocument();
+			masterDocument.Load(masterPage.ToFileSystemPath());
 
 			CatapultTopicFile file = new CatapultTopicFile(Project);
-			file.Document = td;
+			file.Document = masterDocument;
 
 			// Update change tracking markup
 			Dictionary<string, XmlNode> changeDataSave = ChangeData;
@@ -96,11 +96,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				compiler.SnippetCache = SnippetCache;
 				compiler.ProcessVariables = false;
 				compiler.ConditionTagProvider = Project;
-				compiler.Layout(td);
+				compiler.Layout(masterDocument);
 				compiler.UpdateDocument(ConditionApplyer, true);
 
 				// Process body content
-				XmlNode bodyProxy = XmlNodeWrapper.LookupDecendant(td.DocumentElement, "TorbeTra:bodyProxy");
+				XmlNode bodyProxy = XmlNodeWrapper.LookupDecendant(masterDocument.DocumentElement, "TorbeTra:bodyProxy");
 				if (bodyProxy != null)
 				{
 					IBox bodyParentBox = compiler.BoxLayout.LookupBox(bodyProxy);
@@ -190,15 +190,15 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			string commentCharStyle = box.CachedStyle.Style.LookupString("mc-footnote-comment-style");
 			if (!string.IsNullOrEmpty(commentCharStyle))
 			{
-				CssInheritedStyle linkStyle = GetInheritedStyle(box, "span", commentCharStyle, CssSkipLocalStyle.UserStyleAndAttributes);
-				commentStyle = mCurrentChapter.AcquireCharacterStyle(linkStyle);
+				CssInheritedStyle spanStyle = GetInheritedStyle(box, "span", commentCharStyle, CssSkipLocalStyle.UserStyleAndAttributes);
+				commentStyle = mCurrentChapter.AcquireCharacterStyle(spanStyle);
 			}
 
 			string footnoteCharStyle = box.CachedStyle.Style.LookupString("mc-footnote-style");
 			if (!string.IsNullOrEmpty(footnoteCharStyle))
 			{
-				CssInheritedStyle linkStyle = GetInheritedStyle(box, "span", footnoteCharStyle, CssSkipLocalStyle.UserStyleAndAttributes);
-				footnoteStyle = mCurrentChapter.AcquireCharacterStyle(linkStyle);
+				CssInheritedStyle spanStyle = GetInheritedStyle(box, "span", footnoteCharStyle, CssSkipLocalStyle.UserStyleAndAttributes);
+				footnoteStyle = mCurrentChapter.AcquireCharacterStyle(spanStyle);
 			}
 		}
 
@@ -459,14 +459,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			Url srcUrl = new Url(src, UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
 			if (!srcUrl.HasExtensionIn("jpeg;jpg;png;bmp;gif;tif;tiff;jpe;emf;wmf;svg;ps;eps;pdf"))
 			{
-				Url parent = new Url(box.SourceElement.OwnerDocument.BaseURI, UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
-				parent.Fragment = String.Empty;
+				Url topicUrl = new Url(box.SourceElement.OwnerDocument.BaseURI, UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
+				topicUrl.Fragment = String.Empty;
 
 				LogEntry logEntry = new LogEntry();
 				logEntry.ErrorID = 40019;
 				logEntry.Subsystem = mSubsystemUIString;
 				logEntry.Message = string.Format(CultureInfo.CurrentCulture, StringResources.Get(49, "Unsupported file format. This file will be skipped in the output: {0}"), srcUrl.GetFileNameAndExtension());
-				logEntry.File = parent.ToFileSystemPath();
+				logEntry.File = topicUrl.ToFileSystemPath();
 				LogWarning(logEntry);
 				return;
 			}
@@ -476,14 +476,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				Image image = box.Layout.SharedResourcesManager.GetImage(srcUrl);
 				if (image == null)
 				{
-					Url parent = new Url(box.SourceElement.OwnerDocument.BaseURI, UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
-					parent.Fragment = String.Empty;
+					Url topicUrl = new Url(box.SourceElement.OwnerDocument.BaseURI, UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
+					topicUrl.Fragment = String.Empty;
 
 					LogEntry logEntry = new LogEntry();
 					logEntry.ErrorID = 40018;
 					logEntry.Subsystem = mSubsystemUIString;
 					logEntry.Message = string.Format(CultureInfo.CurrentCulture, SharedStrings.ExternalImageSkipped, srcUrl.ToFileSystemPath());
-					logEntry.File = parent.ToFileSystemPath();
+					logEntry.File = topicUrl.ToFileSystemPath();
 					LogWarning(logEntry);
 					return;
 				}
@@ -542,9 +542,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			{
 				try
 				{
-					XmlNode node = mCurrentChapter.AddImage(mCurrentParagraph, CopyLinkedFileToOutput(srcUrl), alt,
+					XmlNode imageRun = mCurrentChapter.AddImage(mCurrentParagraph, CopyLinkedFileToOutput(srcUrl), alt,
 						mImageId++, box.CachedStyle, box.CachedStyle.UserWidth, box.CachedStyle.UserHeight);
-					InsertAnnotationMarkup(box, changeNode, node);
+					InsertAnnotationMarkup(box, changeNode, imageRun);
 				}
 				catch (Exception e)
 				{
@@ -582,8 +582,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					GraphicsHelper.CopyAndResizeImage(imageUrl, scaledcopyUrl, dimensions);
 				}
 
-				XmlNode node = mCurrentChapter.AddImage(mCurrentParagraph, scaledcopyUrl, alt, mImageId++, box.CachedStyle);
-				InsertAnnotationMarkup(box, changeNode, node);
+				XmlNode imageRun = mCurrentChapter.AddImage(mCurrentParagraph, scaledcopyUrl, alt, mImageId++, box.CachedStyle);
+				InsertAnnotationMarkup(box, changeNode, imageRun);
 			}
 			catch (Exception e)
 			{
@@ -596,9 +596,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			}
 
 			// Register new file in files collection.
-			Url unscaledName = new Url(srcUrl);
-			unscaledName.SetFileNameAndExtension(name);
-			FilePath sizedFile = mFiles[unscaledName];
+			Url sizedUrl = new Url(srcUrl);
+			sizedUrl.SetFileNameAndExtension(name);
+			FilePath sizedFile = mFiles[sizedUrl];
 			FilePath newFile = mFiles[scaledcopyUrl];
 
 			sizedFile.OutputFile = newFile;
@@ -653,26 +653,26 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			}
 		}
 
-		private void InsertAnnotationTag(XmlNode changeNode, XmlNode section, XmlNode run)
+		private void InsertAnnotationTag(XmlNode changeNode, XmlNode paragraph, XmlNode run)
 		{
 			if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes && changeNode != null)
 			{
 				bool isDeleteChange = false;
-				XmlNode sectionInserted;
+				XmlNode annotationTag;
 
-				section.RemoveChild(run);
+				paragraph.RemoveChild(run);
 
-				sectionInserted = mCurrentChapter.AppendAnnotationTag(changeNode, section, InsertDeleteCheck(changeNode, ref isDeleteChange));
+				annotationTag = mCurrentChapter.AppendAnnotationTag(changeNode, paragraph, InsertDeleteCheck(changeNode, ref isDeleteChange));
 
 				//add content tag to the output
-				XmlNode sectionContent = mCurrentChapter.AddElement(sectionInserted, "aml:content");
-				sectionContent.AppendChild(run);
+				XmlNode annotationContent = mCurrentChapter.AddElement(annotationTag, "aml:content");
+				annotationContent.AppendChild(run);
 
 				XmlNode textNode = XmlNodeWrapper.LookupChild(run, "w:t");
 				if (isDeleteChange && textNode != null)
 				{
 					run.RemoveChild(textNode);
-					mCurrentChapter.AddDelText(sectionContent, textNode.InnerText);
+					mCurrentChapter.AddDelText(annotationContent, textNode.InnerText);
 				}
 			}
 		}
@@ -697,27 +697,27 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		{
 
 			XmlNode body = doc.AcquireBody();
-			XmlNode node = XmlNodeWrapper.LookupDescendantWithAttribute(body, "w:pStyle", "w:val", "TOC1");
-			XmlNode parent = node.ParentNode.ParentNode;
+			XmlNode pStyle = XmlNodeWrapper.LookupDescendantWithAttribute(body, "w:pStyle", "w:val", "TOC1");
+			XmlNode paragraph = pStyle.ParentNode.ParentNode;
 
-			while (parent != null)
+			while (paragraph != null)
 			{
-				//check if parent node is part of the ToC, stop removing images is not
+				//check if the paragraph is part of the ToC, stop removing images is not
 				//this way we can never remove images from the document as all images are located after ToC
 				//image in the document would appear as image-paragraph without any "pStyle", image is the end of that chain
 				//TOCstyles serve as check for the ToC part of the document
-				node = XmlNodeWrapper.LookupDecendant(parent, "w:pStyle");
-				if (node == null || !XmlNodeWrapper.GetAttributeString(node, "w:val", null).StartsWith("TOC"))
+				pStyle = XmlNodeWrapper.LookupDecendant(paragraph, "w:pStyle");
+				if (pStyle == null || !XmlNodeWrapper.GetAttributeString(pStyle, "w:val", null).StartsWith("TOC"))
 				{
 					break;
 				}
 
-				XmlNode[] nodes = XmlNodeWrapper.LookupDescendantsWithAttribute(parent, "w:pict", null, null);
-				foreach (XmlNode imageNode in nodes)
+				XmlNode[] pictNodes = XmlNodeWrapper.LookupDescendantsWithAttribute(paragraph, "w:pict", null, null);
+				foreach (XmlNode imageNode in pictNodes)
 				{
 					imageNode.ParentNode.RemoveChild(imageNode);
 				}
-				parent = parent.NextSibling;
+				paragraph = paragraph.NextSibling;
 			}
 		}
 
@@ -766,10 +766,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 		protected void ProcessBookmark(IBox box, string bookmark)
 		{
-			Url gen = new Url(box.Layout.BoxDocument.SourceUrl.ToFileSystemPath(), UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
-			gen.Fragment = "#" + bookmark;
+			Url bookmarkUrl = new Url(box.Layout.BoxDocument.SourceUrl.ToFileSystemPath(), UrlParseOptions.Basic, UriKind.RelativeOrAbsolute);
+			bookmarkUrl.Fragment = "#" + bookmark;
 
-			string bookmarkID = "_Ref" + gen.GetHashCode().ToString();
+			string bookmarkID = "_Ref" + bookmarkUrl.GetHashCode().ToString();
 			// Create the WPML bookmark for the current paragraph.
 			mCurrentChapter.AddBookmark(mCurrentParagraph, bookmarkID);
 
@@ -778,9 +778,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			chapter.Fragment = bookmarkID;
 			chapter.Extension = mOutfile.Extension;
 			IUrl result = null;
-			if (!mWordDocLinkMap.TryGetValue(gen, out result))
+			if (!mWordDocLinkMap.TryGetValue(bookmarkUrl, out result))
 			{
-				mWordDocLinkMap.Add(gen, chapter);
+				mWordDocLinkMap.Add(bookmarkUrl, chapter);
 			}
 
 			// Continue processing ourself
