@@ -117,12 +117,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
                 // AddHyperlink can return null. In that case the children are written into the
                 // unchanged current paragraph and no state is pushed.
-                XmlNode old = null;
+                XmlNode savedParagraph = null;
                 if (link != null)
                 {
                     ++mInSpan;
                     mBlockStack.Push(link);
-                    old = mCurrentParagraph;
+                    savedParagraph = mCurrentParagraph;
                     mCurrentParagraph = link;
                 }
 
@@ -141,7 +141,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     {
                         CloseParagraph();
                     }
-                    mCurrentParagraph = old;
+                    mCurrentParagraph = savedParagraph;
                 }
                 return;
             }
@@ -196,54 +196,54 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 mPendingTopicAnchors.Add(url);
             }
 
-            XmlNode link2 = null;
+            XmlNode internalLink = null;
 
             // Links to another file keep their full url and are recorded in mPendingLinks, so they
             // can be rewritten once every target's local location is known.
             if (!url.IsEmpty && !string.IsNullOrEmpty(url.PlainPath))
             {
-                link2 = mCurrentChapter.AddHyperlink(mCurrentParagraph, url.ToString(), null, title);
-                mPendingLinks.Add(link2);
+                internalLink = mCurrentChapter.AddHyperlink(mCurrentParagraph, url.ToString(), null, title);
+                mPendingLinks.Add(internalLink);
             }
             else if (!url.IsEmpty && url.Fragment.Length > 0)
             {
                 // Substring(1) drops the leading '#', which Fragment includes, so "#top" becomes
                 // the bookmark name "top".
-                link2 = mCurrentChapter.AddHyperlink(mCurrentParagraph, null, url.Fragment.Substring(1), title);
+                internalLink = mCurrentChapter.AddHyperlink(mCurrentParagraph, null, url.Fragment.Substring(1), title);
             }
 
             // While the hyperlink node is the current paragraph, child text runs are written
             // inside the link. The previous paragraph is saved so it can be restored afterwards.
-            XmlNode old2 = null;
-            if (link2 != null)
+            XmlNode previousParagraph = null;
+            if (internalLink != null)
             {
                 ++mInSpan;
-                mBlockStack.Push(link2);
-                old2 = mCurrentParagraph;
-                mCurrentParagraph = link2;
+                mBlockStack.Push(internalLink);
+                previousParagraph = mCurrentParagraph;
+                mCurrentParagraph = internalLink;
             }
 
             ProcessTopicLayoutChildren(box, null);
 
             // Inside a div table, the paragraph pushed here is popped and becomes current again.
             // Outside one, the push is left on the stack.
-            if (mDivTable > 0 && link2 != null)
+            if (mDivTable > 0 && internalLink != null)
             {
-                mCurrentParagraph = (XmlNode)mBlockStack.Peek();
+                mCurrentParagraph = mBlockStack.Peek();
                 mBlockStack.Pop();
             }
 
             // The span count and current paragraph are restored only when a link node was actually
             // created. When there was no link, the children were written directly into the
             // paragraph.
-            if (link2 != null)
+            if (internalLink != null)
             {
                 --mInSpan;
                 if (mDivTable == 0)
                 {
                     CloseParagraph();
                 }
-                mCurrentParagraph = old2;
+                mCurrentParagraph = previousParagraph;
             }
         }
 
@@ -350,7 +350,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             // Evaluate tracked change evidence.
             XmlNode changeNode = null;
             Dictionary<string, XmlNode> changeMap = new Dictionary<string, XmlNode>();
-            bool inserted = false;
+            bool isDelete = false;
             string changeId = XmlNodeWrapper.GetAttributeString(mGlossaryParagraph, "TorbeTra:changeId", "");
             string changeTopicId = XmlNodeWrapper.GetAttributeString(mGlossaryParagraph, "TorbeTra:changeTopicId", "");
 
@@ -365,7 +365,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 && changeMap.TryGetValue(changeId, out changeNode) == true)
             {
                 // Append required annotation tag.  The XML emitted from compiling the box tree will be added to the inner content tag.
-                XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
+                XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref isDelete));
                 // Runs go into the annotation's content element rather than the paragraph, so the
                 // text appears as a tracked change.
                 insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
@@ -397,11 +397,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
                     // Setup the tracked changes stuff.
                     insertionTargetParagraph = mCurrentParagraph;
-                    // Each new paragraph gets its own annotation wrapper, and inserted is
+                    // Each new paragraph gets its own annotation wrapper, and isDelete is
                     // refreshed from the same change node every time.
                     if (changeNode != null)
                     {
-                        XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
+                        XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref isDelete));
                         insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
                     }
                 }
@@ -452,7 +452,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         mGlossaryChapter.SetAttribute(pStyle, WordConsts.kWOrdVal, mGlossaryHeadingClass);
 
                         // Add heading content
-                        if (inserted)
+                        if (isDelete)
                         {
                             mGlossaryChapter.AddDelText(insertionTargetParagraph, headerCharString);
                         }
@@ -468,7 +468,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         insertionTargetParagraph = mCurrentParagraph;
                         if (changeNode != null)
                         {
-                            XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
+                            XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref isDelete));
                             insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
                         }
                     }
@@ -478,14 +478,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
                 //Create term paragraph per entry in the glossary
                 // Add the properties element to the last paragraph if not present
-                XmlNode pProp0 = mGlossaryChapter.AddElement(insertionTargetParagraph, WordConsts.kPProperties);
+                XmlNode termProp = mGlossaryChapter.AddElement(insertionTargetParagraph, WordConsts.kPProperties);
                 // Add paragraph style
-                XmlNode pStyle0 = mGlossaryChapter.AddElement(pProp0, WordConsts.kPStyle);
+                XmlNode termStyle = mGlossaryChapter.AddElement(termProp, WordConsts.kPStyle);
                 // Set the paragraph style to the term style name
-                mGlossaryChapter.SetAttribute(pStyle0, WordConsts.kWOrdVal, mGlossaryTermClass);
+                mGlossaryChapter.SetAttribute(termStyle, WordConsts.kWOrdVal, mGlossaryTermClass);
 
                 // Add term content
-                if (inserted)
+                if (isDelete)
                 {
                     mGlossaryChapter.AddDelText(insertionTargetParagraph, elementText);
                 }
@@ -503,16 +503,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 insertionTargetParagraph = mCurrentParagraph;
                 if (changeNode != null)
                 {
-                    XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref inserted));
+                    XmlNode annotationTag = mGlossaryChapter.AppendAnnotationTag(changeNode, mCurrentParagraph, InsertDeleteCheck(changeNode, ref isDelete));
                     insertionTargetParagraph = mGlossaryChapter.AddElement(annotationTag, WordConsts.kAMLTag_Content);
                 }
 
                 // Add the properties element to the last paragraph if not present
-                XmlNode pProp1 = mGlossaryChapter.AddElement(insertionTargetParagraph, WordConsts.kPProperties);
+                XmlNode definitionProp = mGlossaryChapter.AddElement(insertionTargetParagraph, WordConsts.kPProperties);
                 // Add paragraph style
-                XmlNode pStyle1 = mGlossaryChapter.AddElement(pProp1, WordConsts.kPStyle);
+                XmlNode definitionStyle = mGlossaryChapter.AddElement(definitionProp, WordConsts.kPStyle);
                 // Set the paragraph style to the definition style name
-                mGlossaryChapter.SetAttribute(pStyle1, WordConsts.kWOrdVal, mGlossaryDefinitionClass);
+                mGlossaryChapter.SetAttribute(definitionStyle, WordConsts.kWOrdVal, mGlossaryDefinitionClass);
 
 
                 // Check for glossary text term
@@ -558,7 +558,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         }
 
                         // Add formulaic glossary text per assumption that all glossary topics are included in the output.
-                        if (inserted)
+                        if (isDelete)
                         {
                             mGlossaryChapter.AddDelText(insertionTargetParagraph, StringResources.Get(29, "See definition on page "));
                         }
@@ -575,7 +575,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         mGlossaryChapter.AddRun(insertionTargetParagraph, "1");
                         mGlossaryChapter.AddEndFieldChar(insertionTargetParagraph);
 
-                        if (inserted)
+                        if (isDelete)
                         {
                             mGlossaryChapter.AddDelText(insertionTargetParagraph, ". ");
                         }
@@ -597,7 +597,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 }
                 else
                 {
-                    if (inserted)
+                    if (isDelete)
                     {
                         mGlossaryChapter.AddDelText(insertionTargetParagraph, innerText);
                     }
@@ -817,7 +817,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             // The deepest level seen is tracked. The style for a level beyond the prepared list
             // falls back to "toc N".
-            if ((int)mMaxDepth < depth)
+            if (mMaxDepth < depth)
             {
                 mMaxDepth = depth;
             }
@@ -947,10 +947,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         {
             // Word's built-in TOC levels are "toc 1" through "toc 9". Each takes its formatting
             // from the source class TOC1 through TOC9.
-            for (int x = 1; x <= 9; x++)
+            for (int level = 1; level <= 9; level++)
             {
-                CssInheritedStyle iStyle = GetInheritedStyle(box, HtmlTag.kHtmlP, string.Format("TOC{0}", x), CssSkipLocalStyle.No);
-                string style = string.Format("toc {0}", x);
+                CssInheritedStyle iStyle = GetInheritedStyle(box, HtmlTag.kHtmlP, string.Format("TOC{0}", level), CssSkipLocalStyle.No);
+                string style = string.Format("toc {0}", level);
                 XmlNode styleNode = chapter.AddParagraphStyle(iStyle, style);
                 // Hidden from styles list in Word
                 chapter.AddElement(styleNode, "w:semiHidden");
@@ -989,14 +989,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             AssureChapter(box);
 
-            XmlNode margin = null;
+            XmlNode paragraphBeforeList = null;
             // Remember which paragraph was last in the section before the list's children run, so
             // the first paragraph the list adds can get the top margin afterwards. This is skipped
             // inside headers and footers and when the top margin is zero or negative.
             if (box.CachedStyle.Margin.Top > 0 && !mProcessingHeaderFooter)
             {
                 XmlNode sect = mCurrentChapter.AcquireSection();
-                margin = mCurrentChapter.LookupLastChildWithTagName(sect, WordConsts.kParaNode);
+                paragraphBeforeList = mCurrentChapter.LookupLastChildWithTagName(sect, WordConsts.kParaNode);
             }
 
             int listCount = mListDefinitionStack.Count;
@@ -1019,9 +1019,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             // The list's first paragraph is the sibling after the paragraph that was last in the
             // section before the children ran. If the list added no paragraph, there is no next
             // sibling and no spacing is set.
-            if (margin != null && margin.NextSibling != null)
+            if (paragraphBeforeList != null && paragraphBeforeList.NextSibling != null)
             {
-                XmlNode pProp = mCurrentChapter.AcquireChild(margin.NextSibling, WordConsts.kPProperties);
+                XmlNode pProp = mCurrentChapter.AcquireChild(paragraphBeforeList.NextSibling, WordConsts.kPProperties);
                 XmlNode spacing = mCurrentChapter.AcquireChild(pProp, WordConsts.kSpacingNode);
                 // Source margins are in points and Word spacing is in twentieths of a point, so
                 // multiplying by 20 converts them; for example a 6pt top margin becomes 120. The
