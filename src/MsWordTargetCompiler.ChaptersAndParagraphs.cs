@@ -25,12 +25,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             // The wrapper is loaded even when the no-Office option is set, so that the version and
             // add-in checks below run against it.
-            IMsWordWrapper w = AppComponentLoader.TryLoadMsWordWrapper(LocalSettings.DontUseWord);
-            if ((w == null) || !w.IsMinimumWordMLVersionInstalled(null))
+            IMsWordWrapper wordWrapper = AppComponentLoader.TryLoadMsWordWrapper(LocalSettings.DontUseWord);
+            if ((wordWrapper == null) || !wordWrapper.IsMinimumWordMLVersionInstalled(null))
             {
                 // A Word instance that was loaded but is too old is shut down before throwing, so
                 // it does not linger.
-                if (w != null) w.Quit(false);
+                if (wordWrapper != null) wordWrapper.Quit(false);
 
                 throw new TargetCompilerException(
                     StringResources.Get(75, "Microsoft Word is not installed. To generate Word documents without Microsoft Word installed, open the Options dialog and on the General tab click \"Import/Export Word Files Without MS Office.\""), 110013);
@@ -65,9 +65,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             Url out_file = new Url(OutputFolder, outputFile);
             if ((out_file.Extension == "pdf") || generate_pdf)
             {
-                if (!w.IsPdfAddInInstalled())
+                if (!wordWrapper.IsPdfAddInInstalled())
                 {
-                    w.Quit(false);
+                    wordWrapper.Quit(false);
                     throw new TargetCompilerException(
                         StringResources.Get(76, "To generate PDF files from your Word target, Microsoft Word 2007 and the Save as PDF add-in are required."), 110013);
                 }
@@ -75,9 +75,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             if ((out_file.Extension == "xps") || generate_xps)
             {
-                if (!w.IsXpsAddInInstalled())
+                if (!wordWrapper.IsXpsAddInInstalled())
                 {
-                    w.Quit(false);
+                    wordWrapper.Quit(false);
                     throw new TargetCompilerException(
                         StringResources.Get(77, "To generate XPS files from your Word target, Microsoft Word 2007 and the Save as XPS add-in are required."), 110013);
                 }
@@ -85,16 +85,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             if ((out_file.Extension == "docx"))
             {
-                if (!w.IsMinimumDocxVersionInstalled(null))
+                if (!wordWrapper.IsMinimumDocxVersionInstalled(null))
                 {
-                    w.Quit(false);
+                    wordWrapper.Quit(false);
                     throw new TargetCompilerException(
                         StringResources.Get(78, "To generate DOCX files from your Word target, Microsoft Word 2007 or newer is required. To generate DOCX files without Microsoft Word 2007 installed, open the Options menu and on the General tab click \"Import/Export Word Files Without MS Office.\""), 110013);
                 }
             }
 
             // Word is only needed for these checks and is closed on every path before returning.
-            w.Quit(false);
+            wordWrapper.Quit(false);
 
             IncProgress(1);
             ThrowOnAborted();
@@ -136,30 +136,30 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             {
                 if (ParagraphMap.ContainsKey(ptr))
                 {
-                    string num = ParagraphMap[ptr];
+                    string paraNumber = ParagraphMap[ptr];
                     string tag = Formatter.FormatParaNumPointerString(ptr);
                     // Every occurrence of the full-pointer tag in the whole subtree is swapped for
                     // the stored number in one string replace. Rebuilding InnerXml this way
                     // discards node references held elsewhere into this subtree.
-                    root.InnerXml = root.InnerXml.Replace(tag, num);
+                    root.InnerXml = root.InnerXml.Replace(tag, paraNumber);
 
                     // The stored value may be a markup fragment rather than plain text. It is
                     // parsed under a span so that only its text is kept before the number is
                     // extracted.
-                    if (num.StartsWith("<") && num.EndsWith(">"))
+                    if (paraNumber.StartsWith("<") && paraNumber.EndsWith(">"))
                     {
-                        XmlNodeCreator xnc = new XmlNodeCreator("span");
-                        xnc.OuterXml = num;
-                        num = DocumentFormatter.Formatter.ExtractParaText(xnc.Node);
+                        XmlNodeCreator spanCreator = new XmlNodeCreator("span");
+                        spanCreator.OuterXml = paraNumber;
+                        paraNumber = DocumentFormatter.Formatter.ExtractParaText(spanCreator.Node);
                     }
 
                     // remove chars like - and . from numbers and use to replace pointer
-                    num = DocumentFormatter.Formatter.ExtractNumber(num);
+                    paraNumber = DocumentFormatter.Formatter.ExtractNumber(paraNumber);
 
                     // The number-only tag is replaced after the full tag. Per the ordering note
                     // above, the combined pointer must be handled before its parts.
-                    string tag2 = Formatter.FormatParaNumOnlyPointerString(ptr);
-                    root.InnerXml = root.InnerXml.Replace(tag2, num);
+                    string numOnlyTag = Formatter.FormatParaNumOnlyPointerString(ptr);
+                    root.InnerXml = root.InnerXml.Replace(numOnlyTag, paraNumber);
                 }
                 else
                 {
@@ -375,8 +375,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 IUrl outputChapterName = OutputContentFolder.AddFile(filename);
                 // The name is cut to 128 characters and made filename-safe before ".xml" is
                 // appended. A uniqueness pass then avoids clashes between chapters.
-                string left = StringHelpers.TruncateToLength(filename, 128);
-                outputChapterName = OutputContentFolder.AddFile(Url.ToSafeFilename(left) + ".xml");
+                string truncatedName = StringHelpers.TruncateToLength(filename, 128);
+                outputChapterName = OutputContentFolder.AddFile(Url.ToSafeFilename(truncatedName) + ".xml");
                 outputChapterName = ToUniqueChapterFilename(outputChapterName);
 
                 mCurrentChapter.SourceUrl = outputChapterName;
@@ -386,10 +386,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 mCurrentChapter.Load(mCurrentChapter.SourceUrl);
                 mCurrentChapter.InsertBasedOnHeadingStyle();
 
-                // The new chapter has one paragraph for us to use. These next lines
-                // create and initialize the section properties for this paragraph.
-                XmlNode paragraph = mCurrentChapter.AcquireSection();
-                mSectionProperties = mCurrentChapter.LookupChild(paragraph, "w:sectPr");
+                // The new chapter has one section for us to use. These next lines
+                // create and initialize the section properties for this section.
+                XmlNode section = mCurrentChapter.AcquireSection();
+                mSectionProperties = mCurrentChapter.LookupChild(section, "w:sectPr");
 
                 // The template may lack section properties, so they are created with the current
                 // language. Right-to-left direction is applied only when existing properties are
@@ -618,10 +618,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             {
                 // A shallow clone, renamed to a neutral element, lets the stylesheet compute only
                 // the element's own attribute and class styles, without tag-name rules.
-                XmlNode temp = blockBox.SourceElement.CloneNode(false);
-                temp = XmlNodeWrapper.ReplaceName(temp, "dummy");
+                XmlNode neutralClone = blockBox.SourceElement.CloneNode(false);
+                neutralClone = XmlNodeWrapper.ReplaceName(neutralClone, "dummy");
 
-                ICssStyle uncachedStyle = box.Layout.Stylesheet.GetUncachedStyle(temp, temp, CssSkipLocalStyle.BackgroundAndAbsolutelyPositioned);
+                ICssStyle uncachedStyle = box.Layout.Stylesheet.GetUncachedStyle(neutralClone, neutralClone, CssSkipLocalStyle.BackgroundAndAbsolutelyPositioned);
                 CssInheritedStyle customStyle = new CssInheritedStyle(uncachedStyle);
 
                 mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
