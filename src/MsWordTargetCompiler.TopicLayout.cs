@@ -265,7 +265,6 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
             // current block. Then its state and the TorbeTra:autonum attribute are cleared so it
             // is written only once.
             if (!(box is StringSimpleBox) && !(box is SpanBox) && box.UsedDisplayType != CssDisplayType.TorbeTraProxy) {
-                String text = null;
                 if (mPendingAutoNumFormat != null) {
                     if (this.mPendingAutoNumType == TELTATRO.CssKit.CssAutoNumberPosition.Start || this.mPendingAutoNumType == TELTATRO.CssKit.CssAutoNumberPosition.End) {
                         if (mPendingAutoNumStyle != null) {
@@ -276,8 +275,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
                         } else {
                             mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
                             mCurrentChapter.Language = GetComputedLanguage();
-                            text = mPendingAutoNumFormat;
-                            mCurrentChapter.AddRun(mBlockStack.Peek(), text, box.CachedStyle, changeNode: null);
+                            mCurrentChapter.AddRun(mBlockStack.Peek(), mPendingAutoNumFormat, box.CachedStyle, changeNode: null);
                         }
                         mPendingAutoNumFormat = null;
                         this.mPendingAutoNumType = TELTATRO.CssKit.CssAutoNumberPosition.None;
@@ -301,7 +299,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
 
         protected void ProcessTopicLayoutString(StringSimpleBox box) {
             XmlNode changeNode = RetrieveChangeNode(box.SourceElement);
-            AssureChapter((IBox)box);
+            AssureChapter(box);
             AssureParagraph(box, changeNode);
             if (box.SourceElement.Attributes != null)
                 box.SourceElement.Attributes.RemoveNamedItem("TorbeTra:autonum");
@@ -335,48 +333,48 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
 
             }
             else {
-                String str = ProcessVariableText(box.SourceNode.InnerText, this.Target, null, null);
+                String boxText = ProcessVariableText(box.SourceNode.InnerText, this.Target, null, null);
                 // Outside "pre", newlines and tabs become single spaces the way HTML whitespace
                 // collapses. Inside "pre", the text is kept as typed and split into lines instead.
                 if (box.ParentBox.SourceName != "pre") {
-                    str = str.Replace("\n", " ");
-                    str = str.Replace("\t", " ");
+                    boxText = boxText.Replace("\n", " ");
+                    boxText = boxText.Replace("\t", " ");
                     // One Replace pass only halves runs of spaces, so it loops until none are
                     // left. For example, "a    b" becomes "a  b" and then "a b".
-                    while (str.Contains("  ")) {
-                        str = str.Replace("  ", " ");
+                    while (boxText.Contains("  ")) {
+                        boxText = boxText.Replace("  ", " ");
                     }
                 }
                 if (box.ParentBox.SourceName == "pre") {
-                    str = str.Replace("\n", "\n ");
-                    List<String> stringList = new StringList(str, 'N', false);
-                    int num = stringList.Count;
-                    foreach (String text in stringList) {
+                    boxText = boxText.Replace("\n", "\n ");
+                    List<String> stringList = new StringList(boxText, 'N', false);
+                    int linesLeft = stringList.Count;
+                    foreach (String line in stringList) {
                         // Each piece may find no open paragraph, so one is opened here from the
                         // block's style and pushed so that Peek targets it.
                         if (mCurrentParagraph == null) {
                             mCurrentParagraph = mCurrentChapter.AppendParagraph(null, block.CachedStyle);
                             mBlockStack.Push(mCurrentParagraph);
                         }
-                        String str2 = text;
+                        String lineText = line;
                         if (box.CachedStyle.TextTransform == CssTextTransform.Capitalize) {
-                            str2 = StringHelpers.CapitalizeAllWords(str2);
+                            lineText = StringHelpers.CapitalizeAllWords(lineText);
                         }
                         mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
                         mCurrentChapter.Language = GetComputedLanguage();
-                        newRun = mCurrentChapter.AddRun(mBlockStack.Peek(), str2, box.CachedStyle, changeNode: null);
+                        newRun = mCurrentChapter.AddRun(mBlockStack.Peek(), lineText, box.CachedStyle, changeNode: null);
 
                         // A line break goes between the pieces but never after the last one. So
                         // three pieces give two breaks.
-                        num--;
-                        if (num != 0) {
+                        linesLeft--;
+                        if (linesLeft != 0) {
                             mCurrentChapter.AddLineBreak(mCurrentParagraph);
                         }
                     }
                 }
                 else {
                     if (box.CachedStyle.TextTransform == CssTextTransform.Capitalize) {
-                        str = StringHelpers.CapitalizeAllWords(str);
+                        boxText = StringHelpers.CapitalizeAllWords(boxText);
                     }
                     mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
                     mCurrentChapter.Language = GetComputedLanguage();
@@ -411,10 +409,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
                             hasTorbeTraCommentText = true;
                         }
                         else if (changeNode.Name == "TorbeTra:UnbindChange") {
-                            XmlNode nodeChange = changeNode.FirstChild;
-                            if (nodeChange != null) {
+                            XmlNode unboundNode = changeNode.FirstChild;
+                            if (unboundNode != null) {
                                 box.SourceElement.SetAttributeString("TorbeTra:comment",
-                                   String.Format(StringResources.Get(93, "Unbound from <{0}>."), nodeChange.Name));
+                                   String.Format(StringResources.Get(93, "Unbound from <{0}>."), unboundNode.Name));
                                 hasTorbeTraCommentText = true;
                             }
                         }
@@ -426,13 +424,13 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
                     if ( (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes) &&
                         (box.SourceElement.Name == "TorbeTra:annotation") ||
                         hasTorbeTraCommentText) {
-                        newRun = this.AddCommentMarkup(box.SourceElement, mBlockStack.Peek(), str,null);
+                        newRun = this.AddCommentMarkup(box.SourceElement, mBlockStack.Peek(), boxText,null);
                     } else if ((Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes) &&
                          (changeNode != null) && (changeNode.Name.Equals("TorbeTra:RemoveChange"))) {
-                        newRun = this.AddDeleteChangeMarkup(changeNode,mBlockStack.Peek(),str);
+                        newRun = this.AddDeleteChangeMarkup(changeNode,mBlockStack.Peek(),boxText);
                     }
                     else {
-                        newRun = mCurrentChapter.AddRun(mBlockStack.Peek(), str, box.CachedStyle, changeNode);
+                        newRun = mCurrentChapter.AddRun(mBlockStack.Peek(), boxText, box.CachedStyle, changeNode);
                     }
                     // Only body text is recorded in the path-to-run map. Header and footer runs
                     // are left out.
