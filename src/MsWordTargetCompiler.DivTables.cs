@@ -20,7 +20,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         /// </summary>
         protected void ProcessListItem(IBox box)
         {
-            XmlNode changeNode = RetrieveChangeNode(((ITextApiBox)box).SourceElement);
+            XmlNode changeNode = RetrieveChangeNode(box.SourceElement);
 
             // Starts at -1 so that an item inside one list has depth 0, since the loop counts each
             // enclosing list.
@@ -65,7 +65,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             bool overrideList = false;
 
             //xhtml may allow <li value='n'> where n is the current li value
-            XmlNode liParent = ((ITextApiBox)box).SourceElement.ParentNode;
+            XmlNode liParent = box.SourceElement.ParentNode;
             // -1 means no value attribute. A value that continues the previous one at this depth,
             // such as 4 after 3, needs no override.
             int value = XmlNodeWrapper.GetAttributeInt(box.CachedStyle.Style.Element, "value", -1);
@@ -87,10 +87,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             // Only the first li child of the parent counts as first. A non-li source element is
             // never found and leaves this false.
             bool isFirstLi = false;
-            XmlNodeList sib = XmlNodeWrapper.LookupChildren(liParent, "li");
-            for (int i = 0; i < sib.Count; ++i)
+            XmlNodeList liSiblings = XmlNodeWrapper.LookupChildren(liParent, "li");
+            for (int i = 0; i < liSiblings.Count; ++i)
             {
-                if (sib[i] == ((ITextApiBox)box).SourceElement)
+                if (liSiblings[i] == box.SourceElement)
                 {
                     if (i != 0)
                         break;
@@ -146,7 +146,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
             string itemPrefix = null;
             if (box.ListItemPrefixSubbox != null)
-                itemPrefix = ((ITextApiBox)box.ListItemPrefixSubbox).SourceElement.InnerText;
+                itemPrefix = box.ListItemPrefixSubbox.SourceElement.InnerText;
 
             mCurrentChapter.AddListItem(mCurrentParagraph, currentListDepth, listId, itemPrefix, changeNode);
         }
@@ -255,7 +255,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             XmlNode outerTable = null;
 
             //div in a list item
-            if (((ITextApiBox)box).SourceElement.ParentNode.Name == "li" && mBlockStack.Count > 0)
+            if (box.SourceElement.ParentNode.Name == "li" && mBlockStack.Count > 0)
             {
                 // A div inside a list item places its table in the table parent of the current
                 // block.
@@ -331,8 +331,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             AddAutoNumHead(box);
 
             //the autonum has been handled; remove it from the source element
-            if (((ITextApiBox)box).SourceElement.Attributes != null)
-                ((ITextApiBox)box).SourceElement.Attributes.RemoveNamedItem("TorbeTra:autonum");
+            if (box.SourceElement.Attributes != null)
+                box.SourceElement.Attributes.RemoveNamedItem("TorbeTra:autonum");
 
             // Children must be processed before the last-paragraph and empty-cell checks, which
             // look at what they left in the cell.
