@@ -84,9 +84,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         box.SourceElement.SetAttributeString("relationshipsProxyHolder", uniqueID);
 
-        var node1 = InsertProxyHolderNode();
+        var holder = InsertProxyHolderNode();
 
-        node1.SetAttributeString("relationshipsProxyHolder", uniqueID);
+        holder.SetAttributeString("relationshipsProxyHolder", uniqueID);
 
         // Change ids are copied only when tracked changes are kept by directive and the proxy sits
         // inside a change.
@@ -94,8 +94,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
-          node1.SetAttributeString("TorbeTra:changeId", id);
-          node1.SetAttributeString("TorbeTra:changeTopicId", CurrentTopicID.ToString());
+          holder.SetAttributeString("TorbeTra:changeId", id);
+          holder.SetAttributeString("TorbeTra:changeTopicId", CurrentTopicID.ToString());
         }
       }
       else if (proxy == "list-of")
@@ -118,16 +118,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         box.SourceElement.SetAttributeString("listOfProxyHolder", uniqueID);
 
-        var node1 = InsertProxyHolderNode();
+        var holder = InsertProxyHolderNode();
 
-        node1.SetAttributeString("listOfProxyHolder", uniqueID);
+        holder.SetAttributeString("listOfProxyHolder", uniqueID);
 
         if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
-          node1.SetAttributeString("TorbeTra:changeId", id);
-          node1.SetAttributeString("TorbeTra:changeTopicId", CurrentTopicID.ToString());
+          holder.SetAttributeString("TorbeTra:changeId", id);
+          holder.SetAttributeString("TorbeTra:changeTopicId", CurrentTopicID.ToString());
         }
       }
       else if (proxy == "concepts")
@@ -147,16 +147,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         box.SourceElement.SetAttributeString("conceptProxyHolder", uniqueID);
 
-        var node1 = InsertProxyHolderNode();
+        var holder = InsertProxyHolderNode();
 
-        node1.SetAttributeString("conceptProxyHolder", uniqueID);
+        holder.SetAttributeString("conceptProxyHolder", uniqueID);
 
         if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
           && changeNode != null)
         {
           var id = changeNode.GetAttributeString("TorbeTra:id", "", true, preserveProxyString: true);
-          node1.SetAttributeString("TorbeTra:changeId", id);
-          node1.SetAttributeString("TorbeTra:changeTopicId", CurrentTopicID.ToString());
+          holder.SetAttributeString("TorbeTra:changeId", id);
+          holder.SetAttributeString("TorbeTra:changeTopicId", CurrentTopicID.ToString());
         }
       }
       else if (proxy == "mini-toc")
@@ -334,10 +334,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         if (mMasterStylesheet == null && mCurrentRootBox.Layout.Stylesheet.Stylesheets.Count > 0)
         {
-          var ss = mCurrentRootBox.Layout.Stylesheet.Stylesheets[0];
-          if (ss != null)
+          var firstStylesheet = mCurrentRootBox.Layout.Stylesheet.Stylesheets[0];
+          if (firstStylesheet != null)
           {
-            mMasterStylesheet = ss.SourceUrl;
+            mMasterStylesheet = firstStylesheet.SourceUrl;
           }
         }
       }
@@ -450,15 +450,15 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
       mCurrentChapter.SetAttribute(pStyle, "w:val", "CommentText");
 
-      var run1 = mCurrentChapter.AddElement(commentPara, "w:r");
+      var annotationRefRun = mCurrentChapter.AddElement(commentPara, "w:r");
 
-      var rPr1 = mCurrentChapter.AddElement(run1, "w:rPr");
+      var annotationRefRPr = mCurrentChapter.AddElement(annotationRefRun, "w:rPr");
 
-      var rStyle1 = mCurrentChapter.AddElement(rPr1, "w:rStyle");
+      var annotationRefRStyle = mCurrentChapter.AddElement(annotationRefRPr, "w:rStyle");
 
-      mCurrentChapter.SetAttribute(rStyle1, "w:val", "CommentReference");
+      mCurrentChapter.SetAttribute(annotationRefRStyle, "w:val", "CommentReference");
 
-      mCurrentChapter.AddElement(run1, "w:annotationRef");
+      mCurrentChapter.AddElement(annotationRefRun, "w:annotationRef");
 
       var comment = originalChangeNode.GetAttributeString("TorbeTra:comment", "", true, preserveProxyString: true);
 
@@ -470,17 +470,17 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       // so only the annotation reference is written.
       if (commentParts.Length == 1)
       {
-        var run2 = mCurrentChapter.AddElement(commentPara, "w:r");
+        var textRun = mCurrentChapter.AddElement(commentPara, "w:r");
 
-        mCurrentChapter.AddElement(run2, "w:t").InnerText = comment;
+        mCurrentChapter.AddElement(textRun, "w:t").InnerText = comment;
       }
       else
       {
         for (var i = 0; i < commentParts.Length; i++)
         {
-          var run2 = mCurrentChapter.AddElement(commentPara, "w:r");
+          var textRun = mCurrentChapter.AddElement(commentPara, "w:r");
 
-          mCurrentChapter.AddElement(run2, "w:t").InnerText = commentParts[i];
+          mCurrentChapter.AddElement(textRun, "w:t").InnerText = commentParts[i];
           if (i < commentParts.Length - 1)
           {
             // A new paragraph is opened only between parts, so no empty paragraph trails the last
@@ -500,9 +500,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       string fileName = uniqueUrl.GetFileName();
       int cnt = 0;
       StringList usedUrl = new StringList();
-      foreach (MsWordDocument d in mChapters)
+      foreach (MsWordDocument chapter in mChapters)
       {
-        usedUrl.AddUnique(d.SourceUrl.ToFileSystemPath());
+        usedUrl.AddUnique(chapter.SourceUrl.ToFileSystemPath());
       }
 
       while (usedUrl.Contains(uniqueUrl.ToFileSystemPath()))
@@ -586,15 +586,15 @@ namespace TELTATRO.CatapultCompilerMsWordKit
     {
       // Do the TOC post processing now!
 
-      foreach (XmlNode n in para.LookupDescendantsWithAttribute("w:instrText"))
+      foreach (XmlNode instrNode in para.LookupDescendantsWithAttribute("w:instrText"))
       {
-        if (n.InnerText.Trim().StartsWith("TC"))
+        if (instrNode.InnerText.Trim().StartsWith("TC"))
         {
           // find the text node
           var sb = new StringBuilder();
-          foreach (XmlNode n1 in para.LookupDescendantsWithAttribute("w:t"))
+          foreach (XmlNode textNode in para.LookupDescendantsWithAttribute("w:t"))
           {
-            sb.Append(n1.InnerText);
+            sb.Append(textNode.InnerText);
           }
 
           if (sb.Length == 0)
@@ -602,34 +602,34 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             return;
           }
 
-          var newStr = sb.ToString();
-          var start = n.InnerText.IndexOf('"');
+          var paraText = sb.ToString();
+          var start = instrNode.InnerText.IndexOf('"');
           // Nothing is changed unless a quote appears after the first character of the
           // instruction.
           if (start > 0)
           {
-            var apostrophe = newStr.IndexOf('"');
-            if (apostrophe >= 0)
+            var quoteIndex = paraText.IndexOf('"');
+            if (quoteIndex >= 0)
             {
               // Embedded quotes are escaped. A leading quote also gets a space before it so it
               // does not sit right after the opening quote of the field.
-              if (apostrophe == 0)
+              if (quoteIndex == 0)
               {
-                newStr = " " + newStr.Replace("\"", @"\""");
+                paraText = " " + paraText.Replace("\"", @"\""");
               }
               else
               {
-                newStr = newStr.Replace("\"", @"\""");
+                paraText = paraText.Replace("\"", @"\""");
               }
             }
             sb = new StringBuilder();
             // The text between the first and last quote is replaced. For example, TC "old" \l 2
             // with paragraph text new becomes TC "new" \l 2.
-            sb.Append(n.InnerText.Substring(0, start + 1));
-            sb.Append(newStr);
-            start = n.InnerText.LastIndexOf('"');
-            sb.Append(n.InnerText.Substring(start));
-            n.InnerText = sb.ToString();
+            sb.Append(instrNode.InnerText.Substring(0, start + 1));
+            sb.Append(paraText);
+            start = instrNode.InnerText.LastIndexOf('"');
+            sb.Append(instrNode.InnerText.Substring(start));
+            instrNode.InnerText = sb.ToString();
           }
           return;
         }
