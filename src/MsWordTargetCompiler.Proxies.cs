@@ -27,14 +27,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       var changeTopicId = XmlNodeWrapper.GetAttributeString(mMiniTocHolder, "TorbeTra:changeTopicId", String.Empty);
 
       var blockNode = mMiniTocHolder;
-      var pNode = mMiniTocHolder.ParentNode;
+      var parentNode = mMiniTocHolder.ParentNode;
       // Climbs to the block that is a direct child of w:body or wx:sect, so that the scan below
       // walks top-level blocks. The holder must sit under one of these two; otherwise the loop
       // reaches a null parent and throws.
-      while (pNode.Name != "w:body" && pNode.Name != "wx:sect")
+      while (parentNode.Name != "w:body" && parentNode.Name != "wx:sect")
       {
-        blockNode = pNode;
-        pNode = blockNode.ParentNode;
+        blockNode = parentNode;
+        parentNode = blockNode.ParentNode;
       }
 
       var enumNode = blockNode.NextSibling;
@@ -50,9 +50,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         var pStyle = XmlNodeWrapper.LookupDecendant(enumNode, "w:pStyle");
         if (pStyle != null)
         {
-          var val = mMiniTocProxyChapter.GetAttribute(pStyle, "val", null);
+          var styleId = mMiniTocProxyChapter.GetAttribute(pStyle, "val", null);
           var tocLevel = 0;
-          if (mMiniTocProxyChapter.TocHeadings.TryGetValue(val, out tocLevel))
+          if (mMiniTocProxyChapter.TocHeadings.TryGetValue(styleId, out tocLevel))
           {
             // A heading at or above the start depth ends this mini-TOC because it starts a sibling
             // or parent section. Headings deeper than the end depth are skipped, but the scan
@@ -67,7 +67,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
               // that SetupMiniTocStyles defines.
               var style = String.Format("minitoc {0}", tocLevel - mMiniTocStartDepth);
               var para = mMiniTocProxyChapter.AddParagraphAfter(last, style);
-              var para2 = para;
+              var entryContent = para;
 
               // Tracked-change markup is used only when all changes are kept and this holder's
               // topic and change ids are recorded. Once InsertDeleteCheck sets tracked to true, it
@@ -78,17 +78,17 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 && visitedPreviously != null
                 && visitedPreviously.TryGetValue(changeId, out lastFieldProxyNode))
               {
-                para2 = mMiniTocProxyChapter.AppendAnnotationTag(lastFieldProxyNode, para2, InsertDeleteCheck(lastFieldProxyNode, ref tracked));
-                para2 = mMiniTocProxyChapter.AddElement(para2, "aml:content");
+                entryContent = mMiniTocProxyChapter.AppendAnnotationTag(lastFieldProxyNode, entryContent, InsertDeleteCheck(lastFieldProxyNode, ref tracked));
+                entryContent = mMiniTocProxyChapter.AddElement(entryContent, "aml:content");
               }
 
               if (lastFieldProxyNode != null && tracked)
-                mMiniTocProxyChapter.AddDelText(para2, title);
+                mMiniTocProxyChapter.AddDelText(entryContent, title);
               else
               {
-                mMiniTocProxyChapter.AddRun(para2, title, null, null);
+                mMiniTocProxyChapter.AddRun(entryContent, title, null, null);
               }
-              mMiniTocProxyChapter.AddTabChar(para2);
+              mMiniTocProxyChapter.AddTabChar(entryContent);
 
               var numFormat = this.FindPageNumFormat(enumNode);
               // The counter is shared across all mini-TOCs built by this compiler, so bookmark
@@ -103,15 +103,15 @@ namespace TELTATRO.CatapultCompilerMsWordKit
               // instead of a live simple field, so the page reference shows up as deleted text.
               if (tracked)
               {
-                mMiniTocProxyChapter.AddBeginFieldChar(para2);
-                mMiniTocProxyChapter.RemoveSimpleField(para2, instrText);
-                mMiniTocProxyChapter.AddEndFieldChar(para2);
+                mMiniTocProxyChapter.AddBeginFieldChar(entryContent);
+                mMiniTocProxyChapter.RemoveSimpleField(entryContent, instrText);
+                mMiniTocProxyChapter.AddEndFieldChar(entryContent);
               }
               else
-                mMiniTocProxyChapter.AddSimpleField(para2, instrText, null);
+                mMiniTocProxyChapter.AddSimpleField(entryContent, instrText, null);
 
-              // The anchor moves to the outer paragraph, not to para2, which may be nested in
-              // annotation content. This keeps the next entry a sibling and keeps the entries in
+              // The anchor moves to the outer paragraph, not to entryContent, which may be nested
+              // in annotation content. This keeps the next entry a sibling and keeps the entries in
               // heading order.
               last = para;
 
@@ -141,7 +141,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       // can produce.
       for (int i = 1; i <= 9; ++i)
       {
-        var style = (CssInheritedStyle)this.GetInheritedStyle(box, "p", String.Format("MiniTOC{0}", i), noLocalStyle);
+        var style = this.GetInheritedStyle(box, "p", String.Format("MiniTOC{0}", i), noLocalStyle);
 
         var styleName = String.Format("minitoc {0}", i);
         var paraStyle = chapter.AddParagraphStyle(style, styleName);
@@ -218,12 +218,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 continue;
 
               this.mCurrentListProxyStyle = null;
-              var para = style.LookupString("mc-list-of-paragraph-class");
+              var paragraphClass = style.LookupString("mc-list-of-paragraph-class");
 
-              if (para != null)
-                this.mCurrentListProxyStyle = (CssInheritedStyle)this.GetInheritedStyle(box, "p", para, CssSkipLocalStyle.EqualPriorityPlusBaseStyle);
+              if (paragraphClass != null)
+                this.mCurrentListProxyStyle = this.GetInheritedStyle(box, "p", paragraphClass, CssSkipLocalStyle.EqualPriorityPlusBaseStyle);
 
-              var holderId = XmlNodeWrapper.GetAttributeString(((ITextApiBox)box).SourceElement, "listOfProxyHolder", null);
+              var holderId = XmlNodeWrapper.GetAttributeString(box.SourceElement, "listOfProxyHolder", null);
               if (holderId == null)
                 continue;
               // The placeholder paragraph is matched to this proxy through the shared
@@ -264,14 +264,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       var tracked = false;
       var changeId = XmlNodeWrapper.GetAttributeString(mListOfParaHolder, "TorbeTra:changeId", String.Empty);
       var changeTopicId = XmlNodeWrapper.GetAttributeString(mListOfParaHolder, "TorbeTra:changeTopicId", String.Empty);
-      foreach (XmlNode eachPara in list)
+      foreach (XmlNode styleElement in list)
       {
         var bookmark = String.Format("_ListOf{0}", mListOfId++);
         // The grandparent of the pStyle or rStyle element is the styled paragraph or run itself,
         // so the bookmark and the text come from that element.
-        XmlNode paraParent = eachPara.ParentNode.ParentNode;
-        mCurrentListProxyChapter.AddBookmark(paraParent, bookmark);
-        var text = this.GetAllTextFromNode(paraParent);
+        XmlNode styledNode = styleElement.ParentNode.ParentNode;
+        mCurrentListProxyChapter.AddBookmark(styledNode, bookmark);
+        var text = this.GetAllTextFromNode(styledNode);
         // Each entry goes after the previous one, because the holder is advanced at the end of the
         // loop. This keeps the entries in document order.
         var para = mCurrentListProxyChapter.AddParagraphAfter(mListOfParaHolder, mCurrentListProxyStyle);
@@ -283,8 +283,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                 && visitedPreviously != null
                 && visitedPreviously.TryGetValue(changeId, out lastFieldProxyNode))
         {
-          var tmp = this.mCurrentListProxyChapter.AppendAnnotationTag(lastFieldProxyNode, para, this.InsertDeleteCheck(lastFieldProxyNode, ref tracked));
-          para = this.mCurrentListProxyChapter.AddElement(tmp, "aml:content");
+          var annotation = this.mCurrentListProxyChapter.AppendAnnotationTag(lastFieldProxyNode, para, this.InsertDeleteCheck(lastFieldProxyNode, ref tracked));
+          para = this.mCurrentListProxyChapter.AddElement(annotation, "aml:content");
         }
 
         if (mCurrentListProxyStyle == null)
@@ -303,7 +303,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
           mCurrentListProxyChapter.SetAttribute(tab, "w:pos", "9000");
         }
 
-        var numFormat = this.FindPageNumFormat(eachPara);
+        var numFormat = this.FindPageNumFormat(styleElement);
         var instrText = String.Format(" PAGEREF {0} \\h \\* {1} ", bookmark, numFormat);
 
         if (tracked)
@@ -337,10 +337,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
       if (node != null)
       {
-        foreach (XmlNode tmp in XmlNodeWrapper.LookupDescendantsWithAttribute(node, "w:instrText", null, null))
+        foreach (XmlNode instrText in XmlNodeWrapper.LookupDescendantsWithAttribute(node, "w:instrText", null, null))
         {
-          if (tmp.InnerText.StartsWith(" PAGE \\*"))
-            return tmp.InnerText.Substring(9).Trim();
+          if (instrText.InnerText.StartsWith(" PAGE \\*"))
+            return instrText.InnerText.Substring(9).Trim();
         }
       }
 
@@ -397,7 +397,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             var entry = new LogEntry();
             entry.ErrorID = 110011;
             entry.Subsystem = mSubsystemUIString;
-            entry.File = ((CatapultFile)CurrentTopicSourceFile).SourceUrl.ToFileSystemPath();
+            entry.File = CurrentTopicSourceFile.SourceUrl.ToFileSystemPath();
             entry.Message = StringResources.Get(22, "Cannot convert expanding text to footnotes, within another footnote. The text will be auto-expanded instead.");
             LogWarning(entry);
           }
@@ -624,11 +624,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
       }
     }
 
-    private int ProcessEquationBoxes(PageFlowRenderer pfr)
+    private int ProcessEquationBoxes(PageFlowRenderer renderer)
     {
       var replaced = 0;
 
-      foreach (IBox equationBox in pfr.BoxLayout.EquationBoxes)
+      foreach (IBox equationBox in renderer.BoxLayout.EquationBoxes)
         replaced += this.ReplaceEquationBox(equationBox);
 
       return replaced;
