@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TELTATRO.Tests
 {
-    /// <summary>Jobs 2, 3, 4 and 27: chapters, page layouts, template pages and the target's options.</summary>
+    /// <summary>Chapters, page layouts, template pages and the target's options.</summary>
     public class LayoutJobTests
     {
         const string kTemplate = "<html xmlns:TorbeTra=\"http://www.teltatro.com/TorbeTra\"><head/><body>" +

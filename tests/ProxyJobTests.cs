@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TELTATRO.Tests
 {
-    /// <summary>Jobs 13 to 21: the generated lists of the proxies and the content left out of print.</summary>
+    /// <summary>The generated lists of the proxies and the content left out of print.</summary>
     public class ProxyJobTests
     {
         const string kCss = "@namespace TorbeTra url(http://www.teltatro.com/TorbeTra);\nh1 { mc-heading-level: 1; }\nh2 { mc-heading-level: 2; }\nh3 { mc-heading-level: 3; }\n";

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TELTATRO.Tests
 {
-    /// <summary>Jobs 1, 5 to 12, 22 and 26: topic content written into the Word document.</summary>
+    /// <summary>Topic content written into the Word document.</summary>
     public class TopicContentJobTests
     {
         const string kCss = "@namespace TorbeTra url(http://www.teltatro.com/TorbeTra);\nh1 { mc-heading-level: 1; }\nh2 { mc-heading-level: 2; }\n";
