@@ -27,7 +27,7 @@ namespace TELTATRO.CssKit
         };
         static readonly Dictionary<string, float> kFontSizes = new Dictionary<string, float>
         {
-            { "xx-small", 7f }, { "x-small", 7.5f }, { "small", 10f }, { "medium", 12f }, { "large", 13.5f }, { "x-large", 18f }, { "xx-large", 24f }
+            { "xx-small", 7f }, { "x-small", 7.5f }, { "small", 10f }, { "medium", kMediumFontSize }, { "large", 13.5f }, { "x-large", 18f }, { "xx-large", 24f }
         };
 
         public CssComputedStyle(CssComputedStylesheet stylesheet, XmlNode element, CssComputedStyle parent, IDictionary<string, string> cascaded)
