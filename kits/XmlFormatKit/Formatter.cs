@@ -84,9 +84,9 @@ namespace TELTATRO.XmlFormatKit
             string found = null;
             foreach (string word in words)
             {
-                string w = Regex.Replace(word, @"^[\W_]+|[\W_]+$", "");
-                if (w.Length > 0 && (found == null || Regex.IsMatch(w, @"\d") || !Regex.IsMatch(found, @"\d")))
-                    found = w;
+                string trimmed = Regex.Replace(word, @"^[\W_]+|[\W_]+$", "");
+                if (trimmed.Length > 0 && (found == null || Regex.IsMatch(trimmed, @"\d") || !Regex.IsMatch(found, @"\d")))
+                    found = trimmed;
             }
             return found ?? "";
         }
@@ -155,10 +155,10 @@ namespace TELTATRO.XmlFormatKit
                             ReferencedParaPointers.Add(ptr);
                         return token == "paranum" ? FormatParaNumPointerString(ptr) : FormatParaNumOnlyPointerString(ptr);
                     }
-                    string num = (target as XmlElement)?.GetAttribute("autonum", CatapultConsts.kTorbeTraNamespace) ?? "";
-                    if (num.Length == 0)
-                        num = (target as XmlElement)?.GetAttribute("TorbeTra:autonum") ?? "";
-                    return Text(token == "paranum" ? num : ExtractNumber(num), true);
+                    string autoNumber = (target as XmlElement)?.GetAttribute("autonum", CatapultConsts.kTorbeTraNamespace) ?? "";
+                    if (autoNumber.Length == 0)
+                        autoNumber = (target as XmlElement)?.GetAttribute("TorbeTra:autonum") ?? "";
+                    return Text(token == "paranum" ? autoNumber : ExtractNumber(autoNumber), true);
                 default:
                     return null;
             }
