@@ -315,9 +315,9 @@ namespace TELTATRO.MsWordKit
             float width = side == "top" ? widths.Top : side == "left" ? widths.Left : side == "bottom" ? widths.Bottom : widths.Right;
             if (width <= 0)
                 return;
-            string css = style.Style.LookupString("border-" + side + "-style", "solid");
+            string borderStyle = style.Style.LookupString("border-" + side + "-style", "solid");
             XmlNode border = AcquireChild(borders, "w:" + side);
-            SetAttribute(border, "w:val", css == "dashed" ? "dashed" : css == "dotted" ? "dotted" : css == "double" ? "double" : "single");
+            SetAttribute(border, "w:val", borderStyle == "dashed" ? "dashed" : borderStyle == "dotted" ? "dotted" : borderStyle == "double" ? "double" : "single");
             SetAttribute(border, "w:sz", Math.Max(2, (int)Math.Round(width * 8)));
             SetAttribute(border, "wx:bdrwidth", Twips(width));
             SetAttribute(border, "w:space", 0);
