@@ -188,8 +188,7 @@ namespace TELTATRO.CatapultCompilerKit
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(String.Format("<html xmlns:TorbeTra=\"{0}\">{1}<body>{2}</body></html>",
                 root?.GetNamespaceOfPrefix("TorbeTra") ?? "", head?.OuterXml ?? "", asInline ? "<p>" + xml + "</p>" : xml));
-            BoxDocumentCompiler comp = CreateBoxDocumentCompiler(doc);
-            layout = comp.BoxLayout;
+            layout = CreateBoxDocumentCompiler(doc).BoxLayout;
             XmlNode body = doc.DocumentElement.SelectSingleNode("*[local-name()='body']");
             return layout.LookupBox(body.SelectSingleNode("*"));
         }
