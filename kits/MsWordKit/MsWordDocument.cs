@@ -318,8 +318,8 @@ namespace TELTATRO.MsWordKit
         {
             if (string.IsNullOrEmpty(language))
                 return false;
-            string l = language.ToLowerInvariant();
-            return l.StartsWith("ar") || l.StartsWith("he") || l.StartsWith("fa") || l.StartsWith("ur") || l.StartsWith("yi");
+            string lower = language.ToLowerInvariant();
+            return lower.StartsWith("ar") || lower.StartsWith("he") || lower.StartsWith("fa") || lower.StartsWith("ur") || lower.StartsWith("yi");
         }
 
         /// <summary>Ends the current section with a paragraph that holds its properties (a section break).</summary>
