@@ -94,7 +94,7 @@ public class XmlFormatKitTests
         Assert.Equal(new[] { ptr }, formatter.ReferencedParaPointers.ToArray());
         Assert.Equal("See " + Formatter.FormatParaNumOnlyPointerString(ptr) + " \"Usage\" <span>$xrefpageref$</span> &amp; more", markup);
 
-        // src finds chapters to resolve by the text before a sample pointer; both tag forms must hold it.
+        // The Word compiler finds chapters to resolve by the text before a sample pointer; both tag forms must hold it.
         string wrapper = Formatter.FormatParaNumPointerString("111");
         wrapper = wrapper.Substring(0, wrapper.IndexOf("111") - 1);
         Assert.Contains(wrapper, Formatter.FormatParaNumOnlyPointerString(ptr));

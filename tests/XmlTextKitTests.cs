@@ -22,7 +22,7 @@ public class XmlTextKitTests
     }
 
     [Fact]
-    public void TopicElementsGetTheBoxesAndDisplayTypesSrcDispatchesOn()
+    public void TopicElementsGetTheBoxesAndDisplayTypesTheCompilerDispatchesOn()
     {
         BoxLayout layout = Lay("<style>p.gone { display: none } span.blockish { display: block }</style>",
             "\n  <h1>Title</h1>\n  <p>Text <b>bold</b> <a href=\"t2.htm\">link</a><TorbeTra:footnote>Note</TorbeTra:footnote>" +

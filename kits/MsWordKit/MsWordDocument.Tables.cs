@@ -88,7 +88,7 @@ namespace TELTATRO.MsWordKit
             return type == "dxa" ? w : type == "pct" ? TextWidthTwips() * w / 5000f : TextWidthTwips();
         }
 
-        /// <summary>The current section's page width less its side margins; a missing value is the 8.5in page or a 1.25in margin, as src assumes.</summary>
+        /// <summary>The current section's page width less its side margins; a missing value is the 8.5in page or a 1.25in margin, as the Word compiler assumes.</summary>
         private float TextWidthTwips()
         {
             XmlNode sectPr = mSectionProperties ?? LookupChild(AcquireSection(), "w:sectPr");
@@ -135,9 +135,9 @@ namespace TELTATRO.MsWordKit
             XmlNode width = AddElement(tcPr, "w:tcW");
             XmlNode grid = row.ParentNode == null ? null : LookupChild(row.ParentNode, "w:tblGrid");
             XmlNode col = grid == null || CurrentColumnIndex >= grid.ChildNodes.Count ? null : grid.ChildNodes[CurrentColumnIndex];
-            // A table cell is written at its laid-out width, unscaled: src scales the cells' twip
+            // A table cell is written at its laid-out width, unscaled: the Word compiler scales the cells' twip
             // widths to the grid once the rows are written. A percent cell of a table with a width,
-            // which src does not scale, is a share of that width, as its grid column is.
+            // which the compiler does not scale, is a share of that width, as its grid column is.
             if (!isDivCell && style != null && style.UserWidth != null && style.UserWidth.Unit == Unit.Percent && GetAttribute(LookupChild(LookupChild(row.ParentNode, "w:tblPr"), "w:tblW"), "w:type", "auto") != "auto")
             {
                 SetAttribute(width, "w:w", (int)ShareOfTableTwips(row.ParentNode, style.UserWidth));

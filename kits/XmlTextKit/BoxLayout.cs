@@ -10,7 +10,7 @@ using TELTATRO.CssKit;
 namespace TELTATRO.XmlTextKit
 {
     /// <summary>The settings of a layout. No text is measured: PageWidth (px) is the width of the root box, by default
-    /// the 8.5in page less 1.25in side margins (8640 twips), the text width src assumes for a page with no layout.</summary>
+    /// the 8.5in page less 1.25in side margins (8640 twips), the text width the Word compiler assumes for a page with no layout.</summary>
     public partial class LayoutSettings
     {
         public bool DoQuickCompilerLayout { get; set; }
