@@ -525,7 +525,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         protected XmlNode ProcessPageRefXrefFormat(StringSimpleBox box)
         {
-            XmlNode bookmarkParent = null;
+            XmlNode pageRefField = null;
             IBox xrefBox = box.NearestCrossReferenceBoxIncludingSelf;
             if (xrefBox != null)
             {
@@ -558,26 +558,26 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         XmlNode paraNode = anchorMap[targetNodePath];
                         string bookmarkName = targetFile + targetNodePath;
                         // create a bookmark name from hashcode
-                        string brname = "_Ref" + bookmarkName.GetHashCode().ToString();
-                        mTopic2ChapterMap[destinationLink.ToPathOnly()].AddBookmark(paraNode, brname);
+                        string hashedBookmarkName = "_Ref" + bookmarkName.GetHashCode().ToString();
+                        mTopic2ChapterMap[destinationLink.ToPathOnly()].AddBookmark(paraNode, hashedBookmarkName);
                         // Add the PAGEREF field with the named bookmark name as is
-                        string bookmarkStr = " PAGEREF " + brname + " \\h  \\* MERGEFORMAT ";
-                        bookmarkParent = AddPageRefMarkup(bookmarkStr, true);
+                        string pageRefFieldCode = " PAGEREF " + hashedBookmarkName + " \\h  \\* MERGEFORMAT ";
+                        pageRefField = AddPageRefMarkup(pageRefFieldCode, true);
                     }
                     else
                     {
-                        bookmarkParent = AddPageRefMarkup(destinationLink.ToString(), true);
-                        bookmarkParent.SetAttribute("tempnodepath", targetNodePath);
-                        mPendingCSPageRefs.Add(bookmarkParent);
+                        pageRefField = AddPageRefMarkup(destinationLink.ToString(), true);
+                        pageRefField.SetAttribute("tempnodepath", targetNodePath);
+                        mPendingCSPageRefs.Add(pageRefField);
                     }
                 }
             }
-            return bookmarkParent.FirstChild;
+            return pageRefField.FirstChild;
         }
 
         protected XmlNode ProcessPageNumberXrefFormat(StringSimpleBox box)
         {
-            XmlNode bookmarkParent = null;
+            XmlNode pageRefField = null;
             IBox xrefBox = box.NearestCrossReferenceBoxIncludingSelf;
             if (xrefBox != null)
             {
@@ -609,21 +609,21 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         XmlNode paraNode = anchorMap[targetNodePath];
                         string bookmarkName = targetFile + targetNodePath;
                         // create a bookmark name from hashcode
-                        string brname = "_Ref" + bookmarkName.GetHashCode().ToString();
-                        mTopic2ChapterMap[destinationLink.ToPathOnly()].AddBookmark(paraNode, brname);
+                        string hashedBookmarkName = "_Ref" + bookmarkName.GetHashCode().ToString();
+                        mTopic2ChapterMap[destinationLink.ToPathOnly()].AddBookmark(paraNode, hashedBookmarkName);
                         // Add the PAGEREF field with the named bookmark name as is
-                        string bookmarkStr = " PAGEREF " + brname + " \\h  \\* MERGEFORMAT ";
-                        bookmarkParent = AddPageRefMarkup(bookmarkStr, false);
+                        string pageRefFieldCode = " PAGEREF " + hashedBookmarkName + " \\h  \\* MERGEFORMAT ";
+                        pageRefField = AddPageRefMarkup(pageRefFieldCode, false);
                     }
                     else
                     {
-                        bookmarkParent = AddPageRefMarkup(destinationLink.ToString(), false);
-                        bookmarkParent.SetAttribute("tempnodepath", targetNodePath);
-                        mPendingPageRefs.Add(bookmarkParent);
+                        pageRefField = AddPageRefMarkup(destinationLink.ToString(), false);
+                        pageRefField.SetAttribute("tempnodepath", targetNodePath);
+                        mPendingPageRefs.Add(pageRefField);
                     }
                 }
             }
-            return bookmarkParent.FirstChild;
+            return pageRefField.FirstChild;
         }
 
         protected void ProcessMiniTocProxies()
@@ -676,15 +676,15 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                         mMiniTocStartDepth = 1;
 
 
-                        XmlNode cur = mMiniTocHolder, cursParent = mMiniTocHolder.ParentNode;
-                        while (cursParent.Name != "w:body" && cursParent.Name != "wx:sect")
+                        XmlNode topBlock = mMiniTocHolder, topBlockParent = mMiniTocHolder.ParentNode;
+                        while (topBlockParent.Name != "w:body" && topBlockParent.Name != "wx:sect")
                         {
-                            cur = cursParent;
-                            cursParent = cur.ParentNode;
+                            topBlock = topBlockParent;
+                            topBlockParent = topBlock.ParentNode;
                         }
-                        for (var cursSibling = cur.PreviousSibling; cursSibling != null; cursSibling = cursSibling.PreviousSibling)
+                        for (var previousBlock = topBlock.PreviousSibling; previousBlock != null; previousBlock = previousBlock.PreviousSibling)
                         {
-                            var styleElem = cursSibling.LookupDecendant("w:pStyle");
+                            var styleElem = previousBlock.LookupDecendant("w:pStyle");
                             if (styleElem == null)
                                 continue;
                             var styleName = mMiniTocProxyChapter.GetAttribute(styleElem, "val");
