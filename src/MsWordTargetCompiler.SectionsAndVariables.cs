@@ -151,8 +151,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				}
 				else
 				{
-					Func<XmlNode, string, XmlNode> headerMethod = mCurrentChapter.AddFooter;
-					CreateEmptyHeaderFooter(page, headerMethod);
+					Func<XmlNode, string, XmlNode> footerMethod = mCurrentChapter.AddFooter;
+					CreateEmptyHeaderFooter(page, footerMethod);
 				}
 				if(page.PageType == CatapultPageLayoutFile.RIGHT ||
 					page.PageType == CatapultPageLayoutFile.NORMAL)
@@ -306,19 +306,19 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 				// The CSS page type decides where the new section starts. Anything other than
 				// "even" or "odd", including null, produces a continuous section.
-				XmlNode news = mCurrentChapter.AcquireChild(mSectionProperties, "w:type");
+				XmlNode sectionTypeNode = mCurrentChapter.AcquireChild(mSectionProperties, "w:type");
 				string pageType = style.LookupString("mc-page-type");
 				if(pageType == "even")
 				{
-					mCurrentChapter.SetAttribute(news, "w:val", "even-page");
+					mCurrentChapter.SetAttribute(sectionTypeNode, "w:val", "even-page");
 				}
 				else if(pageType == "odd")
 				{
-					mCurrentChapter.SetAttribute(news, "w:val", "odd-page");
+					mCurrentChapter.SetAttribute(sectionTypeNode, "w:val", "odd-page");
 				}
 				else /* pageType == "default" */ 
 				{
-					mCurrentChapter.SetAttribute(news, "w:val", "continuous");
+					mCurrentChapter.SetAttribute(sectionTypeNode, "w:val", "continuous");
 				}
 			}
 		}
@@ -629,10 +629,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if(mCurrentChapter == null) return;
 			
 			// Section property is outside the body, so that is what must be cloned.
-			XmlNode bodySectionProperties = mCurrentChapter.AcquireBody();
+			XmlNode body = mCurrentChapter.AcquireBody();
 			// The first sectPr in the body is used as the template, so the chapter's page size and
 			// margins carry over to the new section.
-			XmlNode firstSectPr = XmlNodeWrapper.LookupDecendant(bodySectionProperties, "w:sectPr");
+			XmlNode firstSectPr = XmlNodeWrapper.LookupDecendant(body, "w:sectPr");
 			XmlNode newSectionProperties = firstSectPr.CloneNode(true);
 
 			// Remove the page numbering from the new section properties so
@@ -650,11 +650,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		///-------------------------------------------------------------------------
 		private void AddVariableTextRun(string inner, SpanBox box, XmlNode changeNode)
 		{
-			XmlNode node = mCurrentChapter.AddRun(mCurrentParagraph, inner, box.CachedStyle, null);
-			InsertAnnotationTag(changeNode, mCurrentParagraph, node);
+			XmlNode runNode = mCurrentChapter.AddRun(mCurrentParagraph, inner, box.CachedStyle, null);
+			InsertAnnotationTag(changeNode, mCurrentParagraph, runNode);
 			if (mWordCharacterStyleStack.Count > 0)
 			{
-				mCurrentChapter.SetRunStyleName(node, mWordCharacterStyleStack.Peek());
+				mCurrentChapter.SetRunStyleName(runNode, mWordCharacterStyleStack.Peek());
 			}
 		}
 
@@ -665,7 +665,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			AssureParagraph(box, null);
 			bool isTracked = false;
 			string name = XmlNodeWrapper.GetAttributeString(box.SourceElement, "name", null, true, null, true);
-			string inner = null; ;
+			string inner = null;
 			// This is the value computed in advance. Running H/F, Title and other variables may
 			// replace it with a value looked up at this point.
 			if (box.GeneratedAfterContent != null)
@@ -697,12 +697,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				{
 					if (string.IsNullOrEmpty(inner))
 					{
-						VariableDefinition temp = LookupVariable(name);
-						if (temp != null)
+						VariableDefinition definition = LookupVariable(name);
+						if (definition != null)
 						{
-							temp.OutputFile = box.Layout.BoxDocument.SourceUrl;
-							temp.VariableNode = box.SourceElement;
-							inner = temp.FormattedValue;
+							definition.OutputFile = box.Layout.BoxDocument.SourceUrl;
+							definition.VariableNode = box.SourceElement;
+							inner = definition.FormattedValue;
 						}
 					}
 
@@ -729,13 +729,13 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					StringBuilder resultEntry = new StringBuilder();
 					resultEntry.Append(" STYLEREF ");
 					int indexOfVal = inner.IndexOf("[");
-					string TOCEntry = inner.Substring(indexOfVal + 1);
+					string styleName = inner.Substring(indexOfVal + 1);
 					// This drops the last three characters of the text after the first "[", and
 					// those are expected to be the closing "]" and "$>". For example,
 					// "<$paratext[h1]$>" gives "h1". A value shorter than that would make
 					// Substring throw, so the StartsWith check above must stay in front of this.
-					TOCEntry = TOCEntry.Substring(0, (TOCEntry.Length - 3));
-					resultEntry.Append(TOCEntry);
+					styleName = styleName.Substring(0, (styleName.Length - 3));
+					resultEntry.Append(styleName);
 					resultEntry.Append(" \\* MERGEFORMAT ");
 					mCurrentChapter.AddSimpleField(currentNode, resultEntry.ToString(), null);
 					return;
@@ -862,12 +862,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						// definition is used there when one exists.
 						if (mProcessingHeaderFooter)
 						{
-							VariableDefinition temp = LookupVariable(name);
-							if (temp != null)
+							VariableDefinition definition = LookupVariable(name);
+							if (definition != null)
 							{
-								temp.OutputFile = box.Layout.BoxDocument.SourceUrl;
-								temp.VariableNode = box.SourceElement;
-								inner = temp.FormattedValue;
+								definition.OutputFile = box.Layout.BoxDocument.SourceUrl;
+								definition.VariableNode = box.SourceElement;
+								inner = definition.FormattedValue;
 								AddVariableTextRun(inner, box, changeNode);
 								return;
 							}
@@ -893,12 +893,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					// footers. Elsewhere the precomputed text is used.
 					if (mProcessingHeaderFooter)
 					{
-						VariableDefinition temp = LookupVariable(name);
-						if (temp != null)
+						VariableDefinition definition = LookupVariable(name);
+						if (definition != null)
 						{
-							temp.OutputFile = box.Layout.BoxDocument.SourceUrl;
-							temp.VariableNode = box.SourceElement;
-							inner = temp.FormattedValue;
+							definition.OutputFile = box.Layout.BoxDocument.SourceUrl;
+							definition.VariableNode = box.SourceElement;
+							inner = definition.FormattedValue;
 							AddVariableTextRun(inner, box, changeNode);
 							return;
 						}
