@@ -232,8 +232,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		{
 			CssComputedStyle style = proxyBox.CachedStyle.Style;
 
-			string pageNumFormat = style.LookupString("mc-page-number-format");
-			mPageNumberFormat = ConvertNumberFormat(pageNumFormat);
+			mPageNumberFormat = ConvertNumberFormat(style.LookupString("mc-page-number-format"));
 
 			mPendingStartNumber = style.LookupString("mc-page-number-start-value");
 
@@ -493,9 +492,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				mTocStartNumber = null;
 			}
 
-			string pageNumFormat = XmlNodeWrapper.GetAttributeString(node,
-				"PageNumberFormat", null, true, null, true);
-			mTocPageNumberFormat = ConvertNumberFormat(pageNumFormat);
+			mTocPageNumberFormat = ConvertNumberFormat(XmlNodeWrapper.GetAttributeString(node,
+				"PageNumberFormat", null, true, null, true));
 
 			mPendingPageType = XmlNodeWrapper.GetAttributeString(node, "PageType", null, true, null, true);
 
@@ -517,8 +515,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// layout applies and they are enabled.
 			if(masterPageLayout != null && mChapterBreak)
 			{
-				IUrl masterPageLayoutUrl = Project.ResolveLocalLink(masterPageLayout);
-				ProcessPageLayout(masterPageLayoutUrl, mPendingPageType);
+				ProcessPageLayout(Project.ResolveLocalLink(masterPageLayout), mPendingPageType);
 			}
 			else if(mDisableMasterPages == false)
 			{
@@ -533,8 +530,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						return;
 					}
 				}
-				IUrl masterPageUrl = Project.ResolveLocalLink(masterPage);
-				ProcessMasterPage(masterPageUrl);
+				ProcessMasterPage(Project.ResolveLocalLink(masterPage));
 			}
 		}
 
@@ -556,8 +552,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			}
 			if(masterPageLayout != null)
 			{
-				IUrl masterPageLayoutUrl = Project.ResolveLocalLink(masterPageLayout);
-				ProcessPageLayout(masterPageLayoutUrl, mPendingPageType);
+				ProcessPageLayout(Project.ResolveLocalLink(masterPageLayout), mPendingPageType);
 			}
 
 			if(masterPageLayout == null && mDisableMasterPages == false)
@@ -573,8 +568,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						return;
 					}
 				}
-				IUrl masterPageUrl = Project.ResolveLocalLink(masterPage);
-				ProcessMasterPage(masterPageUrl);
+				ProcessMasterPage(Project.ResolveLocalLink(masterPage));
 			}
 		}
 		///-------------------------------------------------------------------------
