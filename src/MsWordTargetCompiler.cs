@@ -412,7 +412,6 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             {
                 if (kvp.Value.Count == 0)
                     continue;
-                string relname = kvp.Key;
 
                 int count = 0;
                 foreach (Url relurl in kvp.Value)
