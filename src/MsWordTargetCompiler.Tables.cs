@@ -148,7 +148,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			var autofitWindow = tableOuterBox.AutoFitMethod == TableAutoFitMethod.AutoFitWindow &&
 				innerTableWidth > 0;
 			float percentWidthRatio = 1f;
-			bool autofitCachedWidthApplied = false;
+			bool marginedWidthApplied = false;
 			var maxColumnIndex = tableOuterBox.InnerTable.Columns.Length - 1;
 			// This holds every column except the last, which is the fill column. A single-column
 			// table gets an empty array, and a table with no columns gets 0 rather than -1.
@@ -167,7 +167,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 			var autofitUniformRatio = 1f;
 			float siblingAwareBudget = 0f;
-			float[] autofitCachedWidths = null;
+			float[] fittedColumnWidths = null;
 			//Inside a table cell, handle the table differently...
 			if (autofitInlineTable && maxColumnIndex >= 0)
 			{
@@ -200,12 +200,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					autofitUniformRatio = inlineRemainder / inlineFillTwips;
 				}
 			}
-			float autofitCachedWidth = 0f;
+			float marginedTableWidth = 0f;
 			//Inside a table cell, handle the table differently...
 			if (!autofitInlineTable && innerTableWidth > 0 && mDivTable > 0 && parent != null && parent.Name == "w:tc" &&
 				tableOuterBox.AutoFitMethod == TableAutoFitMethod.AutoFitContents)
 			{
-				autofitCachedWidth = GetMarginedPercentTableWidthTwips(tableOuterBox, boxStyle, wxTableProperties, parent, margin);
+				marginedTableWidth = GetMarginedPercentTableWidthTwips(tableOuterBox, boxStyle, wxTableProperties, parent, margin);
 			}
 
 			//If the Word doc gets imported elsewhere which respects page widths, tables with nested tables of 100% width
@@ -222,32 +222,32 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if (!autofitInlineTable && !autofitWindow && innerTableWidth > 0 && boxStyle.UserWidth == null
 				&& tableOuterBox.AutoFitMethod == TableAutoFitMethod.None && allColumnsPercent)
 			{
-				var currentPageWidthCons = GetUsablePageBodyWidthTwips();
-				var availableWidth = currentPageWidthCons;
+				var pageBodyTwips = GetUsablePageBodyWidthTwips();
+				var availableWidth = pageBodyTwips;
 				if (parent != null && parent.Name == "w:tc")
 				{
 					var parentsWidth = GetCellContentWidthTwips(parent);
-					if (parentsWidth > 0 && parentsWidth < currentPageWidthCons)
+					if (parentsWidth > 0 && parentsWidth < pageBodyTwips)
 					{
 						availableWidth = parentsWidth - 60; //the nested 100% width table is sized here
 					}
 				}
 
-				var tableIndentTwips = XmlNodeWrapper.LookupChild(wxTableProperties, "w:tblInd");
-				if (tableIndentTwips != null)
+				var tableIndent = XmlNodeWrapper.LookupChild(wxTableProperties, "w:tblInd");
+				if (tableIndent != null)
 				{
 					// The indent pushes the table right, so it is taken from the space it may
 					// occupy.
-					availableWidth -= XmlNodeWrapper.GetAttributeInt(tableIndentTwips, "w", 0);
+					availableWidth -= XmlNodeWrapper.GetAttributeInt(tableIndent, "w", 0);
 				}
 
-				var pixelTableWidth = new Value(innerTableWidth, Unit.Pixel).GetPointValue() * 20f;
-				if (availableWidth > 0 && pixelTableWidth > availableWidth)
+				var tableWidthTwips = new Value(innerTableWidth, Unit.Pixel).GetPointValue() * 20f;
+				if (availableWidth > 0 && tableWidthTwips > availableWidth)
 				{
 					// For example, with 9000 twips of content and 8580 available, the ratio is
 					// about 0.953. The available width also becomes the budget for the media-floor
 					// fit.
-					percentWidthRatio = availableWidth / pixelTableWidth;
+					percentWidthRatio = availableWidth / tableWidthTwips;
 					percentWidthApplied = true;
 					siblingAwareBudget = availableWidth;
 				}
@@ -264,14 +264,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 				var wxTableWidthOverride = mCurrentChapter.AcquireChild(wxTableProperties, "w:tblW");
 
-				if (autofitCachedWidth > 0)
+				if (marginedTableWidth > 0)
 				{
-					float pixelTableWidth = new Value(innerTableWidth, Unit.Pixel).GetPointValue() * 20f;
+					float tableWidthTwips = new Value(innerTableWidth, Unit.Pixel).GetPointValue() * 20f;
 					// Every column scales by the same ratio, so the grid totals the margined
 					// width.
-					percentWidthRatio = autofitCachedWidth / pixelTableWidth;
-					autofitCachedWidthApplied = true;
-					mCurrentChapter.SetAttribute(wxTableWidthOverride, "w:w", (int)autofitCachedWidth);
+					percentWidthRatio = marginedTableWidth / tableWidthTwips;
+					marginedWidthApplied = true;
+					mCurrentChapter.SetAttribute(wxTableWidthOverride, "w:w", (int)marginedTableWidth);
 					mCurrentChapter.SetAttribute(wxTableWidthOverride, "w:type", "dxa");
 				 
 					var wxTableLayout = mCurrentChapter.AcquireChild(wxTableProperties, "w:tblLayout");
@@ -292,43 +292,43 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				//For a table autofitted to the window, shrink its wide unsized columns so the table fits the page body
 				if (autofitWindow && !autofitInlineTable && innerTableWidth > 0 && maxColumnIndex >= 0)
 				{
-					float dwellTableWidth = GetUsablePageBodyWidthTwips();
+					float pageBodyTwips = GetUsablePageBodyWidthTwips();
 					// A quarter of the page body is the threshold. With the default 8.5in page and
 					// 1.25in margins, that is 8640 twips, giving a budget of 2160.
-					float dwellCellBudget = dwellTableWidth / 4f;
-					float dwellFloatingTwips = 0f;
-					float dwellLastNaturalTwips = new Value(tableOuterBox.InnerTable.Columns[maxColumnIndex].Width, Unit.Pixel).GetPointValue() * 20f;
-					for (int dwellColumnIndex = 0; dwellColumnIndex < maxColumnIndex; dwellColumnIndex++)
+					float fillThresholdTwips = pageBodyTwips / 4f;
+					float fixedColumnsTwips = 0f;
+					float fillColumnsTwips = new Value(tableOuterBox.InnerTable.Columns[maxColumnIndex].Width, Unit.Pixel).GetPointValue() * 20f;
+					for (int windowColumnIndex = 0; windowColumnIndex < maxColumnIndex; windowColumnIndex++)
 					{
-						var dwellColumn = tableOuterBox.InnerTable.Columns[dwellColumnIndex];
-						float dwellColumnTwips = new Value(autofitInlineColumnWidths[dwellColumnIndex], Unit.Pixel).GetPointValue() * 20f;
-						float dwellFloorTwips = new Value(dwellColumn.ContentMinWidth, Unit.Pixel).GetPointValue() * 20f;
+						var windowColumn = tableOuterBox.InnerTable.Columns[windowColumnIndex];
+						float windowColumnTwips = new Value(autofitInlineColumnWidths[windowColumnIndex], Unit.Pixel).GetPointValue() * 20f;
+						float windowFloorTwips = new Value(windowColumn.ContentMinWidth, Unit.Pixel).GetPointValue() * 20f;
 						//Only unsized columns whose minimum content is wider than a quarter of the page are shrunk
-						autofitFillColumns[dwellColumnIndex] = dwellColumn.SourceWidth == null && dwellFloorTwips > dwellCellBudget;
-						if (autofitFillColumns[dwellColumnIndex])
+						autofitFillColumns[windowColumnIndex] = windowColumn.SourceWidth == null && windowFloorTwips > fillThresholdTwips;
+						if (autofitFillColumns[windowColumnIndex])
 						{
-							dwellLastNaturalTwips += dwellColumnTwips;
+							fillColumnsTwips += windowColumnTwips;
 						}
 						else
 						{
-							dwellFloatingTwips += dwellColumnTwips;
+							fixedColumnsTwips += windowColumnTwips;
 						}
 					}
-					if (dwellTableWidth > 0 && dwellFloatingTwips + dwellLastNaturalTwips > dwellTableWidth)
+					if (pageBodyTwips > 0 && fixedColumnsTwips + fillColumnsTwips > pageBodyTwips)
 					{
-						siblingAwareBudget = dwellTableWidth;
-						float dwellLastWidth = dwellTableWidth - dwellFloatingTwips;
-						if (dwellLastWidth > 0)
+						siblingAwareBudget = pageBodyTwips;
+						float fillColumnsLeftTwips = pageBodyTwips - fixedColumnsTwips;
+						if (fillColumnsLeftTwips > 0)
 						{
 							// Only fill columns scale, so that the fixed columns plus the shrunk
 							// fill columns add up to the page body width.
-							autofitUniformRatio = dwellLastWidth / dwellLastNaturalTwips;
+							autofitUniformRatio = fillColumnsLeftTwips / fillColumnsTwips;
 						}
 						else
 						{
 							// When the fixed columns alone overflow the page, the whole table is
 							// scaled uniformly instead.
-							percentWidthRatio = dwellTableWidth / (dwellFloatingTwips + dwellLastNaturalTwips);
+							percentWidthRatio = pageBodyTwips / (fixedColumnsTwips + fillColumnsTwips);
 						}
 					}
 				}
@@ -340,7 +340,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					float siblingTwipsPerPixel = new Value(1, Unit.Pixel).GetPointValue() * 20f;
 					float[] siblingCandidateWidths = new float[tableOuterBox.InnerTable.Columns.Length];
 					float[] siblingFloorWidths = GetColumnMediaWidthPx(tableOuterBox);
-					var siblingFittedWidths = new float[siblingCandidateWidths.Length];
+					var siblingFirstFitFloors = new float[siblingCandidateWidths.Length];
 					bool siblingNeedsFit = false;
 					for (int siblingColumnIndex = 0; siblingColumnIndex < siblingCandidateWidths.Length; siblingColumnIndex++)
 					{
@@ -373,7 +373,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						// Over-budget columns start the first fit at their floor, and the rest
 						// start at their natural width. This makes the shrink fall on the columns
 						// that caused the overflow.
-						siblingFittedWidths[siblingColumnIndex] = siblingOverBudget ? siblingFloorWidths[siblingColumnIndex] : siblingCandidateWidths[siblingColumnIndex];
+						siblingFirstFitFloors[siblingColumnIndex] = siblingOverBudget ? siblingFloorWidths[siblingColumnIndex] : siblingCandidateWidths[siblingColumnIndex];
 					}
 					if (siblingNeedsFit)
 					{
@@ -381,7 +381,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						// The first pass lets over-budget columns drop toward their media floors.
 						// The second pass re-fits against the true floors so no column ends up
 						// narrower than its media.
-						autofitCachedWidths = FitColumnsAboveFloors(FitColumnsAboveFloors(siblingCandidateWidths, siblingFittedWidths, siblingBudgetPixels), siblingFloorWidths, siblingBudgetPixels);
+						fittedColumnWidths = FitColumnsAboveFloors(FitColumnsAboveFloors(siblingCandidateWidths, siblingFirstFitFloors, siblingBudgetPixels), siblingFloorWidths, siblingBudgetPixels);
 					}
 				}
 				int columnIndex = 0;
@@ -410,12 +410,12 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						{
 							activeRatio = autofitUniformRatio;
 						}
-						else if (autofitCachedWidths != null)
+						else if (fittedColumnWidths != null)
 						{
 							// The ratio is recovered from the fitted pixel width, so that scaling
 							// col.Width reproduces the fitted value. A zero-width column keeps
 							// ratio 1 to avoid dividing by zero.
-							activeRatio = col.Width > 0 ? autofitCachedWidths[columnIndex] / col.Width : 1f;
+							activeRatio = col.Width > 0 ? fittedColumnWidths[columnIndex] / col.Width : 1f;
 						}
 						else if (autofitWindow && autofitUniformRatio < 1f)
 						{
@@ -451,10 +451,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				{
 					// With fitted widths, the table width is their sum rather than the scaled
 					// layout width.
-					float autofitLayoutWidth = autofitCachedWidths != null ? 0f : innerTableWidth * percentWidthRatio;
-					for (int autofitColumnIndex = 0; autofitCachedWidths != null && autofitColumnIndex < autofitCachedWidths.Length; autofitColumnIndex++)
+					float autofitLayoutWidth = fittedColumnWidths != null ? 0f : innerTableWidth * percentWidthRatio;
+					for (int autofitColumnIndex = 0; fittedColumnWidths != null && autofitColumnIndex < fittedColumnWidths.Length; autofitColumnIndex++)
 					{
-						autofitLayoutWidth += autofitCachedWidths[autofitColumnIndex];
+						autofitLayoutWidth += fittedColumnWidths[autofitColumnIndex];
 					}
 					mCurrentChapter.SetTableWidth(newTable, autofitLayoutWidth);
 				}
@@ -493,7 +493,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 			// The rows are written with unscaled cell widths. When any scaling applied, each w:tcW
 			// is rewritten so the cell widths agree with the grid.
-			if (percentWidthRatio < 1 || autofitUniformRatio < 1 || autofitCachedWidthApplied)
+			if (percentWidthRatio < 1 || autofitUniformRatio < 1 || marginedWidthApplied)
 			{
 				//If we are showing scaled columns, also scale the width presentation in the DOM so sizes match when adjusted...
 				foreach (XmlNode tableChild in newTable.ChildNodes)
@@ -522,19 +522,19 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 									columnIndex++;
 									continue;
 								}
-								float autofitChildWidth;
-								if (autofitCachedWidths != null)
+								float cellWidthTwips;
+								if (fittedColumnWidths != null)
 								{
-									var restartedAutofitCachedWidth = autofitCachedWidths[columnIndex];
-									var cellBorders = XmlNodeWrapper.LookupChild(cellProperties, "w:hmerge");
-									if (cellBorders != null && XmlNodeWrapper.GetAttributeString(cellBorders, "val") == "restart")
+									var mergedFittedWidth = fittedColumnWidths[columnIndex];
+									var horizontalMerge = XmlNodeWrapper.LookupChild(cellProperties, "w:hmerge");
+									if (horizontalMerge != null && XmlNodeWrapper.GetAttributeString(horizontalMerge, "val") == "restart")
 									{
 										// A restarting horizontal merge takes the widths of the
 										// following continuation cells. The scan stops at a
 										// non-merged cell, a new restart, or the end of the fitted
 										// widths.
 										var mergedCellIndex = columnIndex + 1;
-										for (var followingCell = rowChild.NextSibling; followingCell != null && mergedCellIndex < autofitCachedWidths.Length; followingCell = followingCell.NextSibling)
+										for (var followingCell = rowChild.NextSibling; followingCell != null && mergedCellIndex < fittedColumnWidths.Length; followingCell = followingCell.NextSibling)
 										{
 											var followingCellProperties = followingCell.Name == "w:tc" ? XmlNodeWrapper.LookupChild(followingCell, "w:tcPr") : null;
 											var followingHorizontalMerge = followingCellProperties != null ? XmlNodeWrapper.LookupChild(followingCellProperties, "w:hmerge") : null;
@@ -542,10 +542,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 											{
 												break;
 											}
-											restartedAutofitCachedWidth += autofitCachedWidths[mergedCellIndex++];
+											mergedFittedWidth += fittedColumnWidths[mergedCellIndex++];
 										}
 									}
-									autofitChildWidth = new Value(restartedAutofitCachedWidth, Unit.Pixel).GetPointValue() * 20f;
+									cellWidthTwips = new Value(mergedFittedWidth, Unit.Pixel).GetPointValue() * 20f;
 								}
 								else if (percentWidthApplied)
 								{
@@ -575,9 +575,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 									{
 										cellRatio = percentWidthRatio;
 									}
-									autofitChildWidth = new Value(actualWidth, Unit.Pixel).GetPointValue() * 20f * cellRatio;
+									cellWidthTwips = new Value(actualWidth, Unit.Pixel).GetPointValue() * 20f * cellRatio;
 								}
-								mCurrentChapter.SetAttribute(cellWidth, "w:w", (int)autofitChildWidth);
+								mCurrentChapter.SetAttribute(cellWidth, "w:w", (int)cellWidthTwips);
 								mCurrentChapter.SetAttribute(cellWidth, "w:type", "dxa");
 							}
 						}
@@ -808,8 +808,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if (innerTableStyle.UserWidth == null || innerTableStyle.UserWidth.Unit != Unit.Percent)
 				return 0;
 
-			XmlNode tableIndentTwips = XmlNodeWrapper.LookupChild(tblProps, "w:tblInd");
-			float leftIndent = tableIndentTwips != null ? XmlNodeWrapper.GetAttributeInt(tableIndentTwips, "w", 0) : 0;
+			XmlNode tableIndent = XmlNodeWrapper.LookupChild(tblProps, "w:tblInd");
+			float leftIndent = tableIndent != null ? XmlNodeWrapper.GetAttributeInt(tableIndent, "w", 0) : 0;
 			float rightMarginTwip = 0;
 			if (margin.Right > 0)
 			{
