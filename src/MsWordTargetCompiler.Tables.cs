@@ -40,8 +40,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				}
 				else
 				{
-					var currentSection = mCurrentChapter.AcquireSection();
-					mCurrentChapter.AddParagraphSpacerBeforeCollapsed(currentSection, marginPointsTop);
+					mCurrentChapter.AddParagraphSpacerBeforeCollapsed(mCurrentChapter.AcquireSection(), marginPointsTop);
 				}
 			}
 
@@ -633,8 +632,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				}
 				else
 				{
-					var divNode = mCurrentChapter.AcquireSection();
-					mCurrentChapter.AddParagraphSpacerAfterCollapsed(divNode, marginPointsBottom);
+					mCurrentChapter.AddParagraphSpacerAfterCollapsed(mCurrentChapter.AcquireSection(), marginPointsBottom);
 				}
 			}
 
