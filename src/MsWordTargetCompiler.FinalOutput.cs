@@ -193,9 +193,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// generate toc markup for child entries first
 			for (int i = entry.ChildNodes.Count - 1; i >= 0; i--)
 			{
-				XmlNode ei = entry.ChildNodes[i];
-				if (ei.NodeType != XmlNodeType.Element || ei.Name != "TocEntry") continue;
-				GenerateFullToc(ei);
+				XmlNode childEntry = entry.ChildNodes[i];
+				if (childEntry.NodeType != XmlNodeType.Element || childEntry.Name != "TocEntry") continue;
+				GenerateFullToc(childEntry);
 			}
 
 			string pickLink = entry.GetAttributeString("Link");
@@ -220,16 +220,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					return;
 				}
 
-				CatapultFile f = null;
+				CatapultFile computedToc = null;
 				// Heading entries computed by GenerateToc for the linked topic are appended under
 				// this entry, then expanded in turn so their own links are processed.
 				if (compute && mTopic2TocMap.ContainsKey(pickUrl))
-					f = mTopic2TocMap[pickUrl];
+					computedToc = mTopic2TocMap[pickUrl];
 
 				// append the source toc entries as siblings of this toc entry
-				if (f != null)
+				if (computedToc != null)
 				{
-					IEnumerable<XmlNode> children = entry.AppendChildren(f.Document.DocumentElement.InnerXml);
+					IEnumerable<XmlNode> children = entry.AppendChildren(computedToc.Document.DocumentElement.InnerXml);
 					foreach(XmlNode child in children)
 					{
 						if (child.NodeType != XmlNodeType.Element || child.Name != "TocEntry") continue;
@@ -251,11 +251,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if (!compute) return;
 
 			// create a new toc
-			CatapultTocFile f = CatapultTocFile.CreateTemporary(Project);
+			CatapultTocFile computedToc = CatapultTocFile.CreateTemporary(Project);
 			mCurrentTocEntry = null;
 			mCurrentMaxDepth = defaultDepth;
-			GenerateTocEntries(topic.XmlRoot, f);
-			mTopic2TocMap[topic.SourceUrl] = f;
+			GenerateTocEntries(topic.XmlRoot, computedToc);
+			mTopic2TocMap[topic.SourceUrl] = computedToc;
 		}
 
 		/// <summary>
@@ -266,13 +266,13 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		protected void GenerateTocEntries(XmlNode srcNode, CatapultTocFile tocFile)
 		{
 			// generate for children first
-			foreach (XmlNode ci in srcNode.ChildNodes)
-				if (ci.NodeType == XmlNodeType.Element)
-					GenerateTocEntries(ci, tocFile);
+			foreach (XmlNode child in srcNode.ChildNodes)
+				if (child.NodeType == XmlNodeType.Element)
+					GenerateTocEntries(child, tocFile);
 
 			// skip everything that is NOT a heading
-			XmlDocument src = srcNode.OwnerDocument;
-			XmlDocument doc = tocFile.Document;
+			XmlDocument sourceDocument = srcNode.OwnerDocument;
+			XmlDocument tocDocument = tocFile.Document;
 			int depth = HeadingLevel(srcNode.Name);
 			if (depth == 0) return;
 
@@ -280,13 +280,13 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// mWordDocLinkMap so it resolves inside the Word output.
 			int bmIndex = 0;
 			string bookmark = AquireBookmarkName(srcNode, null, ref bmIndex);
-			XmlNode t = doc.CreateElement("TocEntry");
-			Url url = new Url(src.BaseURI, UrlParseOptions.Default);
+			XmlNode newEntry = tocDocument.CreateElement("TocEntry");
+			Url url = new Url(sourceDocument.BaseURI, UrlParseOptions.Default);
 			url.PlainFragment = bookmark;
 			string link = url.ToString();
-			t.SetAttribute("SourceTag", srcNode.Name);
-			t.SetAttribute("Link", link);
-			t.SetAttribute("Title", srcNode.InnerText);
+			newEntry.SetAttribute("SourceTag", srcNode.Name);
+			newEntry.SetAttribute("Link", link);
+			newEntry.SetAttribute("Title", srcNode.InnerText);
 			mWordDocLinkMap[url] = url;
 			
 			// Walks up from the current entry until it finds one with a shallower heading level to
@@ -296,21 +296,21 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				// break out if none
 				if (mCurrentTocEntry == null)
 				{
-					tocFile.Document.DocumentElement.AppendChild(t);
-					mCurrentTocEntry = t;
+					tocFile.Document.DocumentElement.AppendChild(newEntry);
+					mCurrentTocEntry = newEntry;
 					break;
 				}
 
 				// it's a child
 				int curDepth = TocDepth(mCurrentTocEntry);
-				int left = HeadingLevel((string)mCurrentTocEntry.GetAttributeString("SourceTag", "h1"));
-				if (left < depth)
+				int currentLevel = HeadingLevel((string)mCurrentTocEntry.GetAttributeString("SourceTag", "h1"));
+				if (currentLevel < depth)
 				{
 					// Headings nested deeper than mCurrentMaxDepth are skipped, and
 					// mCurrentTocEntry stays unchanged.
 					if (curDepth >= mCurrentMaxDepth) return;
-					mCurrentTocEntry.AppendChild(t);
-					mCurrentTocEntry = t;
+					mCurrentTocEntry.AppendChild(newEntry);
+					mCurrentTocEntry = newEntry;
 					break;
 				}
 
@@ -333,11 +333,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if (mTocChapter.TocHeadings.Count == 0)
 			{
 				// Report
-				LogEntry e = new LogEntry();
-				e.ErrorID = 110005;
-				e.Subsystem = mSubsystemUIString;
-				e.Message = StringResources.Get(51, "The generated content did not contain a style with mc-heading-level specified. The resulting table of contents will not contain any entries.");
-				LogWarning(e);
+				LogEntry logEntry = new LogEntry();
+				logEntry.ErrorID = 110005;
+				logEntry.Subsystem = mSubsystemUIString;
+				logEntry.Message = StringResources.Get(51, "The generated content did not contain a style with mc-heading-level specified. The resulting table of contents will not contain any entries.");
+				LogWarning(logEntry);
 			}
 
 			XmlNode changeNode = null;
@@ -382,46 +382,46 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			// Terms are sorted once so every concept list comes out in alphabetical order.
 			this.mConceptTerms.Sort();
 
-			foreach (IUrl u in TopicsWithConceptsProxies.Values)
+			foreach (IUrl topicUrl in TopicsWithConceptsProxies.Values)
 			{
-				if(this.mTopic2ChapterMap.ContainsKey(u.ToPathOnly()))
+				if(this.mTopic2ChapterMap.ContainsKey(topicUrl.ToPathOnly()))
 				{
 					// The processed topic copy is reloaded and laid out again to find its concept
 					// proxy boxes; output goes into the chapter already made for the topic.
-					IUrl pc = this.ProcessedTopicCopies[u.ToPathOnly()];
+					IUrl processedCopy = this.ProcessedTopicCopies[topicUrl.ToPathOnly()];
 
-					XmlDocument d = new XmlDocument();
+					XmlDocument topicDocument = new XmlDocument();
 
-					d.Load(pc.ToFileSystemPath());
+					topicDocument.Load(processedCopy.ToFileSystemPath());
 
-					using (BoxDocumentCompiler c =  CreateBoxDocumentCompiler(d))
+					using (BoxDocumentCompiler boxCompiler =  CreateBoxDocumentCompiler(topicDocument))
 					{
-						this.mConceptProxyChapter = this.mTopic2ChapterMap[u.ToPathOnly()];
+						this.mConceptProxyChapter = this.mTopic2ChapterMap[topicUrl.ToPathOnly()];
 
-						XmlNode doc = this.mConceptProxyChapter.AcquireBody();
+						XmlNode body = this.mConceptProxyChapter.AcquireBody();
 
-						foreach (IBox b in c.BoxLayout.ProxyBoxes)
+						foreach (IBox proxyBox in boxCompiler.BoxLayout.ProxyBoxes)
 						{
-							if(b.NearestBlockBox.HasRTL || b.CachedStyle.Direction == CssDirection.Rtl)
+							if(proxyBox.NearestBlockBox.HasRTL || proxyBox.CachedStyle.Direction == CssDirection.Rtl)
 								this.mConceptProxyChapter.BoxDirection = CssDirection.Rtl;
 							else
 								this.mConceptProxyChapter.BoxDirection = CssDirection.Ltr;
 
-							if(b.GetStyle().LookupString("mc-proxy") == "concepts")
+							if(proxyBox.GetStyle().LookupString("mc-proxy") == "concepts")
 							{
-								this.mConceptTermStyle = GetInheritedStyle(b, "p", "Concept", CssSkipLocalStyle.Exclude);
+								this.mConceptTermStyle = GetInheritedStyle(proxyBox, "p", "Concept", CssSkipLocalStyle.Exclude);
 
-								this.mConceptContextStyle = GetInheritedStyle(b, "p", "ConceptContext", CssSkipLocalStyle.Exclude);
+								this.mConceptContextStyle = GetInheritedStyle(proxyBox, "p", "ConceptContext", CssSkipLocalStyle.Exclude);
 
-								string sourceElementId = b.SourceElement.GetAttributeString("conceptProxyHolder");
+								string sourceElementId = proxyBox.SourceElement.GetAttributeString("conceptProxyHolder");
 								if (string.IsNullOrEmpty(sourceElementId))
 									continue;
 
 								// The placeholder paragraph is matched by the conceptProxyHolder
 								// id stored on the source element.
-								this.mConceptParaHolder = XmlNodeWrapper.LookupDescendantWithAttribute(doc, "w:p", "conceptProxyHolder", sourceElementId);
+								this.mConceptParaHolder = XmlNodeWrapper.LookupDescendantWithAttribute(body, "w:p", "conceptProxyHolder", sourceElementId);
 
-								GenerateConceptsMarkup(b.CachedStyle.Direction);
+								GenerateConceptsMarkup(proxyBox.CachedStyle.Direction);
 							}
 						}
 					}
@@ -436,7 +436,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		/// </summary>
 		protected void GenerateConceptsMarkup(CssDirection boxDirection)
 		{
-			XmlNode t = this.mConceptParaHolder;
+			XmlNode lastParagraph = this.mConceptParaHolder;
 			XmlNode changeNode = null;
 			Dictionary<string, XmlNode> changeDict = new Dictionary<string, XmlNode>();
 			bool isDelete = false;
@@ -450,7 +450,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 				if (this.mConcept2BookmarkMap.TryGetValue(term, out bookmarks))
 				{
-					XmlNode currentParaNode = this.mConceptProxyChapter.AddParagraphAfter(t, this.mConceptTermStyle);
+					XmlNode currentParaNode = this.mConceptProxyChapter.AddParagraphAfter(lastParagraph, this.mConceptTermStyle);
 
 					this.mCurrentParagraph = currentParaNode;
 
@@ -475,33 +475,33 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 						this.mConceptProxyChapter.AddRun(currentParaNode, term, null);
 					}
 
-					if(t.GetAttributeString("conceptProxyHolder", null) != null)
-						t.ParentNode.RemoveChild(t);
+					if(lastParagraph.GetAttributeString("conceptProxyHolder", null) != null)
+						lastParagraph.ParentNode.RemoveChild(lastParagraph);
 
-					// t always points at the last paragraph written, so each new paragraph follows
-					// it and the list keeps its order.
-					t = this.mCurrentParagraph;
+					// lastParagraph always points at the paragraph written last, so each new paragraph
+					// follows it and the list keeps its order.
+					lastParagraph = this.mCurrentParagraph;
 
-					foreach (XmlNode n in bookmarks)
+					foreach (XmlNode bookmark in bookmarks)
 					{
-						string context = GetAllTextFromNode(n.ParentNode);
-						XmlNode currentParaNode2 = 
-							this.mConceptProxyChapter.AddParagraphAfter(t, this.mConceptContextStyle);
+						string context = GetAllTextFromNode(bookmark.ParentNode);
+						XmlNode contextParaNode = 
+							this.mConceptProxyChapter.AddParagraphAfter(lastParagraph, this.mConceptContextStyle);
 
-						this.mCurrentParagraph = currentParaNode2;
+						this.mCurrentParagraph = contextParaNode;
 
 						if (Target.PreserveTrackedChanges == PreserveTrackedChangesType.Yes
 							&& changeNode != null)
 						{
-							currentParaNode2 = this.mConceptProxyChapter.AppendAnnotationTag(changeNode, currentParaNode2, InsertDeleteCheck(changeNode, ref isDelete));
-							currentParaNode2 = this.mConceptProxyChapter.AddElement(currentParaNode2, "aml:content");
+							contextParaNode = this.mConceptProxyChapter.AppendAnnotationTag(changeNode, contextParaNode, InsertDeleteCheck(changeNode, ref isDelete));
+							contextParaNode = this.mConceptProxyChapter.AddElement(contextParaNode, "aml:content");
 						}
 
 						// With no ConceptContext style, a right-aligned dotted tab stop lines up
 						// the page numbers at the right.
 						if(this.mConceptContextStyle == null)
 						{
-							XmlNode pPr = this.mConceptProxyChapter.AddElement(currentParaNode2, "w:pPr");
+							XmlNode pPr = this.mConceptProxyChapter.AddElement(contextParaNode, "w:pPr");
 							XmlNode tabs = this.mConceptProxyChapter.AddElement(pPr, "w:tabs");
 							XmlNode tab = this.mConceptProxyChapter.AddElement(tabs, "w:tab");
 
@@ -510,40 +510,40 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 							this.mConceptProxyChapter.SetAttribute(tab, "w:pos", "9000");
 						}
 
-						string pageNumFormat = FindPageNumFormat(n);
+						string pageNumFormat = FindPageNumFormat(bookmark);
 
-						string nname = this.mConceptProxyChapter.GetAttribute(n, "w:name");
+						string bookmarkName = this.mConceptProxyChapter.GetAttribute(bookmark, "w:name");
 
 						// For bookmark concept3 with format Arabic this gives " PAGEREF concept3
 						// \h \* Arabic ", a page number that links to the bookmark.
-						string instr = string.Format(" PAGEREF {0} \\h \\* {1} ", nname, pageNumFormat);
+						string instr = string.Format(" PAGEREF {0} \\h \\* {1} ", bookmarkName, pageNumFormat);
 
 						if (isDelete)
 						{
-							this.mConceptProxyChapter.AddDelText(currentParaNode2, context);
+							this.mConceptProxyChapter.AddDelText(contextParaNode, context);
 
-							this.mConceptProxyChapter.AddTabChar(currentParaNode2);
+							this.mConceptProxyChapter.AddTabChar(contextParaNode);
 
-							this.mConceptProxyChapter.AddBeginFieldChar(currentParaNode2);
+							this.mConceptProxyChapter.AddBeginFieldChar(contextParaNode);
 
-							this.mConceptProxyChapter.RemoveSimpleField(currentParaNode2, instr);
+							this.mConceptProxyChapter.RemoveSimpleField(contextParaNode, instr);
 
-							this.mConceptProxyChapter.AddEndFieldChar(currentParaNode2);
+							this.mConceptProxyChapter.AddEndFieldChar(contextParaNode);
 						}
 						else
 						{
-							this.mConceptProxyChapter.AddRun(currentParaNode2, context, null);
+							this.mConceptProxyChapter.AddRun(contextParaNode, context, null);
 
-							this.mConceptProxyChapter.AddTabChar(currentParaNode2);
+							this.mConceptProxyChapter.AddTabChar(contextParaNode);
 
-							this.mConceptProxyChapter.AddBeginFieldChar(currentParaNode2);
+							this.mConceptProxyChapter.AddBeginFieldChar(contextParaNode);
 
-							this.mConceptProxyChapter.AddInstrText(currentParaNode2, instr);
+							this.mConceptProxyChapter.AddInstrText(contextParaNode, instr);
 
-							this.mConceptProxyChapter.AddEndFieldChar(currentParaNode2);
+							this.mConceptProxyChapter.AddEndFieldChar(contextParaNode);
 						}
 
-						t = this.mCurrentParagraph;
+						lastParagraph = this.mCurrentParagraph;
 					}
 				}
 			}
@@ -565,28 +565,28 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if (String.IsNullOrEmpty(conceptText))
 				return;
 
-			StringList slist = new StringList(conceptText, 'K', false);
+			StringList terms = new StringList(conceptText, 'K', false);
 
-			foreach (string term in slist)
+			foreach (string term in terms)
 			{
-				List<XmlNode> bNodes;
+				List<XmlNode> bookmarks;
 
-				if (!this.mConcept2BookmarkMap.TryGetValue(term, out bNodes))
+				if (!this.mConcept2BookmarkMap.TryGetValue(term, out bookmarks))
 				{
-					bNodes = new List<XmlNode>();
+					bookmarks = new List<XmlNode>();
 
-					this.mConcept2BookmarkMap.Add(term, bNodes);
+					this.mConcept2BookmarkMap.Add(term, bookmarks);
 
 					this.mConceptTerms.Add(term);
 				}
 
 				// mNextConceptId is shared by all terms, so bookmark names stay unique across the
 				// whole output.
-				string bname = "concept" + this.mNextConceptId++;
+				string bookmarkName = "concept" + this.mNextConceptId++;
 
-				XmlNode n = this.mCurrentChapter.AddBookmark(this.mCurrentParagraph, bname);
+				XmlNode bookmark = this.mCurrentChapter.AddBookmark(this.mCurrentParagraph, bookmarkName);
 
-				bNodes.Add(n);
+				bookmarks.Add(bookmark);
 			}
 		}
 		#endregion
@@ -676,17 +676,17 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				if (docProps != null
 					&& docProps.Count > 0)
 				{
-					foreach (BuiltInDocumentProperty d in docProps)
-						if (!string.IsNullOrEmpty(d.Value))
-							chapter.SetDocumentProperty(d);
+					foreach (BuiltInDocumentProperty property in docProps)
+						if (!string.IsNullOrEmpty(property.Value))
+							chapter.SetDocumentProperty(property);
 				}
 
 				if (customDocProps != null
 					&& customDocProps.Count > 0)
 				{
-					foreach (CustomDocumentProperty c in customDocProps)
-						if (!string.IsNullOrEmpty(c.Value))
-							chapter.SetCustomDocumentProperty(c);
+					foreach (CustomDocumentProperty customProperty in customDocProps)
+						if (!string.IsNullOrEmpty(customProperty.Value))
+							chapter.SetCustomDocumentProperty(customProperty);
 				}
 
 				chapter.Save();
@@ -709,14 +709,14 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			{
 				// With several chapters a master document is built from a resource template, with
 				// one hyperlinked paragraph per saved chapter file.
-				IUrl n = new Url("resources:MsWordCompiler/Chapter.xml");
-				MsWordDocument xdoc = new MsWordDocument(LocalSettings.DontUseWord);
-				xdoc.Load(n);
+				IUrl templateUrl = new Url("resources:MsWordCompiler/Chapter.xml");
+				MsWordDocument masterDoc = new MsWordDocument(LocalSettings.DontUseWord);
+				masterDoc.Load(templateUrl);
 
 				if (mDefaultFont != null)
-					xdoc.SetDefaultFont(mDefaultFont);
+					masterDoc.SetDefaultFont(mDefaultFont);
 
-				XmlNode xSection = xdoc.AcquireSection();
+				XmlNode masterSection = masterDoc.AcquireSection();
 				
 				// store documents
 				LogLine(StringResources.Get(17, "Saving documents..."));
@@ -727,9 +727,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					Url docOutFile = new Url(doc.SourceUrl);
 					docOutFile.Extension = "xml";
 					IUrl outFile = SaveSingleChapterOutput(doc, docOutFile);
-					XmlNode hyperlink = xdoc.AddHyperlink(xSection, outFile.ToFileSystemPath(), null, null);
-					XmlNode r = xdoc.AppendParagraph(outFile.GetFileName());
-					hyperlink.AppendChild(r);
+					XmlNode hyperlink = masterDoc.AddHyperlink(masterSection, outFile.ToFileSystemPath(), null, null);
+					XmlNode paragraph = masterDoc.AppendParagraph(outFile.GetFileName());
+					hyperlink.AppendChild(paragraph);
 					LogLine(StringResources.Get(18, "Saved: {0}"), outFile.GetFileNameAndExtension());
 					ExecContext.ThrowOnAborted();
 					IncProgress2(1);
@@ -741,16 +741,16 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 				}
 				// store final XML
 				{
-					Url outFile2 = mOutfile.Clone();
+					Url masterFile = mOutfile.Clone();
 
 					// For docx the master is written as doc first and converted through Word; the
 					// intermediate file is removed afterwards.
 					if (mOutfile.Extension == "docx")
 					{
-						outFile2.Extension = "doc";
+						masterFile.Extension = "doc";
 					}
 
-					xdoc.Save(outFile2);
+					masterDoc.Save(masterFile);
 
 					if (mOutfile.Extension == "doc" 
 						|| mOutfile.Extension == "pdf" 
@@ -769,11 +769,11 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 							if(mOutfile.Extension == "docx")
 							{
-								mWordWrapper.OpenCurrentDocument(outFile2);
+								mWordWrapper.OpenCurrentDocument(masterFile);
 								mWordWrapper.SaveCurrentDocumentAs(mOutfile, MsWordFileFormat.Docx);
 
-								if(File.Exists(outFile2?.ToFileSystemPath()))
-									File.Delete(outFile2?.ToFileSystemPath());
+								if(File.Exists(masterFile?.ToFileSystemPath()))
+									File.Delete(masterFile?.ToFileSystemPath());
 							}
 
 							if (mOutfile.Extension == "pdf" || GeneratePdf)
