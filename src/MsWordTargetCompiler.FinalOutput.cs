@@ -303,7 +303,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
 				// it's a child
 				int curDepth = TocDepth(mCurrentTocEntry);
-				int currentLevel = HeadingLevel((string)mCurrentTocEntry.GetAttributeString("SourceTag", "h1"));
+				int currentLevel = HeadingLevel(mCurrentTocEntry.GetAttributeString("SourceTag", "h1"));
 				if (currentLevel < depth)
 				{
 					// Headings nested deeper than mCurrentMaxDepth are skipped, and
@@ -697,8 +697,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 			if (mChapters.Count == 1)
 			{
 				// just one chapter
-				MsWordDocument doc = mChapters[0];
-				SaveSingleChapterOutput(doc, mOutfile);
+				SaveSingleChapterOutput(mChapters[0], mOutfile);
 
 				if (Target.EmbedImages)
 				{
