@@ -596,7 +596,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 		/// references, sets document properties, saves every chapter, then writes either one
 		/// document or a master document linking to each chapter file, converting it when asked.
 		/// </summary>
-		protected override IUrl GenerateFinalTarget1()
+		protected override IUrl GenerateFinalTarget()
 		{
 			if (mChapters.Count == 0)
 				throw new MsWordCompilerException(new LogEntry

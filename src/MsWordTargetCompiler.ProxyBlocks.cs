@@ -290,9 +290,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
     /// cross references are updated. The maps and per-topic flags are reset before the layout is
     /// walked, and end-of-topic notes are written last.
     /// </summary>
-    protected override int UpdateSourceFile1(BoxDocumentCompiler comp)
+    protected override int UpdateSourceFile(BoxDocumentCompiler comp)
     {
-      int count = base.UpdateSourceFile1(comp);
+      int count = base.UpdateSourceFile(comp);
 
       if (comp.BoxLayout.AutoNumberedBoxes.Count > 0)
       {

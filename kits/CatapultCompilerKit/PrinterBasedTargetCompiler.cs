@@ -93,7 +93,7 @@ namespace TELTATRO.CatapultCompilerKit
                 ProcessTocEntry(null, null);
                 GenerateFinalOutputToc(mTocFile);
                 GenerateFinalOutputConcepts();
-                OutputFile = GenerateFinalTarget1() ?? OutputFile;
+                OutputFile = GenerateFinalTarget() ?? OutputFile;
                 return OutputFile;
             }
             finally
@@ -160,7 +160,7 @@ namespace TELTATRO.CatapultCompilerKit
                 int count;
                 using (BoxDocumentCompiler comp = CreateBoxDocumentCompiler(doc))
                 {
-                    count = UpdateSourceFile1(comp);
+                    count = UpdateSourceFile(comp);
                 }
                 if (primary)
                 {
@@ -218,7 +218,7 @@ namespace TELTATRO.CatapultCompilerKit
         }
 
         /// <summary>Registers the topic's proxies that are filled in after all topics.</summary>
-        protected virtual int UpdateSourceFile1(BoxDocumentCompiler comp)
+        protected virtual int UpdateSourceFile(BoxDocumentCompiler comp)
         {
             if (ProxyBoxOfPrimaryProcessingDocument != null) return 0;
             IUrl url = CurrentSourceFile.SourceUrl;
@@ -254,7 +254,7 @@ namespace TELTATRO.CatapultCompilerKit
         {
         }
 
-        protected virtual IUrl GenerateFinalTarget1()
+        protected virtual IUrl GenerateFinalTarget()
         {
             return OutputFile;
         }
