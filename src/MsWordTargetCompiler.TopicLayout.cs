@@ -447,7 +447,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit {
             // formatting.
             if (block.SourceElement is XmlElement) {
                 XmlNode dummyElement = block.SourceElement.CloneNode(false);
-                dummyElement = ((XmlElement)dummyElement).ReplaceName("dummy");
+                dummyElement = dummyElement.ReplaceName("dummy");
                 CssInheritedStyle blockCachedStyle = new CssInheritedStyle(box.Layout.Stylesheet.GetUncachedStyle(dummyElement, dummyElement, CssSkipLocalStyle.No));
                 mCurrentChapter.BoxDirection = box.NearestBlockBox.HasRTL ? CssDirection.Rtl : CssDirection.Ltr;
                 mCurrentChapter.Language = GetComputedLanguage();

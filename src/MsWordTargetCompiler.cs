@@ -172,7 +172,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
         public void ProcessEquation(IBox eqBox)
         {
             AssureParagraph(eqBox);
-            mCurrentChapter.AddEquation(mCurrentParagraph, ((ITextApiBox)eqBox).SourceElement, mImageId++);
+            mCurrentChapter.AddEquation(mCurrentParagraph, eqBox.SourceElement, mImageId++);
         }
 
         private String GetDocumentPropertyDefaultValue(string propertyName)
@@ -215,7 +215,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 
         protected override int ProcessFaqProxy(IBox box)
         {
-            var proxyNode = ((ITextApiBox)box).SourceElement;
+            var proxyNode = box.SourceElement;
             MicroContentProxyModel proxyModel = new MicroContentProxyModel();
             proxyModel.Load(proxyNode, CurrentSourceFile.BaseUrl);
 
@@ -383,7 +383,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                             CollectRelationships(proxyFileSourceUrl, rellinks);
                             if (rellinks.Count == 0)
                                 continue;
-                            string proxyHolderAttr = ((ITextApiBox)box).SourceElement.GetAttributeString("relationshipsProxyHolder", null);
+                            string proxyHolderAttr = box.SourceElement.GetAttributeString("relationshipsProxyHolder", null);
                             XmlNode paraNode = proxyBody.LookupDescendantWithAttribute("w:p", "relationshipsProxyHolder", proxyHolderAttr);
                             if (paraNode == null)
                                 continue;
@@ -528,10 +528,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             IBox xrefBox = box.NearestCrossReferenceBoxIncludingSelf;
             if (xrefBox != null)
             {
-                string targetFile = ((ITextApiBox)xrefBox).SourceElement.GetAttributeString("href");
-                string targetNodePath = ((ITextApiBox)xrefBox).SourceElement.GetAttributeString("nodepath");
+                string targetFile = xrefBox.SourceElement.GetAttributeString("href");
+                string targetNodePath = xrefBox.SourceElement.GetAttributeString("nodepath");
 
-                if (!String.IsNullOrEmpty(((ITextApiBox)xrefBox).SourceElement.GetAttributeString("title")))
+                if (!String.IsNullOrEmpty(xrefBox.SourceElement.GetAttributeString("title")))
                 {
                     LogEntry warning = new LogEntry();
                     warning.ErrorID = 110001;
@@ -580,10 +580,10 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             IBox xrefBox = box.NearestCrossReferenceBoxIncludingSelf;
             if (xrefBox != null)
             {
-                string targetFile = ((ITextApiBox)xrefBox).SourceElement.GetAttributeString("href");
-                string targetNodePath = ((ITextApiBox)xrefBox).SourceElement.GetAttributeString("nodepath");
+                string targetFile = xrefBox.SourceElement.GetAttributeString("href");
+                string targetNodePath = xrefBox.SourceElement.GetAttributeString("nodepath");
 
-                if (!String.IsNullOrEmpty(((ITextApiBox)xrefBox).SourceElement.GetAttributeString("title")))
+                if (!String.IsNullOrEmpty(xrefBox.SourceElement.GetAttributeString("title")))
                 {
                     LogEntry warning = new LogEntry();
                     warning.ErrorID = 110001;
@@ -664,7 +664,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                             SetupMiniTocStyles(box, mMiniTocProxyChapter);
                             miniTocSetup = true;
                         }
-                        var proxyHolderGuid = ((ITextApiBox)box).SourceElement.GetAttributeString("miniTocProxyHolder");
+                        var proxyHolderGuid = box.SourceElement.GetAttributeString("miniTocProxyHolder");
                         if (String.IsNullOrEmpty(proxyHolderGuid))
                             continue;
 
