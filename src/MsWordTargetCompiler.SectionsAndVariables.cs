@@ -781,7 +781,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
 					// "3" and the field code " STYLEREF h3 \* MERGEFORMAT ". Heading names shorter
 					// than five characters that are not filtered out above would make Substring
 					// throw.
-					string levelVal = variableName.Substring(5); // 5 is "Level":length.
+					string levelVal = variableName.Substring(5); // 5 is "Level".Length.
 					resultEntry.Append("h" + levelVal);
 					resultEntry.Append(" \\* MERGEFORMAT ");
 					mCurrentChapter.AddSimpleField(currentNode, resultEntry.ToString(), null);
