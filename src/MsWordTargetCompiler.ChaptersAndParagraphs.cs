@@ -223,8 +223,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             // This looks up the chapter by the reference's document base URI. A reference whose
             // document is not yet in the chapter list gives null here.
             MsWordDocument chapter = FindChapter(new Url(pageRef.OwnerDocument.BaseURI, UrlParseOptions.None, UriKind.RelativeOrAbsolute));
-            string id = chapter.GetAttribute(pageRef, "w:instr");
-            Url url = new Url(id, UrlParseOptions.None, UriKind.RelativeOrAbsolute);
+            string targetLink = chapter.GetAttribute(pageRef, "w:instr");
+            Url url = new Url(targetLink, UrlParseOptions.None, UriKind.RelativeOrAbsolute);
 
             string anchorName = null;
             string tempNodePath = XmlNodeWrapper.GetAttributeString(pageRef, "tempnodepath", null, true, null, true);
@@ -236,9 +236,9 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     if ((topicMap != null) && (topicMap.ContainsKey(tempNodePath)))
                     {
                         XmlNode paragraph = topicMap[tempNodePath];
-                        string nodePath = id + tempNodePath;
+                        string nodePath = targetLink + tempNodePath;
 
-                        // The anchor name is built from the target id plus the node path, so each
+                        // The anchor name is built from the target link plus the node path, so each
                         // paragraph in a topic gets its own name. The same text always hashes to
                         // the same name within one run.
                         anchorName = "_Ref" + nodePath.GetHashCode().ToString();
@@ -288,8 +288,8 @@ namespace TELTATRO.CatapultCompilerMsWordKit
             // This looks up the chapter by the reference's document base URI. A reference whose
             // document is not yet in the chapter list gives null here.
             MsWordDocument chapter = FindChapter(new Url(pageRef.OwnerDocument.BaseURI, UrlParseOptions.None, UriKind.RelativeOrAbsolute));
-            string id = chapter.GetAttribute(pageRef, "w:instr");
-            Url url = new Url(id, UrlParseOptions.None, UriKind.RelativeOrAbsolute);
+            string targetLink = chapter.GetAttribute(pageRef, "w:instr");
+            Url url = new Url(targetLink, UrlParseOptions.None, UriKind.RelativeOrAbsolute);
 
             string anchorName = null;
             string tempNodePath = XmlNodeWrapper.GetAttributeString(pageRef, "tempnodepath", null, true, null, true);
@@ -301,7 +301,7 @@ namespace TELTATRO.CatapultCompilerMsWordKit
                     if ((topicMap != null) && topicMap.ContainsKey(tempNodePath))
                     {
                         XmlNode paragraph = topicMap[tempNodePath];
-                        string nodePath = id + tempNodePath;
+                        string nodePath = targetLink + tempNodePath;
 
                         anchorName = "_Ref" + nodePath.GetHashCode().ToString();
 
